@@ -1,0 +1,3 @@
+namespace QuadaTra.Geo {
+    public enum Mode { Beam, Smell, Wall }
+}
