@@ -13,14 +13,14 @@ using System.Security.Cryptography.X509Certificates;
 using System.Security.Principal;
 using System.Text;
 using System.Threading.Tasks;
-using Vendor.Licensing;
+using Renterix.Licensing;
 
 internal static class Program {
     [STAThread]
     static int Main(string[] args) {
         if (args.Length < 2 || args.Length > 4 || !Path.IsPathRooted(args[0]) || args[1].Length != 32) return 2;
-        var product = args.Length >= 3 ? args[2].Trim().ToUpperInvariant() : "VND-BEAM";
-        if (product != "VND-BEAM" && product != "VND-QS" && product != "VND-ASD") return 2;
+        var product = args.Length >= 3 ? args[2].Trim().ToUpperInvariant() : "RENTERIX-BEAM";
+        if (product != "RENTERIX-BEAM" && product != "RENTERIX-QS" && product != "RENTERIX-ASD") return 2;
         bool extended = args.Length == 4;
         string version = extended ? args[3] : "";
         if (version.Length > 32 || extended && !args[1].All(Uri.IsHexDigit)) return 2;
@@ -53,7 +53,7 @@ internal static class Program {
             values.Add(result.Upgrade ?? "");
             values.Add(Convert.ToBase64String(Encoding.UTF8.GetBytes(result.Envelope ?? "")));
             values.Add(Convert.ToBase64String(Encoding.UTF8.GetBytes(result.Denial ?? "")));
-        } else if (product == "VND-ASD") values.Add(result.Upgrade ?? "");
+        } else if (product == "RENTERIX-ASD") values.Add(result.Upgrade ?? "");
         File.WriteAllLines(file, values, new UTF8Encoding(false));
     }
 }

@@ -15,7 +15,7 @@ using System.Security.Principal;
 using System.Text;
 using System.Threading.Tasks;
 
-namespace Vendor.Licensing {
+namespace Renterix.Licensing {
     public sealed class DiskIdentity { public string Serial { get; set; } = ""; public string Interface { get; set; } = ""; }
     public sealed class HardwareSnapshot { public string[] Cpu { get; set; } = Array.Empty<string>(); public string[] Bios { get; set; } = Array.Empty<string>(); public string[] Uuid { get; set; } = Array.Empty<string>(); public DiskIdentity[] Disks { get; set; } = Array.Empty<DiskIdentity>(); }
     public static class DeviceContract {
