@@ -1,0 +1,150 @@
+// Stand-in for Revit's API (Autodesk.Revit.DB.ExtensibleStorage): not the real Revit. Schemas live for the
+// session; an entity is a copy of named values kept on an element.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Autodesk.Revit.DB.ExtensibleStorage
+{
+    public enum AccessLevel { Public = 1, Vendor = 2, Application = 3 }
+
+    public partial class Field
+    {
+        internal Field(string name, Type type) { FieldName = name; ValueType = type; }
+        public string FieldName { get; }
+        public Type ValueType { get; }
+        public string Documentation { get; internal set; } = "";
+    }
+
+    public partial class FieldBuilder
+    {
+        internal readonly Field Field;
+        internal FieldBuilder(Field f) { Field = f; }
+        public FieldBuilder SetDocumentation(string documentation) { Field.Documentation = documentation; return this; }
+    }
+
+    public partial class Schema
+    {
+        private static readonly Dictionary<Guid, Schema> schemas = new Dictionary<Guid, Schema>();
+        internal readonly List<Field> Fields = new List<Field>();
+
+        internal Schema(Guid guid) { GUID = guid; }
+
+        public Guid GUID { get; }
+        public string SchemaName { get; internal set; } = "";
+        public string VendorId { get; internal set; } = "";
+        public string Documentation { get; internal set; } = "";
+        public AccessLevel ReadAccessLevel { get; internal set; } = AccessLevel.Public;
+        public AccessLevel WriteAccessLevel { get; internal set; } = AccessLevel.Public;
+        public bool IsValidObject => true;
+
+        public static Schema Lookup(Guid guid)
+        {
+            lock (schemas) return schemas.TryGetValue(guid, out Schema s) ? s : null;
+        }
+
+        public static IList<Schema> ListSchemas() { lock (schemas) return schemas.Values.ToList(); }
+
+        public Field GetField(string fieldName) => Fields.FirstOrDefault(f => f.FieldName == fieldName);
+        public IList<Field> ListFields() => Fields.ToList();
+        public bool ReadAccessGranted() => true;
+        public bool WriteAccessGranted() => true;
+
+        internal static Schema Register(Schema s)
+        {
+            lock (schemas)
+            {
+                if (schemas.ContainsKey(s.GUID)) throw new Autodesk.Revit.Exceptions.InvalidOperationException("A schema of that GUID exists already.");
+                schemas[s.GUID] = s;
+                return s;
+            }
+        }
+    }
+
+    public partial class SchemaBuilder
+    {
+        private readonly Schema schema;
+        public SchemaBuilder(Guid guid) { schema = new Schema(guid); }
+
+        public SchemaBuilder SetSchemaName(string schemaName)
+        {
+            if (string.IsNullOrEmpty(schemaName) || !char.IsLetter(schemaName[0]) || schemaName.Any(c => !char.IsLetterOrDigit(c) && c != '_'))
+                throw new Autodesk.Revit.Exceptions.ArgumentException("The schema name is not valid.");
+            schema.SchemaName = schemaName; return this;
+        }
+
+        public SchemaBuilder SetVendorId(string vendorId) { schema.VendorId = vendorId; return this; }
+        public SchemaBuilder SetDocumentation(string documentation) { schema.Documentation = documentation; return this; }
+        public SchemaBuilder SetReadAccessLevel(AccessLevel readAccessLevel) { schema.ReadAccessLevel = readAccessLevel; return this; }
+        public SchemaBuilder SetWriteAccessLevel(AccessLevel writeAccessLevel) { schema.WriteAccessLevel = writeAccessLevel; return this; }
+
+        public FieldBuilder AddSimpleField(string fieldName, Type fieldType)
+        {
+            if (schema.Fields.Any(f => f.FieldName == fieldName)) throw new Autodesk.Revit.Exceptions.ArgumentException("The field " + fieldName + " exists already.");
+            var f = new Field(fieldName, fieldType);
+            schema.Fields.Add(f);
+            return new FieldBuilder(f);
+        }
+
+        public Schema Finish() => Schema.Register(schema);
+    }
+
+    public partial class Entity
+    {
+        private readonly Dictionary<string, object> values = new Dictionary<string, object>();
+
+        public Entity() { }
+        public Entity(Schema schema) { Schema = schema ?? throw new Autodesk.Revit.Exceptions.ArgumentNullException("schema"); }
+        public Entity(Guid guid) : this(Schema.Lookup(guid)) { }
+
+        public Schema Schema { get; }
+        public Guid SchemaGUID => Schema?.GUID ?? Guid.Empty;
+        public bool IsValid() => Schema != null;
+
+        public FieldType Get<FieldType>(string fieldName)
+        {
+            Field f = Check(fieldName, typeof(FieldType));
+            return values.TryGetValue(f.FieldName, out object v) ? (FieldType)v : default(FieldType);
+        }
+
+        public FieldType Get<FieldType>(Field field) => Get<FieldType>(field.FieldName);
+
+        public void Set<FieldType>(string fieldName, FieldType value)
+        {
+            Field f = Check(fieldName, typeof(FieldType));
+            values[f.FieldName] = value;
+        }
+
+        public void Set<FieldType>(Field field, FieldType value) => Set(field.FieldName, value);
+
+        private Field Check(string fieldName, Type type)
+        {
+            if (Schema == null) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The entity is not valid.");
+            Field f = Schema.GetField(fieldName) ?? throw new Autodesk.Revit.Exceptions.ArgumentException("The schema has no field " + fieldName + ".");
+            if (f.ValueType != type) throw new Autodesk.Revit.Exceptions.ArgumentException("The field " + fieldName + " holds " + f.ValueType.Name + ", not " + type.Name + ".");
+            return f;
+        }
+
+        internal Entity Copy()
+        {
+            var e = Schema == null ? new Entity() : new Entity(Schema);
+            foreach (var kv in values) e.values[kv.Key] = kv.Value;
+            return e;
+        }
+    }
+
+    /// <summary>An element that only holds entities.</summary>
+    public partial class DataStorage : Element
+    {
+        internal DataStorage() { }
+        public static DataStorage Create(Document document) => document.Add(new DataStorage());
+    }
+
+    /// <summary>Elements that hold an entity of the schema.</summary>
+    public partial class ExtensibleStorageFilter : ElementFilter
+    {
+        private readonly Guid schemaGuid;
+        public ExtensibleStorageFilter(Guid schemaGuid) { this.schemaGuid = schemaGuid; }
+        public override bool PassesFilter(Element element) => element.Data.Entities.ContainsKey(schemaGuid) != Inverted;
+    }
+}
