@@ -74,7 +74,7 @@ namespace SyteNex
             {
                 FamilySymbol fs = t as FamilySymbol;
                 if (fs != null && string.Equals(fs.FamilyName, "QUADATRA end cut", StringComparison.OrdinalIgnoreCase)) continue;
-                string its = RevitKit.CleanName(t.Name.Substring(7).Trim());
+                string its = RevitKit.CleanName(t.Name.Substring(9).Trim());
                 if (its.Length == 0) continue;
                 bool taken = (fs != null
                     ? fs.Family.GetFamilySymbolIds().Select(id => doc.GetElement(id)).Where(x => x != null).Select(x => x.Name)

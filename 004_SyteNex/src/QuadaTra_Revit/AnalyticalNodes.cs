@@ -278,7 +278,7 @@ internal static class AnalyticalNodes
             var uy = e.Y - s.Y;
             List<XYZ> ordered = b.Inner.OrderBy(p => (p.X - s.X) * ux + (p.Y - s.Y) * uy).ToList();
             b.Inner.Clear();
-            foreach (XYZ p in ordered) if (b.Inner.Count == 0 || !Near(p, b.Inner[^1])) b.Inner.Add(p);
+            foreach (XYZ p in ordered) if (b.Inner.Count == 0 || !Near(p, b.Inner[b.Inner.Count - 1])) b.Inner.Add(p);
         }
 
         // Each column's inner levels, sorted, strictly between its bottom and top.
@@ -289,7 +289,7 @@ internal static class AnalyticalNodes
             foreach (var v in c.Zs.OrderBy(v => v))
             {
                 if (v <= c.Low + Same || v >= c.High - Same) continue;
-                if (zs.Count > 0 && v - zs[^1] <= Same) continue;  // the same level again
+                if (zs.Count > 0 && v - zs[zs.Count - 1] <= Same) continue;  // the same level again
                 zs.Add(v);
             }
             c.Zs = zs;

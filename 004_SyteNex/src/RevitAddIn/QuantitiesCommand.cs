@@ -347,7 +347,7 @@ namespace SyteNex
                     if (e == null || ModelKit.IsEndCut(e)) continue;
                     JoinKind k;
                     try { k = JoinKinds.Of(doc, e); } catch { continue; }
-                    if (k == JoinKind.Omit) continue;
+                    if (k == JoinKind.None) continue;
                     foreach (string id in kv.Value.Ids) inModel.Add(id);
                     string main = UpdateCommand.MainId(kv.Value.Ids, built, set);
                     double v = VolumeOf(e, volumes);

@@ -63,7 +63,7 @@ internal sealed class BuildProgress : IDisposable
     public string LogPath => logPath;
     public double Seconds => all.Elapsed.TotalSeconds;
 
-    public void Phase(string name, int count)
+    public void Phase(string name, int count = 0)
     {
         lock (gate)
         {

@@ -41,7 +41,7 @@ internal sealed class ShapePlace
     public double HeightMm;
     public List<string> HoleIds = new();
     public ShapeJob Job;
-    public string FamilyName;
-    public string Path;
-    public bool Ready;
+    public string FamilyName => Job?.FamilyName;
+    public string Path => Job?.Path;
+    public bool Ready => Job != null && Job.Ready;
 }
