@@ -44,7 +44,7 @@ namespace Autodesk.Revit.DB
         FAMILY_BASE_LEVEL_OFFSET_PARAM = -1001357,
         FAMILY_TOP_LEVEL_OFFSET_PARAM = -1001358,
         INSTANCE_ELEVATION_PARAM = -1001360,  // unconfirmed
-        INSTANCE_SILL_HEIGHT_PARAM = -1001364, // unconfirmed
+        INSTANCE_SILL_HEIGHT_PARAM = -1001361, // as the add-in reads it raw ("its sill height")
         INSTANCE_LENGTH_PARAM = -1001375,
         STRUCTURAL_FRAME_CUT_LENGTH = -1001384, // the add-in's raw beam length
         STRUCTURAL_BEND_DIR_ANGLE = -1001586,   // the add-in's raw column rotation
