@@ -30,8 +30,9 @@ namespace Autodesk.Revit.DB
         {
             doc = document;
             var view = document.GetElement(viewId) as View ?? throw new Autodesk.Revit.Exceptions.ArgumentException("viewId is not a view.");
+            bool model = !(view is ViewDrafting);   // a drafting view shows only what is drawn in it
             pool = document.Elements.Values.Where(e => e.Data.OwnerViewId == viewId.Value
-                || (e.Data.OwnerViewId < 0 && !(e is ElementType) && e.Category != null && e.Category.CategoryType == CategoryType.Model && view.Shows(e))).ToList();
+                || (model && e.Data.OwnerViewId < 0 && !(e is ElementType) && e.Category != null && e.Category.CategoryType == CategoryType.Model && view.Shows(e))).ToList();
         }
 
         public FilteredElementCollector OfClass(Type type) => WherePasses(new ElementClassFilter(type));
