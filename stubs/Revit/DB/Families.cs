@@ -326,7 +326,12 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    /// <summary>The family files of the stand-in: a family document written as text, read back by LoadFamily.</summary>
+    /// <summary>
+    /// The family files of the stand-in: a family document written as text, read back by LoadFamily. What is
+    /// written: the document's OwnerFamily (category, placement, shape), its types (Extra["FamilyTypes"]: type
+    /// name to length parameters in feet) and, as extrusions, every element whose Data.Extra["Form"] holds a
+    /// FamilyForm (what a family document's creation methods are to make).
+    /// </summary>
     internal static class FamilyFile
     {
         public static void Save(Document familyDoc, string path)
