@@ -15,42 +15,49 @@ namespace RevitExample
 {
     internal static class Program
     {
+        /// <summary>The add-in's assembly, SyteNex.dll.</summary>
+        private static readonly System.Reflection.Assembly AddIn = typeof(SyteNex.ImportCommand).Assembly;
+
         [STAThread]
         private static int Main(string[] args)
         {
-            // Revit starts, with a new project of one level seen in 3D.
+            // Revit starts with a new project from its metric template, its first plan view open.
             var app = new Application();
             Document doc = app.NewProjectDocument(UnitSystem.Metric);
-            using (var t = new Transaction(doc, "Level 1"))
-            {
-                t.Start();
-                Level level = Level.Create(doc, 0);
-                level.Name = "Level 1";
-                t.Commit();
-            }
             var uiapp = new UIApplication(app);
             uiapp.ActiveUIDocument = new UIDocument(doc);
-            Console.WriteLine("Revit " + app.VersionNumber + " (stand-in): a project with the level \"Level 1\".");
+            Console.WriteLine("Revit " + app.VersionNumber + " (stand-in): a new project, levels " +
+                string.Join(", ", new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>()
+                    .OrderBy(l => l.Elevation).Select(l => "\"" + l.Name + "\" at " + Math.Round(l.Elevation * 304.8) + " mm")) +
+                ", the view \"" + uiapp.ActiveUIDocument.ActiveView?.Name + "\" open.");
 
-            // Revit loads the add-in: its application starts and lays out its ribbon.
-            var addin = new SyteNex.App();
-            var controlled = new UIControlledApplication(uiapp);
-            try
+            // Revit loads the add-in as its manifest names it (SyteNex.dll, SyteNex.App): its application
+            // starts and lays out its ribbon.
+            Type appType = AddIn.GetType("SyteNex.App");
+            var addin = appType == null ? null : (IExternalApplication)Activator.CreateInstance(appType);
+            var controlled = new UIControlledApplication(new ControlledApplication(app));
+            if (addin == null)
+                Console.WriteLine("SyteNex.App is not in " + AddIn.GetName().Name + ".dll yet: the commands are run by their class names.");
+            else
             {
-                Console.WriteLine("SyteNex.App.OnStartup: " + addin.OnStartup(controlled));
+                try
+                {
+                    Console.WriteLine("SyteNex.App.OnStartup: " + addin.OnStartup(controlled));
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine("SyteNex.App.OnStartup stopped: " + ex.GetType().Name + ": " + ex.Message);
+                    Console.WriteLine("  (it loads the button icons through WPF's BitmapImage, which does not run under Mono;");
+                    Console.WriteLine("   the buttons' commands are still run below, by their class names.)");
+                }
             }
-            catch (Exception ex)
-            {
-                Console.WriteLine("SyteNex.App.OnStartup stopped: " + ex.GetType().Name + ": " + ex.Message);
-                Console.WriteLine("  (it loads the button icons through WPF's BitmapImage, which does not run under Mono;");
-                Console.WriteLine("   the buttons' commands are still run below, by their class names.)");
-            }
-            foreach (RibbonPanel panel in controlled.Panels())
-            {
-                Console.WriteLine("Tab " + SyteNex.App.TabName + ", panel \"" + panel.Name + "\":");
-                foreach (RibbonItem item in panel.GetItems())
-                    Console.WriteLine("  " + item.Name + "  (" + (item as PushButton)?.ClassName + ")");
-            }
+            foreach (string tab in controlled.Tabs)
+                foreach (RibbonPanel panel in controlled.GetRibbonPanels(tab))
+                {
+                    Console.WriteLine("Tab " + tab + ", panel \"" + panel.Name + "\":");
+                    foreach (RibbonItem item in panel.GetItems())
+                        Console.WriteLine("  " + item.ItemText.Replace("\n", " ") + "  (" + (item as PushButton)?.ClassName + ")");
+                }
 
             // The commands, as a user presses their buttons: from the command line, else asked.
             var names = new Queue<string>(args);
@@ -72,7 +79,7 @@ namespace RevitExample
                 Print(doc);
             }
 
-            try { addin.OnShutdown(controlled); } catch (Exception ex) { Console.WriteLine("SyteNex.App.OnShutdown: " + ex.Message); }
+            try { addin?.OnShutdown(controlled); } catch (Exception ex) { Console.WriteLine("SyteNex.App.OnShutdown: " + ex.Message); }
             Console.WriteLine("Revit ends.");
             return 0;
         }
@@ -80,7 +87,7 @@ namespace RevitExample
         /// <summary>Runs one command by its class, as a ribbon button does.</summary>
         private static void Run(UIApplication uiapp, string name)
         {
-            var assembly = typeof(SyteNex.App).Assembly;
+            var assembly = AddIn;
             Type type = assembly.GetType(name) ?? assembly.GetType("SyteNex." + name);
             if (type == null || !typeof(IExternalCommand).IsAssignableFrom(type))
             {
@@ -131,7 +138,8 @@ namespace RevitExample
             string Mm(double feet) => Math.Round(feet * 304.8).ToString(CultureInfo.InvariantCulture);
             XYZ d = bb.Max - bb.Min;
             double volume = 0;
-            try { volume = SyteNex.ModelKit.Volume(e); } catch (Exception) { }
+            GeometryElement g = e.get_Geometry(new Options());
+            if (g != null) foreach (GeometryObject o in g) if (o is Solid s) volume += s.Volume;
             return Mm(d.X) + " x " + Mm(d.Y) + " x " + Mm(d.Z) + " mm" + " at z " + Mm(bb.Min.Z) + ".." + Mm(bb.Max.Z) +
                 (volume > 0 ? ", " + Math.Round(volume * 0.0283168466, 3).ToString(CultureInfo.InvariantCulture) + " m3" : "");
         }

@@ -61,8 +61,9 @@ namespace Autodesk.Revit.ApplicationServices
         public IDictionary<string, string> GetLibraryPaths() => new Dictionary<string, string>(libraryPaths);
         public void SetLibraryPaths(IDictionary<string, string> paths) { libraryPaths = new Dictionary<string, string>(paths); }
 
-        /// <summary>The folder of the family templates (none on this machine unless set).</summary>
-        public string FamilyTemplatePath { get; set; } = "";
+        /// <summary>The folder of the family templates: the stand-in's own, beside it, as Revit installs them.</summary>
+        public string FamilyTemplatePath { get; set; } = System.IO.Path.Combine(
+            System.IO.Path.GetDirectoryName(typeof(Application).Assembly.Location) ?? "", "Family Templates", "English");
 
         internal void Changed(Document doc, UndoFrame frame, string name)
         {

@@ -74,6 +74,7 @@ namespace Autodesk.Revit.DB
         GENERIC_WIDTH = -1001403,             // unconfirmed
         GENERIC_HEIGHT = -1001404,            // unconfirmed
         HOSTED_BASE_LEVEL = -1001711,         // unconfirmed
+        FAMILY_ALLOW_CUT_WITH_VOIDS = -1153004, // unconfirmed ("Cut with Voids When Loaded")
     }
 
     public enum StorageType { None = 0, Integer = 1, Double = 2, String = 3, ElementId = 4 }

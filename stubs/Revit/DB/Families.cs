@@ -73,6 +73,7 @@ namespace Autodesk.Revit.DB
             f.Data.Extra["FamilyCategory"] = (long)category;
             f.Data.Extra["Placement"] = placement;
             f.Shape = shape;
+            f.Param(BuiltInParameter.FAMILY_ALLOW_CUT_WITH_VOIDS, "Cut with Voids When Loaded", StorageType.Integer, 0);
             if (seed) doc.Seed(f); else doc.Add(f);
             return f;
         }
@@ -229,6 +230,18 @@ namespace Autodesk.Revit.DB
                     var band = Wall.Band(Data.Curve, b / 2, top - h);
                     return new List<Solid> { GeometryCreationUtilities.Extrude(band, new List<List<XYZ>>(), new XYZ(0, 0, h)) };
                 }
+                case FamilyShape.Forms when f.FamilyCategoryId.Value == (long)BuiltInCategory.OST_StructuralColumns:
+                {
+                    // A column's forms run from its base to its top, as a column family's are locked to its levels.
+                    Level lb = LevelOf(BuiltInParameter.FAMILY_BASE_LEVEL_PARAM), lt = Document.GetElement(Id_(BuiltInParameter.FAMILY_TOP_LEVEL_PARAM)) as Level;
+                    if (lb == null || lt == null) return new List<Solid>();
+                    double z0 = lb.Elevation + D(BuiltInParameter.FAMILY_BASE_LEVEL_OFFSET_PARAM);
+                    double z1 = lt.Elevation + D(BuiltInParameter.FAMILY_TOP_LEVEL_OFFSET_PARAM);
+                    if (z1 - z0 < 1e-4) return new List<Solid>();
+                    var t = Transform();
+                    t.Origin = new XYZ(t.Origin.X, t.Origin.Y, z0);
+                    return f.Forms.Select(x => new FamilyForm { Loop = x.Loop.Select(q => new XYZ(q.X, q.Y, 0)).ToList(), Holes = x.Holes.Select(h => h.Select(q => new XYZ(q.X, q.Y, 0)).ToList()).ToList(), Sweep = new XYZ(0, 0, z1 - z0), IsSolid = x.IsSolid }.Make(t)).ToList();
+                }
                 case FamilyShape.Forms:
                 {
                     var t = Transform();
@@ -296,7 +309,7 @@ namespace Autodesk.Revit.DB
             fi.Param(BuiltInParameter.ALL_MODEL_MARK, "Mark", StorageType.String, null);
             fi.Computed(BuiltInParameter.HOST_VOLUME_COMPUTED, "Volume", StorageType.Double, e => e.CutSolids()?.Sum(s => s.Volume) ?? 0);
             fi.Computed(BuiltInParameter.ELEM_FAMILY_AND_TYPE_PARAM, "Family and Type", StorageType.ElementId, e => e.GetTypeId());
-            switch (f.Shape)
+            switch (f.Shape == FamilyShape.Forms && f.FamilyCategoryId.Value == (long)BuiltInCategory.OST_StructuralColumns ? FamilyShape.Column : f.Shape)
             {
                 case FamilyShape.Column:
                 {
@@ -337,6 +350,7 @@ namespace Autodesk.Revit.DB
             lines.Add("category\t" + (owner?.FamilyCategory?.Id.Value ?? (long)BuiltInCategory.OST_GenericModel).ToString(CultureInfo.InvariantCulture));
             lines.Add("placement\t" + (owner?.FamilyPlacementType ?? FamilyPlacementType.OneLevelBased));
             lines.Add("shape\t" + (owner?.Shape ?? FamilyShape.Forms));
+            if (owner != null && owner.CutWithVoids) lines.Add("cutwithvoids\t1");
             foreach (var t in familyDoc.FamilyTypes())
             {
                 lines.Add("type\t" + t.Key);
@@ -362,6 +376,7 @@ namespace Autodesk.Revit.DB
             var shape = FamilyShape.Forms;
             var types = new List<KeyValuePair<string, Dictionary<string, double>>>();
             var forms = new List<FamilyForm>();
+            bool cutWithVoids = false;
             foreach (string line in lines.Skip(1))
             {
                 var t = line.Split('\t');
@@ -373,11 +388,14 @@ namespace Autodesk.Revit.DB
                     case "type": types.Add(new KeyValuePair<string, Dictionary<string, double>>(t[1], new Dictionary<string, double>())); break;
                     case "param": if (types.Count > 0) types[types.Count - 1].Value[t[1]] = double.Parse(t[2], CultureInfo.InvariantCulture); break;
                     case "form": forms.Add(new FamilyForm { IsSolid = t[1] == "solid", Sweep = Q(t[2]), Loop = t[3].Split(';').Select(Q).ToList() }); break;
+                    case "cutwithvoids": cutWithVoids = t[1] == "1"; break;
                     case "hole": if (forms.Count > 0) forms[forms.Count - 1].Holes.Add(t[1].Split(';').Select(Q).ToList()); break;
                 }
             }
             Family fam = Family.Define(doc, name, (BuiltInCategory)cat, placement, shape, false);
             fam.Forms = forms;
+            fam.SetRaw(BuiltInParameter.FAMILY_ALLOW_CUT_WITH_VOIDS, cutWithVoids ? 1 : 0);
+            fam.CutWithVoids = cutWithVoids;
             if (types.Count == 0) types.Add(new KeyValuePair<string, Dictionary<string, double>>(name, new Dictionary<string, double>()));
             foreach (var t in types) fam.AddSymbol(t.Key, t.Value, false).Data.Extra["Inactive"] = true;
             return fam;
