@@ -98,6 +98,59 @@ public class SyteNexCommandTests : IDisposable
         return command.Execute(Data(doc), ref message, new ElementSet());
     }
 
+    /// <summary>Two footings F1, a column C1 on one and a column C2 on the other, a tie beam TB1 between them.</summary>
+    const string TwoColumns = @"{
+      'Format': 'QS2REVIT', 'Version': '1', 'Drawing': 'T-01.dwg', 'Kind': 'foundation', 'Units': 'mm',
+      'Types': [ { 'Name': 'F1', 'Category': 'rc_footing', 'Count': 2 }, { 'Name': 'C1', 'Category': 'column', 'Count': 1 },
+                 { 'Name': 'C2', 'Category': 'column', 'Count': 1 }, { 'Name': 'TB1', 'Category': 'tie_beam', 'Count': 1 } ],
+      'Elements': [
+        { 'Id': '1A0', 'Type': 'F1', 'Shape': 'rect', 'Rect': [0, 0, 1500, 1500, 0], 'Height': 500, 'Bottom': 0, 'Top': 500 },
+        { 'Id': '1A1', 'Type': 'F1', 'Shape': 'rect', 'Rect': [5000, 0, 1500, 1500, 0], 'Height': 500, 'Bottom': 0, 'Top': 500 },
+        { 'Id': '1B0', 'Type': 'C1', 'Shape': 'rect', 'Rect': [0, 0, 400, 400, 0], 'Height': 3500, 'Bottom': 500, 'Top': 4000, 'In': '1A0' },
+        { 'Id': '1B1', 'Type': 'C2', 'Shape': 'rect', 'Rect': [5000, 0, 300, 600, 0], 'Height': 3500, 'Bottom': 500, 'Top': 4000, 'In': '1A1' },
+        { 'Id': '1C0', 'Type': 'TB1', 'Shape': 'rect', 'Rect': [2500, 0, 3500, 300, 0], 'Width': 300, 'Height': 500, 'Bottom': 0, 'Top': 500 } ] }";
+
+    /// <summary>A project built from the plan by Plan from QUADATRA, its file chosen and Build pressed, the base
+    /// point at the origin.</summary>
+    Document Built(string json)
+    {
+        string plan = Path.Combine(temp, "plan.json");
+        File.WriteAllText(plan, json.Replace('\'', '"'));
+        Document doc = NewProject();
+        Autodesk.Revit.UI.Selection.Selection.PickAnswers.Clear();
+        Autodesk.Revit.UI.Selection.Selection.PickAnswers.Enqueue(XYZ.Zero);
+        try
+        {
+            Result r = Dialogs.Run(() => Run(new ImportCommand(), doc), Dialogs.FileName(plan), Dialogs.Press<MappingForm>("Build"));
+            Assert.Equal(Result.Succeeded, r);
+        }
+        finally { Autodesk.Revit.UI.Selection.Selection.PickAnswers.Clear(); }
+        return doc;
+    }
+
+    /// <summary>Each sheet of a workbook by its name: each cell by its reference, its number, text or "=formula".</summary>
+    static Dictionary<string, Dictionary<string, string>> Workbook(string path)
+    {
+        XNamespace m = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
+        var book = new Dictionary<string, Dictionary<string, string>>();
+        using (ZipArchive zip = ZipFile.OpenRead(path))
+        {
+            var names = XDocument.Load(zip.GetEntry("xl/workbook.xml").Open()).Descendants(m + "sheet").Select(x => (string)x.Attribute("name")).ToList();
+            for (int i = 0; i < names.Count; i++)
+            {
+                var cells = new Dictionary<string, string>();
+                foreach (XElement c in XDocument.Load(zip.GetEntry("xl/worksheets/sheet" + (i + 1) + ".xml").Open()).Descendants(m + "c"))
+                {
+                    XElement f = c.Element(m + "f"), v = c.Element(m + "v"), t = c.Element(m + "is");
+                    if (f != null || v != null || t != null)
+                        cells[(string)c.Attribute("r")] = f != null ? "=" + f.Value : v != null ? v.Value : t.Value;
+                }
+                book[names[i]] = cells;
+            }
+        }
+        return book;
+    }
+
     // ------------------------------------------------------------------ the jobs
 
     [Fact]
@@ -149,13 +202,127 @@ public class SyteNexCommandTests : IDisposable
     }
 
     [Fact]
-    public void DoorsAndWindowsSayWhenThereIsNothingToTurn()
+    public void CheckModelFindsAColumnWithNothingUnderItAndSavesTheList()
     {
         Document doc = NewProject();
-        Wall(doc, "Generic - 200mm", P(0, 0), P(6000, 0), 3000);
+        FamilyInstance footing = Tx(doc, () =>
+        {
+            FamilySymbol s = Symbol(doc, "M_Footing-Rectangular");
+            if (!s.IsActive) s.Activate();
+            return doc.Create.NewFamilyInstance(P(0, 0), s, Level(doc, "Level 1"), StructuralType.Footing);
+        });
+        FamilyInstance onFooting = Column(doc, 0, 0);
+        FamilyInstance inAir = Column(doc, 6000, 0);
+        string csv = Path.Combine(temp, "Project-check.csv");
 
+        Result r = Dialogs.Run(() => Run(new CheckCommand(), doc),
+            Dialogs.Press<CheckForm>("Save the list"), Dialogs.FileName(csv), Dialogs.Press<CheckForm>("Close"));
+
+        Assert.Equal(Result.Succeeded, r);
+        string[] lines = File.ReadAllLines(csv);
+        Assert.Equal("Check,Element,Revit id,Other id,QUADATRA (AutoCAD handle),What", lines[0].TrimStart('\uFEFF'));
+        string column = Assert.Single(lines, l => l.StartsWith("Column or wall with nothing under it,", StringComparison.Ordinal));
+        Assert.Contains("," + inAir.Id.Value + ",", column);
+        Assert.Contains("nothing under its bottom (level 0 mm)", column);
+        Assert.Contains(lines, l => l.StartsWith("RC footing or raft with nothing under it (no PC),", StringComparison.Ordinal) && l.Contains("," + footing.Id.Value + ","));
+        Assert.DoesNotContain(lines, l => l.Contains("," + onFooting.Id.Value + ","));
+
+        // the 3D view of the check: red where something was found, faded elsewhere
+        View3D view = new FilteredElementCollector(doc).OfClass(typeof(View3D)).Cast<View3D>().Single(v => v.Name == CheckCommand.ViewName);
+        Color red = view.GetElementOverrides(inAir.Id).ProjectionLineColorValue;
+        Assert.Equal((220, 30, 30), (red.Red, red.Green, red.Blue));
+        Assert.True(view.GetElementOverrides(onFooting.Id).Halftoned);
+    }
+
+    [Fact]
+    public void QuantitiesWriteAWorkbookOfTheCountsAndVolumesAndTheDrawingAgainstTheModel()
+    {
+        Document doc = Built(TwoColumns);
+        string path = Path.Combine(temp, "Project-quantities.xlsx");
+        TaskDialog.Answers.Enqueue(TaskDialogResult.CommandLink2);   // "Close", not "Open the file"
+
+        Result r = Dialogs.Run(() => Run(new QuantitiesCommand(), doc), Dialogs.FileName(path));
+
+        Assert.Equal(Result.Succeeded, r);
+        Dictionary<string, Dictionary<string, string>> book = Workbook(path);
+        Assert.Equal(new[] { "Summary", "Elements", "QUADATRA vs Revit" }, book.Keys);
+
+        Dictionary<string, string> summary = book["Summary"];
+        string Row(Dictionary<string, string> sheet, string col, Func<string, bool> test) =>
+            sheet.Where(kv => kv.Key.StartsWith(col, StringComparison.Ordinal) && char.IsDigit(kv.Key[col.Length]) && test(kv.Value))
+                 .Select(kv => kv.Key.Substring(col.Length)).Single();
+        string footings = Row(summary, "B", v => v.StartsWith("F1", StringComparison.Ordinal));
+        Assert.Equal("Reinforced footing (RC)", summary["A" + footings]);
+        Assert.Equal("2", summary["D" + footings]);
+        Assert.Equal(2.25, double.Parse(summary["G" + footings], System.Globalization.CultureInfo.InvariantCulture), 3);
+        string c2 = Row(summary, "B", v => v.StartsWith("C2", StringComparison.Ordinal));
+        Assert.Equal("1", summary["D" + c2]);
+        Assert.Equal(0.63, double.Parse(summary["G" + c2], System.Globalization.CultureInfo.InvariantCulture), 3);
+        string total = Row(summary, "A", v => v == "Total Reinforced footing (RC)");
+        Assert.Equal("=SUM(G" + footings + ":G" + footings + ")", summary["G" + total]);
+
+        Assert.Equal(6, book["Elements"].Keys.Count(k => k.StartsWith("I", StringComparison.Ordinal)));   // the header and five elements
+
+        Dictionary<string, string> vs = book["QUADATRA vs Revit"];
+        string f1 = Row(vs, "A", v => v == "F1");
+        Assert.Equal(("2", "2"), (vs["C" + f1], vs["D" + f1]));                // in the drawing, in Revit
+        Assert.Equal("=C" + f1 + "-D" + f1, vs["E" + f1]);                     // not in Revit
+        Assert.Equal(2.25, double.Parse(vs["G" + f1], System.Globalization.CultureInfo.InvariantCulture), 3);
+        Assert.Contains("The quantities are saved.", TaskDialog.Shown.Last(x => x.Contains("QUADATRA ====")));
+    }
+
+    [Fact]
+    public void ColorByTypeGivesEachTypeItsColourAndDrawsTheLegend()
+    {
+        Document doc = Built(TwoColumns);
+
+        Assert.Equal(Result.Succeeded, Run(new ColorCommand(), doc));
+
+        var columns = new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_StructuralColumns).WhereElementIsNotElementType().ToElements();
+        var footings = new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_StructuralFoundation).WhereElementIsNotElementType().ToElements();
+        Assert.Equal(2, columns.Count);
+        foreach (string name in new[] { ColorCommand.ViewName, "Level 1 - " + ColorCommand.ViewName })
+        {
+            View view = new FilteredElementCollector(doc).OfClass(typeof(View)).Cast<View>().Single(v => v.Name == name);
+            (byte, byte, byte) Of(Element e)
+            {
+                Color c = view.GetElementOverrides(e.Id).SurfaceForegroundPatternColorValue;
+                return (c.Red, c.Green, c.Blue);
+            }
+            Assert.NotEqual(Of(columns[0]), Of(columns[1]));   // C1 and C2
+            Assert.Equal(Of(footings[0]), Of(footings[1]));    // both F1
+            Assert.DoesNotContain(Of(columns[0]), footings.Select(Of));
+        }
+
+        ViewDrafting legend = new FilteredElementCollector(doc).OfClass(typeof(ViewDrafting)).Cast<ViewDrafting>().Single(v => v.Name == ColorCommand.LegendName);
+        var drawn = new FilteredElementCollector(doc, legend.Id).WhereElementIsNotElementType().ToElements();
+        Assert.Equal(4, drawn.OfType<FilledRegion>().Count());   // F1, TB1, C1, C2
+        List<string> texts = drawn.OfType<TextNote>().Select(t => t.Text).ToList();
+        Assert.Equal(5, texts.Count);
+        Assert.Contains("C2   (1)   Column", texts);
+        Assert.Contains("F1   (2)   Reinforced footing (RC)", texts);
+
+        // run again: the views and the legend are made again, not twice
+        Assert.Equal(Result.Succeeded, Run(new ColorCommand(), doc));
+        Assert.Equal(4, new FilteredElementCollector(doc, legend.Id).WhereElementIsNotElementType().ToElements().OfType<FilledRegion>().Count());
+        Assert.Single(new FilteredElementCollector(doc).OfClass(typeof(ViewDrafting)).Cast<View>(), v => v.Name == ColorCommand.LegendName);
+    }
+
+    [Fact]
+    public void EachCommandSaysSoWhenTheModelHasNothingForIt()
+    {
+        Document doc = NewProject();
+        Wall(doc, "Generic - 200mm", P(0, 0), P(6000, 0), 3000);   // a wall without openings: nothing for Doors and Windows
         Assert.Equal(Result.Cancelled, Run(new OpeningsCommand(), doc));
         Assert.Contains("The model has no opening in a wall.", TaskDialog.Shown.Last());
+
+        Document empty = NewProject();
+        Assert.Equal(Result.Cancelled, Run(new CheckCommand(), empty));
+        Assert.Contains("no footings, rafts, columns, beams, slabs or walls to check", TaskDialog.Shown.Last());
+        Assert.Equal(Result.Cancelled, Run(new QuantitiesCommand(), empty));
+        Assert.Contains("to take the quantities of", TaskDialog.Shown.Last());
+        Assert.Equal(Result.Cancelled, Run(new ColorCommand(), empty));
+        Assert.Contains("to colour", TaskDialog.Shown.Last());
     }
 
     // ------------------------------------------------------------------ the rules
@@ -177,6 +344,18 @@ public class SyteNexCommandTests : IDisposable
         Assert.Equal(new[] { JoinKind.Beam, JoinKind.Slab, JoinKind.Column }, Order(beamCuts).Skip(1).Take(3).ToArray());
         Assert.Equal("Footings and rafts  >  Beams and tie beams  >  Slabs  >  Columns and concrete walls  >  Plain concrete  >  Masonry walls",
             beamCuts.Describe());
+    }
+
+    [Fact]
+    public void ColorOfTakesThePaletteFirstThenAHueOfItsOwnForEachFurtherType()
+    {
+        Color first = ColorCommand.ColorOf(0);
+        Assert.Equal((0xE6, 0x19, 0x4B), (first.Red, first.Green, first.Blue));
+        Color last = ColorCommand.ColorOf(19);
+        Assert.Equal((0xA9, 0xA9, 0xA9), (last.Red, last.Green, last.Blue));
+        var all = Enumerable.Range(0, 120).Select(i => ColorCommand.ColorOf(i)).Select(c => (c.Red, c.Green, c.Blue)).ToList();
+        Assert.Equal(all.Count, all.Distinct().Count());
+        Assert.Equal(all[57], (ColorCommand.ColorOf(57).Red, ColorCommand.ColorOf(57).Green, ColorCommand.ColorOf(57).Blue));   // the same type, the same colour
     }
 
     [Fact]
@@ -288,12 +467,13 @@ public class SyteNexCommandTests : IDisposable
 
 /// <summary>
 /// Runs a command on a UI thread of its own whose timer answers the dialogs it opens, one after the other, so no
-/// modal window waits for a hand.
+/// modal window waits for a hand. An answer is posted to the form, not run in the timer's tick, so a dialog it
+/// opens in turn is answered too.
 /// </summary>
 static class Dialogs
 {
-    /// <summary>An answer: true once it has acted on one of the open forms.</summary>
-    public delegate bool Answer(WinForms.Form form);
+    /// <summary>An answer: what to do with this open form, or null when the form is not the one it answers.</summary>
+    public delegate Action Answer(WinForms.Form form);
 
     public static T Run<T>(Func<T> body, params Answer[] answers)
     {
@@ -308,7 +488,14 @@ static class Dialogs
                 {
                     if (pending.Count == 0) return;
                     foreach (WinForms.Form f in WinForms.Application.OpenForms.Cast<WinForms.Form>().ToArray())
-                        if (f.Visible && pending.Peek()(f)) { pending.Dequeue(); break; }
+                    {
+                        if (!f.Visible || !f.IsHandleCreated) continue;
+                        Action act = pending.Peek()(f);
+                        if (act == null) continue;
+                        pending.Dequeue();
+                        f.BeginInvoke(act);
+                        break;
+                    }
                 };
                 timer.Start();
                 try { result = body(); } catch (Exception e) { failure = e; }
@@ -326,21 +513,20 @@ static class Dialogs
 
     /// <summary>Presses the button of that text on a form of that type.</summary>
     public static Answer Press<TForm>(string button) where TForm : WinForms.Form => f =>
-    {
-        if (!(f is TForm)) return false;
-        WinForms.Button b = All(f).OfType<WinForms.Button>().First(x => x.Text == button);
-        b.PerformClick();
-        return true;
-    };
+        f is TForm ? () => All(f).OfType<WinForms.Button>().First(x => x.Text == button).PerformClick() : (Action)null;
 
-    /// <summary>Types the path into a file dialog (Mono's own form) and presses its Save or Open button.</summary>
-    public static Answer SaveAs(string path) => f =>
+    /// <summary>Types the path into a file dialog (Mono's own form: a file name box that can be typed in) and
+    /// presses its Save or Open button.</summary>
+    public static Answer FileName(string path) => f =>
     {
-        if (!(f.AcceptButton is WinForms.Button ok) || (ok.Text != "Save" && ok.Text != "Open")) return false;
-        WinForms.ComboBox name = All(f).OfType<WinForms.ComboBox>().First(c => c.DropDownStyle == WinForms.ComboBoxStyle.DropDown);
-        name.Text = path;
-        ok.PerformClick();
-        return true;
+        WinForms.ComboBox name = All(f).OfType<WinForms.ComboBox>().FirstOrDefault(c => c.DropDownStyle == WinForms.ComboBoxStyle.DropDown);
+        if (name == null || !(f.AcceptButton is WinForms.Button ok) || !f.GetType().FullName.StartsWith("System.Windows.Forms.", StringComparison.Ordinal))
+            return null;
+        return () =>
+        {
+            name.Text = path;
+            ok.PerformClick();
+        };
     };
 
     public static IEnumerable<WinForms.Control> All(WinForms.Control c)
