@@ -19,7 +19,7 @@ namespace QuadaTra.Geo
         public P U;               // unit tangent (line)
         public double L;
 
-        public static Seg Line(P a, P b, int layer, string handle)
+        public static Seg Line(P a, P b, int layer = 0, string handle = null)
         {
             var s = new Seg { IsArc = false, A = a, B = b, Layer = layer, Handle = handle };
             s.Init();
@@ -34,7 +34,7 @@ namespace QuadaTra.Geo
         }
 
         /// <summary>From a polyline vertex (p,q,bulge in DXF convention: bulge = tan(sweep/4)) to Seg</summary>
-        public static Seg Bulge(P p, P q, double bulge, int layer, string handle)
+        public static Seg Bulge(P p, P q, double bulge, int layer = 0, string handle = null)
         {
             double sweep = 4 * Math.Atan(bulge);
             double d = p.Dist(q);

@@ -35,7 +35,7 @@ namespace QuadaTra.Geo.Acad
                 if (a.Count < 11) return new ResultBuffer(Tx("ERROR"), Tx("SOLRITRA-NET-CLOBA needs 11 arguments"));
                 var inp = new EngineInput();
                 string md = (a[0] as string ?? "B").ToUpperInvariant();
-                inp.Mode = md == "W" ? Mode.Wind : md == "S" ? Mode.Snow : Mode.Beam;
+                inp.Mode = md == "W" ? Mode.Wall : md == "S" ? Mode.Smell : Mode.Beam;
                 inp.Qer = Num(a[1]); inp.S = Num(a[2]);
                 inp.Window = Box.Of(new P(Num(a[3]), Num(a[4])), new P(Num(a[5]), Num(a[6])));
                 var layers = Strs(a[7]);

@@ -1,8 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Autodesk.AutoCAD.DatabaseServices;
-using Autodesk.AutoCAD.Geometry;
-using Autodesk.AutoCAD.EditorInput;
 
 namespace QuadaTra.Geo
 {

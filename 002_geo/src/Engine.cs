@@ -1,0 +1,7 @@
+namespace QuadaTra.Geo
+{
+    public static class Engine
+    {
+        public static EngineResult Run(EngineInput inp) => new EngineResult();
+    }
+}
