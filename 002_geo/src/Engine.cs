@@ -42,7 +42,7 @@ namespace QuadaTra.Geo
             // ---------------- 3) the bands: candidates, settled, caps ----------------
             // a line of a column's own outline is no band side
             var onCol = new bool[segs.Count];
-            for (int i = 0; i < segs.Count; i++) onCol[i] = OnColumn(segs[i], cols, s);
+            for (int i = 0; i < segs.Count; i++) onCol[i] = cols.Any(c => Along(segs[i], c.Pts, s));
             var finder = new BandFinder(segs, grid, qer, s);
             var cands = finder.Candidates(i => !onCol[i]);
             var bands = finder.Settle(cands, b => 1.0, res);
@@ -93,10 +93,11 @@ namespace QuadaTra.Geo
                 for (int i = 0; i + 1 < pts.Count; i++) res.SupportLines.Add(new[] { pts[i], pts[i + 1] });
             }
             foreach (var c in cols) res.Columns.Add(c.Pts);
-            // the source lines no element stands on
+            // the source lines left unexplained: no band side, not along or inside a column or an element
             var sides = new HashSet<int>(bands.Where(b => !b.Dead).SelectMany(b => b.SidesI.Concat(b.SidesJ)));
+            var rings = pieces.Where(p => !p.Dead).Select(p => p.Curved ? p.CurvedOutline(0.5) : p.Poly).ToList();
             for (int i = 0; i < segs.Count; i++)
-                if (!sides.Contains(i) && !onCol[i]) res.Review.Add(segs[i]);
+                if (!sides.Contains(i) && !onCol[i] && !rings.Any(r => Along(segs[i], r, s))) res.Review.Add(segs[i]);
             foreach (var w in res.Elements.GroupBy(e => Math.Round(e.Width / s) * s).OrderBy(x => x.Key))
                 res.Widths.Add(new KeyValuePair<double, double>(w.Key, w.Count()));
             res.Stats["elements"] = res.Elements.Count;
@@ -107,18 +108,19 @@ namespace QuadaTra.Geo
             return res;
         }
 
-        /// <summary>The segment lies along or inside a column outline (its ends and middle within 1 unit of it).</summary>
-        static bool OnColumn(Seg g, List<Column> cols, double s)
+        /// <summary>The segment lies along or inside a ring: its ends and middle inside it or within 1 unit of its outline.</summary>
+        static bool Along(Seg g, List<P> ring, double s)
         {
             double tol = 1.0 * s;
-            var pts = new[] { g.A, g.B, g.PointAt(0.5 * g.L) };
-            foreach (var c in cols)
+            if (ring.Count < 3 || !Box.Of(ring).Grow(tol).Hits(g.Box)) return false;
+            foreach (var p in new[] { g.A, g.B, g.PointAt(0.5 * g.L) })
             {
-                if (!c.Box.Grow(tol).Hits(g.Box)) continue;
-                if (pts.All(p => G.PointInPoly(p, c.Pts) || Enumerable.Range(0, c.Pts.Count).Any(i => G.SegDist(p, c.Pts[i], c.Pts[(i + 1) % c.Pts.Count]) <= tol)))
-                    return true;
+                if (G.PointInPoly(p, ring)) continue;
+                bool near = false;
+                for (int i = 0; i < ring.Count && !near; i++) near = G.SegDist(p, ring[i], ring[(i + 1) % ring.Count]) <= tol;
+                if (!near) return false;
             }
-            return false;
+            return true;
         }
     }
 }
