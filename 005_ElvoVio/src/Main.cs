@@ -1,6 +1,7 @@
 using Autodesk.AutoCAD.ApplicationServices.Core;
 using Autodesk.AutoCAD.Runtime;
 using System;
+using VelneRix;
 
 namespace ElvoVio
 {

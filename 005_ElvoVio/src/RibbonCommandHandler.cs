@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Windows.Input;
 using Autodesk.AutoCAD.ApplicationServices.Core;
 using Autodesk.Windows;
+using VelneRix;
 
 namespace ElvoVio
 {
