@@ -9,16 +9,19 @@ using Renterix.CadLicensing;
 using Renterix.Licensing;
 using Xunit;
 
+[Collection("AutoCAD stand-in")]
 public class CadLicenceFunctionTests
 {
     // As AutoCAD calls a [LispFunction]: an instance of its class, the arguments as LISP text, on the active drawing.
     static string[] Lisp(string name, params object[] args)
     {
-        Application.DocumentManager.Add("acad.dwt");
+        var doc = Application.DocumentManager.Add("acad.dwt");
         var method = new[] { typeof(CadEntry), typeof(QsRevitCadEntry) }.SelectMany(t => t.GetMethods())
             .Single(m => m.GetCustomAttributes<LispFunctionAttribute>().Any(a => a.GlobalName == name));
         var arguments = new ResultBuffer(args.Select(a => a is string s ? new TypedValue((int)LispDataType.Text, s) : new TypedValue((int)LispDataType.Int32, a)).ToArray());
-        var result = (ResultBuffer)method.Invoke(Activator.CreateInstance(method.DeclaringType), new object[] { arguments });
+        ResultBuffer result;
+        try { result = (ResultBuffer)method.Invoke(Activator.CreateInstance(method.DeclaringType), new object[] { arguments }); }
+        finally { doc.CloseAndDiscard(); }
         Assert.All(result.AsArray(), v => Assert.Equal((int)LispDataType.Text, v.TypeCode));
         return result.AsArray().Select(v => (string)v.Value).ToArray();
     }
