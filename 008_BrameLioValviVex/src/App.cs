@@ -261,14 +261,14 @@ namespace ValviVex
 			private volatile bool _closed;
 			public bool IsFirst { get; }
 			public static string Product(string[] args) { for(int i=0;i+1<args.Length;i++)if(args[i]=="--product"&&(args[i+1]=="RENTERIX-BEAM"||args[i+1]=="QUADATRA"))return args[i+1]; return ""; }
-			public AssistantLaunch() { _name="ValviVex.Onboarding."+WindowsIdentity.GetCurrent().User.Value+"."+Process.GetCurrentProcess().SessionId.ToString(); bool created;_mutex=new Mutex(false,@"Local\"+_name,out created);IsFirst=created; }
+			public AssistantLaunch() { _name="ValviVex.Onboarding."+(Environment.OSVersion.Platform==PlatformID.Win32NT?WindowsIdentity.GetCurrent().User.Value:Environment.UserName)+"."+Process.GetCurrentProcess().SessionId.ToString(); bool created;_mutex=new Mutex(false,@"Local\"+_name,out created);IsFirst=created; }
 			public static bool SetupAlreadyLicensed(string product) {
 				if(product!="RENTERIX-BEAM"&&product!="QUADATRA")return false;
 				try {
-					if(!Renterix.Licensing.LicenseClient.HasLocalIdentity(product))return false;
+					if(!Renterix.Licensing.LicenseClient.HasLocalIdentity(LicenseProducts.Library(product)))return false;
 					var hardware=DeviceIdentity.ReadAsync(false).GetAwaiter().GetResult();
 					if(!DeviceIdentity.Usable(hardware))return false;
-					var result=Renterix.Licensing.LicenseClient.EnsureAsync(product,hardware,false,null,"assistant-1.3.12",false,true,null).GetAwaiter().GetResult();
+					var result=Renterix.Licensing.LicenseClient.EnsureAsync(LicenseProducts.Library(product),hardware,false,null,"assistant-1.3.12",false,true,null).GetAwaiter().GetResult();
 					return result.Status=="GRANT"||result.Status=="GRANT_OFFLINE"||result.Status=="GRANT_UNSAVED";
 				} catch { return false; }
 			}

@@ -555,11 +555,12 @@ internal sealed class MainForm : Form
 
     private static async Task<ProductIdentity> ResolveProductIdentityAsync(string product, Renterix.Licensing.HardwareSnapshot snapshot)
     {
+        product = LicenseProducts.Library(product);
         if (!Renterix.Licensing.LicenseClient.HasLocalIdentity(product)) return new ProductIdentity(string.Empty, "NO_LOCAL_FILE");
         Renterix.Licensing.LicenseResult result;
         try
         {
-            result = await Renterix.Licensing.LicenseClient.EnsureAsync(product, snapshot, renew: false, appVersion: "assistant-1.3.12", allowOfflineGrace: false);
+            result = await Renterix.Licensing.LicenseClient.EnsureAsync(product, snapshot, force: false, clientVersion: "assistant-1.3.12");
         }
         catch
         {
@@ -620,10 +621,10 @@ internal sealed class MainForm : Form
                 current = grant;
                 if (string.IsNullOrWhiteSpace(grant.SignedLicenseEnvelope))
                 {
-                    var activation = await Renterix.Licensing.LicenseClient.EnsureAsync(grant.Product, DeviceIdentity.Snapshot, renew: true, appVersion: "assistant-1.3.12", allowOfflineGrace: false);
+                    var activation = await Renterix.Licensing.LicenseClient.EnsureAsync(LicenseProducts.Library(grant.Product), DeviceIdentity.Snapshot, force: true, clientVersion: "assistant-1.3.12");
                     if (activation.Status is not ("GRANT" or "GRANT_OFFLINE"))
                         throw new PortalRequestException(activation.Status, $"تم حفظ بيانات الحجز، لكن تأكيد رخصة {grant.Product} لم يكتمل ({activation.Status}). {ActivationMessages.Explain(activation.Status)} أعد المحاولة بنفس الحجز؛ لا تشترِ اشتراكًا جديدًا.");
-                    var local = Renterix.Licensing.LicenseClient.UsableCached(grant.Product, DeviceIdentity.Snapshot);
+                    var local = Renterix.Licensing.LicenseClient.UsableCached(LicenseProducts.Library(grant.Product), DeviceIdentity.Snapshot);
                     if (local is null || local.OrderId != grant.OrderId)
                         throw new PortalRequestException("LOCAL_PROOF_ORDER_MISMATCH", $"لم يُؤكد ملف رخصة {grant.Product} المحفوظ رقم الطلب المطلوب {grant.OrderId}. ملفاتك الحالية محفوظة؛ أعد استعادة الحجز وتواصل مع الدعم إذا استمرت المشكلة.");
                 }

@@ -19,15 +19,16 @@ namespace ValviVex
             var result = new List<LocalLicenseDetail>();
             foreach (string product in new[] { "RENTERIX-BEAM", "QUADATRA" })
             {
-                string toolPath = LicenseClient.CachePath(product);
-                string main = Path.Combine(Path.GetDirectoryName(toolPath), LicenseClient.FileName(product));
-                foreach (string path in new[] { main, main + ".bak", main + ".assistant-backup", toolPath, LicenseClient.RevocationPath(product) })
+                string toolPath = LicenseClient.CachePath(LicenseProducts.Library(product));
+                string main = Path.Combine(Path.GetDirectoryName(toolPath), LicenseClient.FileName(LicenseProducts.Library(product)));
+                foreach (string path in new[] { main, main + ".bak", main + ".assistant-backup", toolPath, LicenseClient.RevocationPath(LicenseProducts.Library(product)) })
                     result.Add(ReadFile(product, path, hardware));
             }
             return result;
         }
         internal static LocalLicenseDetail ReadFile(string product, string path, HardwareSnapshot hardware)
         {
+            string licensed = LicenseProducts.Library(product);
             var item = new LocalLicenseDetail { Product = product, FileName = Path.GetFileName(path), State = "MISSING", Explanation = "الملف غير موجود." };
             try
             {
@@ -43,10 +44,10 @@ namespace ValviVex
                 {
                     var denial = SignedDenial.Verify(text, key);
                     if (denial == null) { item.State = "INVALID_SIGNATURE"; item.Explanation = "ملف إيقاف موجود لكن توقيعه أو بنيته غير صالح؛ لا يُعتمد عليه."; return item; }
-                    string envelope = LicenseClient.Envelope(product);
+                    string envelope = LicenseClient.Envelope(licensed);
                     var lease = SignedLicense.Verify(envelope, key);
                     item.OrderId = denial.OrderId <= 0 ? (int?)null : denial.OrderId;
-                    bool applies = denial.AppliesTo(product, envelope, lease);
+                    bool applies = denial.AppliesTo(licensed, envelope, lease);
                     item.State = applies ? "REVOKED" : "OTHER_ENVELOPE"; item.Explanation = applies ? "إيقاف موقّع ينطبق على نسخة الرخصة الحالية: " + LicenseDetailText.Safe(denial.Code) : "إيقاف موقّع لنسخة رخصة مختلفة؛ لا يوقف الرخصة الحالية."; return item;
                 }
                 if (path.EndsWith(".v3", StringComparison.OrdinalIgnoreCase))
@@ -54,14 +55,14 @@ namespace ValviVex
                     var lease = SignedLicense.Verify(text, key);
                     if (lease == null) { item.State = "INVALID_SIGNATURE"; item.Explanation = "توقيع الرخصة أو بنية الملف غير صالح؛ تعذر الوثوق ببياناته."; return item; }
                     item.OrderId = lease.OrderId; item.ExpiresUtc = lease.ExpiresUtc;
-                    if (lease.Product != product) { item.State = "WRONG_PRODUCT"; item.Explanation = "التوقيع صحيح لكن الرخصة تخص برنامجًا مختلفًا: " + LicenseDetailText.Safe(lease.Product); return item; }
+                    if (lease.Product != licensed) { item.State = "WRONG_PRODUCT"; item.Explanation = "التوقيع صحيح لكن الرخصة تخص برنامجًا مختلفًا: " + LicenseDetailText.Safe(lease.Product); return item; }
                     if (hardware == null || !DeviceContract.Valid(hardware)) { item.State = "HARDWARE_UNAVAILABLE"; item.Explanation = "التوقيع صحيح؛ تعذر فحص مطابقة الجهاز لأن قراءة الهوية لم تكتمل."; return item; }
                     if (!DeviceContract.BoundTo(hardware, lease.DeviceRaw, lease.Anchors)) { item.State = "OTHER_DEVICE"; item.Explanation = "التوقيع صحيح لكن ربط الرخصة لا يطابق الجهاز الحالي."; return item; }
                     DateTime now = DateTime.UtcNow;
-                    if (LicenseClient.IsRevoked(product, text, lease)) { item.State = "REVOKED"; item.Explanation = "الرخصة صحيحة ومطابقة للجهاز لكن يوجد إيقاف موقّع لهذه النسخة."; }
+                    if (LicenseClient.IsRevoked(licensed, text, lease)) { item.State = "REVOKED"; item.Explanation = "الرخصة صحيحة ومطابقة للجهاز لكن يوجد إيقاف موقّع لهذه النسخة."; }
                     else if (now >= lease.ExpiresUtc) { item.State = "EXPIRED"; item.Explanation = "رخصة موقّعة مطابقة للجهاز انتهت مدة اشتراكها."; }
                     else if (now < lease.IssuedUtc.AddMinutes(-5)) { item.State = "CLOCK_BEFORE_ISSUE"; item.Explanation = "توقيت الجهاز أسبق من إصدار الرخصة؛ راجع تاريخ ووقت ويندوز."; }
-                    else if (!SignedLicense.Usable(lease, hardware, product, now)) { item.State = "ONLINE_CHECK_REQUIRED"; item.Explanation = "مدة الاشتراك لم تنتهِ؛ انتهت صلاحية التأكيد المحلي وتحتاج إعادة تحقق عبر الإنترنت."; }
+                    else if (!SignedLicense.Usable(lease, hardware, licensed, now)) { item.State = "ONLINE_CHECK_REQUIRED"; item.Explanation = "مدة الاشتراك لم تنتهِ؛ انتهت صلاحية التأكيد المحلي وتحتاج إعادة تحقق عبر الإنترنت."; }
                     else { item.State = "USABLE"; item.Explanation = "التوقيع صحيح والرخصة مطابقة للجهاز وصالحة محليًا."; }
                     item.Explanation += " إصدار التأكيد UTC: " + LicenseDetailText.Date(lease.IssuedUtc) + "؛ آخر صلاحية عمل دون إنترنت UTC: " + LicenseDetailText.Date(lease.OfflineUntilUtc) + "."; return item;
                 }

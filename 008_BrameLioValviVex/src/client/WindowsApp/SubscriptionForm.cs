@@ -246,8 +246,8 @@ internal sealed class SubscriptionForm : Form
         var hasProtectedConfigurations = access.Licenses.Any(grant =>
             string.IsNullOrWhiteSpace(grant.SignedLicenseEnvelope)
             && grant.Product is "RENTERIX-BEAM" or "QUADATRA"
-            && File.Exists(Renterix.Licensing.LicenseClient.CachePath(grant.Product))
-            && Renterix.Licensing.LicenseClient.Identity(grant.Product, DeviceIdentity.Snapshot)?.OrderId != grant.OrderId);
+            && File.Exists(Renterix.Licensing.LicenseClient.CachePath(LicenseProducts.Library(grant.Product)))
+            && Renterix.Licensing.LicenseClient.Identity(LicenseProducts.Library(grant.Product), DeviceIdentity.Snapshot)?.OrderId != grant.OrderId);
         if ((access.IsFullSubscription && !alreadyHasSignedPayload) || hasProtectedConfigurations)
         {
             access = await client.ActivateBookingAsync(booking.OrderId, booking.Password, hwid, beamHwid, qsHwid);

@@ -13,16 +13,17 @@ namespace ValviVex
     {
         internal static Lease VerifySignedGrant(PortalLicenseGrant grant, string nonce, HardwareSnapshot hardware)
         {
-            if ((grant.Product != "RENTERIX-BEAM" && grant.Product != "QUADATRA") || grant.OrderId <= 0 || grant.LicenseFileName != LicenseClient.FileName(grant.Product))
+            var product = LicenseProducts.Library(grant.Product);
+            if ((grant.Product != "RENTERIX-BEAM" && grant.Product != "QUADATRA") || grant.OrderId <= 0 || grant.LicenseFileName != LicenseClient.FileName(product))
             {
                 throw new PortalRequestException("INVALID_SIGNED_ACTIVATION", "بيانات ملف رخصة الحجز غير صحيحة. أعد المحاولة بنفس الحجز؛ ملفاتك الحالية محفوظة.");
             }
 
             if (string.IsNullOrWhiteSpace(grant.SignedLicenseEnvelope))
             {
-                if (File.Exists(LicenseClient.CachePath(grant.Product)))
+                if (File.Exists(LicenseClient.CachePath(product)))
                 {
-                    var cached = LicenseClient.Identity(grant.Product, hardware);
+                    var cached = LicenseClient.Identity(product, hardware);
                     if (cached == null || cached.OrderId != grant.OrderId)
                     {
                         throw new PortalRequestException("SIGNED_ACTIVATION_REQUIRED", "السيرفر لم يرسل تأكيدًا موقّعًا للحجز الجديد. حدّث المساعد والسيرفر ثم استعد التفعيل بنفس الحجز؛ لا تحذف ملفات الرخصة.");
@@ -36,7 +37,7 @@ namespace ValviVex
             if (nonce.Length != 32 ||
                 lease == null ||
                 lease.Nonce != nonce ||
-                lease.Product != grant.Product ||
+                lease.Product != product ||
                 lease.OrderId != grant.OrderId ||
                 !DeviceContract.BoundTo(hardware, lease.DeviceRaw, lease.Anchors))
             {
@@ -52,7 +53,7 @@ namespace ValviVex
             {
                 throw new PortalRequestException("SIGNED_GRANT_EXPIRED", grant.Product + " — طلب " + grant.OrderId.ToString() + ": الرخصة التي أرسلها السيرفر ليست سارية عند وقت إصدارها الموقّع. راجع الدعم برقم الطلب؛ لم تُغيّر مدة الاشتراك.");
             }
-            if (!SignedLicense.Usable(lease, hardware, grant.Product, now))
+            if (!SignedLicense.Usable(lease, hardware, product, now))
             {
                 throw ClockFailure("CLOCK_AFTER_GRANT_WINDOW", grant, lease, now, "وقت ويندوز UTC تجاوز صلاحية هذا التأكيد الموقّع رغم أنه كان سارياً عند إصداره. هذا لا يثبت انتهاء اشتراكك؛ راجع الساعة ثم أعد التحقق.");
             }
@@ -74,11 +75,11 @@ namespace ValviVex
 
         internal static void InstallSignedGrant(PortalLicenseGrant grant)
         {
-            if (!LicenseClient.AtomicSave(LicenseClient.CachePath(grant.Product), grant.SignedLicenseEnvelope))
+            if (!LicenseClient.AtomicSave(LicenseClient.CachePath(LicenseProducts.Library(grant.Product)), grant.SignedLicenseEnvelope))
             {
                 throw new PortalRequestException("GRANT_UNSAVED", ActivationMessages.Explain("GRANT_UNSAVED"));
             }
-            if (!string.Equals(LicenseClient.Envelope(grant.Product).Trim(), grant.SignedLicenseEnvelope.Trim(), StringComparison.Ordinal))
+            if (!string.Equals(LicenseClient.Envelope(LicenseProducts.Library(grant.Product)).Trim(), grant.SignedLicenseEnvelope.Trim(), StringComparison.Ordinal))
             {
                 throw new PortalRequestException("GRANT_UNSAVED", ActivationMessages.Explain("GRANT_UNSAVED"));
             }
