@@ -14,6 +14,8 @@ namespace ValviVex
         private static Task<HardwareSnapshot> _pending;
 
         internal static HardwareSnapshot Snapshot { get; private set; } = new HardwareSnapshot();
+        // The hardware read; tests put a snapshot they build in its place.
+        internal static Func<HardwareSnapshot> Reader = HardwareReader.Read;
 
         // allowWindowsFallback: every caller of the assistant passes false; the hardware read alone decides.
         internal static Task<HardwareSnapshot> ReadAsync(bool allowWindowsFallback)
@@ -26,7 +28,7 @@ namespace ValviVex
                 HardwareReader.DiagnosticFailure = HardwareSupport.Failure;
                 _pending = Task.Run(() =>
                 {
-                    var snapshot = HardwareReader.Read();
+                    var snapshot = Reader();
                     HardwareSupport.Record("Hardware read finished: " + DeviceContract.PrincipalReason(snapshot) + "; BIOS read failed=" + HardwareReader.BiosReadFailed(snapshot) + "; disks=" + snapshot.Disks.Length);
                     Snapshot = snapshot;
                     return snapshot;
