@@ -249,13 +249,14 @@ public class ValviVexTests : IDisposable
         Ui.Run(ui =>
         {
             var main = OpenMainForm(ui);
-            int refreshed = 0;
-            var details = new LicenseDetailsForm(Get<LicenseDetailSnapshot>(main, "_licenseDetails"), () => { refreshed++; return Task.CompletedTask; });
+            int StatusReads() => _portal.Received.Count(r => r.Item1 == "api/client-portal/status");
+            int before = StatusReads();
+            var details = new LicenseDetailsForm(Get<LicenseDetailSnapshot>(main, "_licenseDetails"), () => (Task)Call(main, "RefreshStatusAsync", false));
             details.Show(main);
             var buttons = All(details).OfType<Button>().ToArray();
             Assert.StartsWith("وقت آخر رد سيرفر", All(details).OfType<Label>().First().Text);
             Click(buttons[0]);
-            ui.Until(() => refreshed == 1 && buttons[0].Enabled);
+            ui.Until(() => StatusReads() == before + 1 && buttons[0].Enabled);
             Click(buttons[1]);
             ui.Until(() => ui.Messages.Count == 1);
             Assert.StartsWith("تم نسخ تفاصيل الرخص", ui.Messages[0]);
