@@ -402,7 +402,9 @@ public sealed class Ui
             new Control().Dispose();
             var marshal = new Control();
             marshal.CreateControl();
-            typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static)?.SetValue(null, marshal);
+            var invoker = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static);
+            var previous = invoker?.GetValue(null);
+            invoker?.SetValue(null, marshal);
             SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             ThreadExceptionEventHandler crashed = (_, e) => ui.Crashes.Add(e.Exception.ToString());
             Application.ThreadException += crashed;
@@ -415,6 +417,7 @@ public sealed class Ui
                 foreach (var form in Application.OpenForms.Cast<Form>().ToArray()) form.Dispose();
             }
             Application.ThreadException -= crashed;
+            invoker?.SetValue(null, previous);
             marshal.Dispose();
         });
         thread.SetApartmentState(ApartmentState.STA);
