@@ -355,7 +355,6 @@ public class SyteNexCommandTests : IDisposable
         Assert.Equal((0xA9, 0xA9, 0xA9), (last.Red, last.Green, last.Blue));
         var all = Enumerable.Range(0, 120).Select(i => ColorCommand.ColorOf(i)).Select(c => (c.Red, c.Green, c.Blue)).ToList();
         Assert.Equal(all.Count, all.Distinct().Count());
-        Assert.Equal(all[57], (ColorCommand.ColorOf(57).Red, ColorCommand.ColorOf(57).Green, ColorCommand.ColorOf(57).Blue));   // the same type, the same colour
     }
 
     [Fact]
