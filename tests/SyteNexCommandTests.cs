@@ -121,7 +121,7 @@ public class SyteNexCommandTests : IDisposable
         Autodesk.Revit.UI.Selection.Selection.PickAnswers.Enqueue(XYZ.Zero);
         try
         {
-            Result r = Dialogs.Run(() => Run(new ImportCommand(), doc), Dialogs.FileName(plan), Dialogs.Press<MappingForm>("Build"));
+            Result r = CommandDialogs.Run(() => Run(new ImportCommand(), doc), CommandDialogs.FileName(plan), CommandDialogs.Press<MappingForm>("Build"));
             Assert.Equal(Result.Succeeded, r);
         }
         finally { Autodesk.Revit.UI.Selection.Selection.PickAnswers.Clear(); }
@@ -162,7 +162,7 @@ public class SyteNexCommandTests : IDisposable
         FamilyInstance other = Column(doc, 10000, 0);
         Wall wall = Wall(doc, "Brick - 250mm", P(10150, 0), P(13000, 0), 3000); // against the column's face
 
-        Result r = Dialogs.Run(() => Run(new AutoJoinCommand(), doc), Dialogs.Press<AutoJoinForm>("Join"));
+        Result r = CommandDialogs.Run(() => Run(new AutoJoinCommand(), doc), CommandDialogs.Press<AutoJoinForm>("Join"));
 
         Assert.Equal(Result.Succeeded, r);
         Assert.True(JoinGeometryUtils.AreElementsJoined(doc, column, beam));
@@ -184,7 +184,7 @@ public class SyteNexCommandTests : IDisposable
         Opening low = Hole(doc, wall, P(1000, 0, 0), P(1900, 0, 2100));
         Opening high = Hole(doc, wall, P(3000, 0, 900), P(4200, 0, 2100));
 
-        Result r = Dialogs.Run(() => Run(new OpeningsCommand(), doc), Dialogs.Press<OpeningsForm>("Turn"));
+        Result r = CommandDialogs.Run(() => Run(new OpeningsCommand(), doc), CommandDialogs.Press<OpeningsForm>("Turn"));
 
         Assert.Equal(Result.Succeeded, r);
         Assert.Empty(new FilteredElementCollector(doc).OfClass(typeof(Opening)).ToElements());
@@ -215,8 +215,8 @@ public class SyteNexCommandTests : IDisposable
         FamilyInstance inAir = Column(doc, 6000, 0);
         string csv = Path.Combine(temp, "Project-check.csv");
 
-        Result r = Dialogs.Run(() => Run(new CheckCommand(), doc),
-            Dialogs.Press<CheckForm>("Save the list"), Dialogs.FileName(csv), Dialogs.Press<CheckForm>("Close"));
+        Result r = CommandDialogs.Run(() => Run(new CheckCommand(), doc),
+            CommandDialogs.Press<CheckForm>("Save the list"), CommandDialogs.FileName(csv), CommandDialogs.Press<CheckForm>("Close"));
 
         Assert.Equal(Result.Succeeded, r);
         string[] lines = File.ReadAllLines(csv);
@@ -241,7 +241,7 @@ public class SyteNexCommandTests : IDisposable
         string path = Path.Combine(temp, "Project-quantities.xlsx");
         TaskDialog.Answers.Enqueue(TaskDialogResult.CommandLink2);   // "Close", not "Open the file"
 
-        Result r = Dialogs.Run(() => Run(new QuantitiesCommand(), doc), Dialogs.FileName(path));
+        Result r = CommandDialogs.Run(() => Run(new QuantitiesCommand(), doc), CommandDialogs.FileName(path));
 
         Assert.Equal(Result.Succeeded, r);
         Dictionary<string, Dictionary<string, string>> book = Workbook(path);
@@ -469,7 +469,7 @@ public class SyteNexCommandTests : IDisposable
 /// modal window waits for a hand. An answer is posted to the form, not run in the timer's tick, so a dialog it
 /// opens in turn is answered too.
 /// </summary>
-static class Dialogs
+static class CommandDialogs
 {
     /// <summary>An answer: what to do with this open form, or null when the form is not the one it answers.</summary>
     public delegate Action Answer(WinForms.Form form);
