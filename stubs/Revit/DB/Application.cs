@@ -63,7 +63,7 @@ namespace Autodesk.Revit.ApplicationServices
 
         /// <summary>The folder of the family templates: the stand-in's own, beside it, as Revit installs them.</summary>
         public string FamilyTemplatePath { get; set; } = System.IO.Path.Combine(
-            System.IO.Path.GetDirectoryName(typeof(Application).Assembly.Location) ?? "", "Family Templates", "English");
+            System.IO.Path.GetDirectoryName(new Uri(typeof(Application).Assembly.CodeBase).LocalPath) ?? "", "Family Templates", "English");
 
         internal void Changed(Document doc, UndoFrame frame, string name)
         {
