@@ -118,7 +118,6 @@ public class SyteNexBuildTests : IDisposable
 
     private static Result RunHere(IExternalCommand command, UIApplication ui, string plan, TaskDialogResult[] choices)
     {
-        TaskDialog.Answers.Clear();
         foreach (TaskDialogResult c in choices) TaskDialog.Answers.Enqueue(c);
         var clock = Stopwatch.StartNew();
         var answered = new Dictionary<Form, long>();
