@@ -44,7 +44,7 @@ namespace Renterix.CadLicensing
             return Fields(nonce, result);
         }
 
-        static string[] Fields(string nonce, LicenseResult r)
+        internal static string[] Fields(string nonce, LicenseResult r)
         {
             return new[] { nonce, r.Status, r.Lease == null ? "0" : r.Lease.OrderId.ToString(CultureInfo.InvariantCulture), r.Lease == null ? "0" : r.Lease.ExpiresUtc.ToString("yyyyMMdd", CultureInfo.InvariantCulture), r.Lease == null ? "" : r.Lease.StoredRaw,
                 r.Upgrade ?? "", Convert.ToBase64String(Encoding.UTF8.GetBytes(r.Envelope ?? "")), Convert.ToBase64String(Encoding.UTF8.GetBytes(r.Denial ?? "")) };

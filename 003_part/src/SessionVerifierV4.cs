@@ -8,9 +8,9 @@ namespace Renterix.CadLicensing
 {
     internal static class SessionVerifierV4
     {
-        internal const string LicenseKey = "<RSAKeyValue><Modulus>yHmJH3gyq5q7OZdXxPvGCQD6sTcy1ThoNG6fPhEqmI0XVA2DBfO2kmJ01Kc6czynPC8irGv+dyU+pFck1Jq3k1S5RyJS+INHvCowQJX5U71+/HsaEb3vclrbuvMTzKv4YV50Q8lFojli4S7tFSyO55xKqMnVq6Q1oOlLdkDIsi8gh22hnTOmzg+gCMXq7s7cWK0kLDMU6sEv5dpXkLxlddjVMIlmCBFuWgWyNH10crBiyR7SRxxwWWrANj0EMPUsQF4idF0IwfcNCW5Syp5HiN4piPMxqhZROXzwcgXDbzdshbdm2amq3ViS9l6lETd57fHKRKTulPgWLdH66tLTe46U+AxjFijZ163nC0d6K9fqgagvPySDzu/41Ft0rNatj+nquV4whc6N7fiJ0VSJMYp1EyklEnUZ3uUFeNPe4Uh5K1N1wxFPM8oZUlLqsO70wofYq06KhjKFB0KMFMfReUnZFbmVeoY+yaxu+VA4zwq5l2hVqdVmyYy3DlTwm4Lp</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
+        internal static string LicenseKey => SessionAuthorization.PublicKey;
         // The policy is signed by the vendor's licence key: it is the only key the client holds.
-        internal const string PolicyKey = LicenseKey;
+        internal static string PolicyKey => LicenseKey;
         static readonly TimeSpan HardwareWait = TimeSpan.FromSeconds(12), OnlineWait = TimeSpan.FromSeconds(20);
         static readonly string[] Products = { "RENTERIX-BEAM", "RENTERIX-QS", "RENTERIX-ASD", "RENTERIX-QS-REVIT" };
 
@@ -79,8 +79,7 @@ namespace Renterix.CadLicensing
 
         static string[] Fields(string nonce, LicenseResult r, string policy)
         {
-            return new[] { nonce, r.Status, r.Lease == null ? "0" : r.Lease.OrderId.ToString(CultureInfo.InvariantCulture), r.Lease == null ? "0" : r.Lease.ExpiresUtc.ToString("yyyyMMdd", CultureInfo.InvariantCulture), r.Lease == null ? "" : r.Lease.StoredRaw,
-                r.Upgrade ?? "", Convert.ToBase64String(Encoding.UTF8.GetBytes(r.Envelope ?? "")), Convert.ToBase64String(Encoding.UTF8.GetBytes(r.Denial ?? "")), Convert.ToBase64String(Encoding.UTF8.GetBytes(policy ?? "")) };
+            return SessionVerifier.Fields(nonce, r).Concat(new[] { Convert.ToBase64String(Encoding.UTF8.GetBytes(policy ?? "")) }).ToArray();
         }
     }
 }
