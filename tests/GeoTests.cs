@@ -13,20 +13,7 @@ public class GeoTests
         new Shape { Pts = Ring(x0, y0, x1, y0, x1, y1, x0, y1), Bulges = { 0, 0, 0, 0 } };
     static double[] Corners(Box b) => new[] { b.X0, b.Y0, b.X1, b.Y1 };
 
-    // ---------------- the three jobs ----------------
-
-    [Fact]
-    public void ClosanClosesAGappedRectangleIntoOneOutline()
-    {
-        // a 4000 x 3000 rectangle whose sides stop 20 mm short of each corner
-        var segs = new List<Seg> { L(20, 0, 3980, 0), L(4000, 20, 4000, 2980), L(3980, 3000, 20, 3000), L(0, 2980, 0, 20) };
-        var res = Closan.Run(segs, new Box(-1000, -1000, 5000, 4000), 1);
-        var ol = Assert.Single(res.Outlines);
-        Assert.Equal(new[] { 0.0, 0, 4000, 3000 }, Corners(Box.Of(ol.Pts)));
-        Assert.Equal(4, ol.Pts.Count);
-        Assert.Equal(12000000, ol.Area, 3);
-        Assert.Empty(res.Open);
-    }
+    // ---------------- the jobs (Closan: in AcadTests, through the LISP entry) ----------------
 
     [Fact]
     public void EngineFindsABeamBetweenTwoLinesAndCutsItAtAColumn()

@@ -220,6 +220,7 @@ public class SyteNexBuildTests : IDisposable
         Assert.Equal(Result.Failed, Run(new ImportCommand(), ui, path, TaskDialogResult.Close));
 
         Assert.StartsWith("==== QUADATRA ====" + Environment.NewLine + "The file could not be read:", TaskDialog.Shown.Last());
+        Assert.Contains("is not a QUADATRA plan", TaskDialog.Shown.Last());
         Assert.Empty(Instances(ui.ActiveUIDocument.Document, BuiltInCategory.OST_StructuralFoundation));
     }
 
@@ -241,6 +242,7 @@ public class SyteNexBuildTests : IDisposable
         Write("T-01.json", again);
 
         Assert.Equal(Result.Succeeded, Run(new UpdateCommand(), ui, path, TaskDialogResult.CommandLink1, TaskDialogResult.Close));
+        Assert.Contains("No longer in the drawing (1):" + Environment.NewLine + "  TB1 300x600 (C0)", TaskDialog.Shown.Single(x => x.Contains("QUADATRA update:")));
 
         // Kept as they were: the same elements.
         foreach (string same in new[] { "A0", "B0", "B1", "D0" })

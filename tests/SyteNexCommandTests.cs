@@ -272,6 +272,25 @@ public class SyteNexCommandTests : IDisposable
     }
 
     [Fact]
+    public void QuantitiesTakeAWallsDoorAndOpeningOffItsArea()
+    {
+        Document doc = Built(@"{
+          'Format': 'QS2REVIT', 'Version': '1', 'Drawing': 'W-01.dwg', 'Kind': 'walls', 'Units': 'mm',
+          'Types': [ { 'Name': 'W1', 'Category': 'wall', 'Count': 1 } ],
+          'Elements': [ { 'Id': '1E0', 'Type': 'W1', 'Shape': 'rect', 'Rect': [2500, 0, 5000, 250, 0], 'Width': 250, 'Height': 3000, 'Bottom': 0, 'Top': 3000,
+            'Openings': [ { 'Id': '1', 'Kind': 'door', 'Type': 'D1', 'A': [1000, 0], 'B': [2000, 0], 'Width': 1000, 'Height': 2200, 'Sill': 0 },
+                          { 'Id': '2', 'Kind': 'opening', 'Type': 'O1', 'A': [3000, 0], 'B': [3800, 0], 'Width': 800, 'Height': 1000, 'Sill': 1000 } ] } ] }");
+        string path = Path.Combine(temp, "Walls-quantities.xlsx");
+        TaskDialog.Answers.Enqueue(TaskDialogResult.CommandLink2);
+
+        Assert.Equal(Result.Succeeded, CommandDialogs.Run(() => Run(new QuantitiesCommand(), doc), CommandDialogs.FileName(path)));
+
+        Dictionary<string, string> elements = Workbook(path)["Elements"];
+        string wall = elements.Single(kv => kv.Key.StartsWith("B", StringComparison.Ordinal) && kv.Value.StartsWith("W1", StringComparison.Ordinal)).Key.Substring(1);
+        Assert.Equal(12.0, double.Parse(elements["G" + wall], System.Globalization.CultureInfo.InvariantCulture), 3);   // 5 x 3 - 1 x 2.2 - 0.8 x 1
+    }
+
+    [Fact]
     public void ColorByTypeGivesEachTypeItsColourAndDrawsTheLegend()
     {
         Document doc = Built(TwoColumns);

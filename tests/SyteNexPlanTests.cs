@@ -93,8 +93,6 @@ public class SyteNexPlanTests
     [Fact]
     public void ReaderRefusesWhatIsNotAPlan()
     {
-        var notJson = Assert.Throws<InvalidDataException>(() => Read("QUADATRA plan { 'Elements': ["));
-        Assert.Contains("is not a QUADATRA plan", notJson.Message);
         Assert.Throws<InvalidDataException>(() => Read("{ 'Units': 'm', 'Elements': [] }"));
         Assert.Throws<InvalidDataException>(() => Read("{ 'Elements': [ { 'Id': 'X', 'Rect': [0, 0, 100] } ] }"));
         Assert.Throws<InvalidDataException>(() => Read("{ 'Elements': [ { 'Id': 'X', 'Height': 'tall' } ] }"));

@@ -34,22 +34,17 @@ namespace RevitExample
             // Revit loads the add-in as its manifest names it (SyteNex.dll, SyteNex.App): its application
             // starts and lays out its ribbon.
             Type appType = AddIn.GetType("SyteNex.App");
-            var addin = appType == null ? null : (IExternalApplication)Activator.CreateInstance(appType);
+            var addin = (IExternalApplication)Activator.CreateInstance(appType);
             var controlled = new UIControlledApplication(new ControlledApplication(app));
-            if (addin == null)
-                Console.WriteLine("SyteNex.App is not in " + AddIn.GetName().Name + ".dll yet: the commands are run by their class names.");
-            else
+            try
             {
-                try
-                {
-                    Console.WriteLine("SyteNex.App.OnStartup: " + addin.OnStartup(controlled));
-                }
-                catch (Exception ex)
-                {
-                    Console.WriteLine("SyteNex.App.OnStartup stopped: " + ex.GetType().Name + ": " + ex.Message);
-                    Console.WriteLine("  (it loads the button icons through WPF's BitmapImage, which does not run under Mono;");
-                    Console.WriteLine("   the buttons' commands are still run below, by their class names.)");
-                }
+                Console.WriteLine("SyteNex.App.OnStartup: " + addin.OnStartup(controlled));
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine("SyteNex.App.OnStartup stopped: " + ex.GetType().Name + ": " + ex.Message);
+                Console.WriteLine("  (the API's ButtonData types its images with WPF's ImageSource, as Revit's own API does,");
+                Console.WriteLine("   and Mono cannot load WPF; the buttons' commands are still run below, by their class names.)");
             }
             foreach (string tab in controlled.Tabs)
                 foreach (RibbonPanel panel in controlled.GetRibbonPanels(tab))

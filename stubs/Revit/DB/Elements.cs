@@ -62,7 +62,7 @@ namespace Autodesk.Revit.DB
 
         public virtual string Name
         {
-            get => Data.Name;
+            get => Data.Name == "" && doc != null && doc.Elements.TryGetValue(Data.TypeId, out Element type) ? type.Name : Data.Name;
             set
             {
                 if (value == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException("value");

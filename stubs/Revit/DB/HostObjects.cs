@@ -217,10 +217,11 @@ namespace Autodesk.Revit.DB
             {
                 var c = e.CutOfHost();
                 if (c == null) continue;
-                var box = Solid.BoxOf(c.SelectMany(s => s.Pieces));
-                if (box == null) continue;
-                double along = Math.Sqrt((box.Max.X - box.Min.X) * (box.Max.X - box.Min.X) + (box.Max.Y - box.Min.Y) * (box.Max.Y - box.Min.Y));
-                a -= Math.Max(0, along - Width) * (box.Max.Z - box.Min.Z);
+                var pts = c.SelectMany(s => s.Pieces).SelectMany(p => p.Vertices).ToList();
+                if (pts.Count == 0) continue;
+                XYZ dir = (Data.Curve.GetEndPoint(1) - Data.Curve.GetEndPoint(0)).Normalize();
+                double along = pts.Max(p => p.DotProduct(dir)) - pts.Min(p => p.DotProduct(dir));
+                a -= along * (pts.Max(p => p.Z) - pts.Min(p => p.Z));
             }
             return Math.Max(0, a);
         }
