@@ -3,19 +3,16 @@
 // What AutoCAD would show or run is kept in lists so that a caller can see it: the alerts shown and, per document,
 // the strings sent to its command line (nothing runs them).
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using Autodesk.AutoCAD.DatabaseServices;
-using Autodesk.AutoCAD.EditorInput;
 
 namespace Autodesk.AutoCAD.ApplicationServices
 {
     public partial class Document
     {
-        internal Document(string name) { Name = name; Database = new Database(true, false); Editor = new Editor(); }
+        internal Document(string name) { Name = name; Database = new Database(true, false); }
         public string Name { get; }
         public Database Database { get; }
-        public Editor Editor { get; }
 
         /// <summary>The strings sent to the command line, in order (stand-in: kept, not run).</summary>
         public List<string> SentStrings { get; } = new List<string>();
@@ -28,11 +25,10 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public void CloseAndDiscard() => Core.Application.DocumentManager.Close(this);
     }
 
-    public partial class DocumentCollection : IEnumerable
+    public partial class DocumentCollection
     {
         private readonly List<Document> docs = new List<Document>();
         private Document active;
-        public int Count => docs.Count;
 
         public Document MdiActiveDocument
         {
@@ -60,15 +56,11 @@ namespace Autodesk.AutoCAD.ApplicationServices
             docs.Remove(d);
             if (active == d) MdiActiveDocument = docs.Count > 0 ? docs[docs.Count - 1] : null;
         }
-
-        public IEnumerator GetEnumerator() => docs.GetEnumerator();
     }
 
     public partial class SystemVariableChangedEventArgs : EventArgs
     {
-        public SystemVariableChangedEventArgs(string name, bool changed) { Name = name; Changed = changed; }
         public string Name { get; }
-        public bool Changed { get; }
     }
 
     public delegate void SystemVariableChangedEventHandler(object sender, SystemVariableChangedEventArgs e);
@@ -95,10 +87,6 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
 
 namespace Autodesk.AutoCAD.EditorInput
 {
-    public partial class Editor
-    {
-        internal Editor() { }
-        public void WriteMessage(string message, params object[] parameter)
-            => Console.Write(parameter == null || parameter.Length == 0 ? message : string.Format(message, parameter));
-    }
+    /// <summary>The command line's editor (nothing of it is used: the plug-in only names the namespace).</summary>
+    public partial class Editor { internal Editor() { } }
 }

@@ -9,7 +9,7 @@ using System.Linq;
 
 namespace Autodesk.AutoCAD.DatabaseServices
 {
-    public enum OpenMode { ForRead = 0, ForWrite = 1, ForNotify = 2 }
+    public enum OpenMode { ForRead = 0, ForWrite = 1 }
 
     public partial struct Handle
     {
@@ -43,7 +43,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsErased { get; internal set; }
         public bool IsDisposed { get; private set; }
         public void UpgradeOpen() { }
-        public void DowngradeOpen() { }
         public void Erase() { IsErased = true; }
 
         /// <summary>Extended data: groups that start with a (1001, application name) pair.</summary>
@@ -103,14 +102,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
             CurrentSpaceId = bt.Add(ms);
             bt.Add(ps);
             lt.Add(new LayerTableRecord { Name = "0" });
-            Clayer = lt["0"];
         }
 
         public ObjectId BlockTableId { get; private set; }
         public ObjectId LayerTableId { get; private set; }
         public ObjectId NamedObjectsDictionaryId { get; private set; }
         public ObjectId CurrentSpaceId { get; set; }
-        public ObjectId Clayer { get; set; }
         public TransactionManager TransactionManager { get; }
 
         internal ObjectId Add(DBObject o)
@@ -217,7 +214,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         public bool IsOff { get; set; }
         public bool IsFrozen { get; set; }
-        public bool IsLocked { get; set; }
     }
 
     /// <summary>A block definition or a layout's space: the entities it owns.</summary>

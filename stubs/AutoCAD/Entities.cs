@@ -47,8 +47,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         internal BlockTableRecord OwnerSpace;
         public string Layer { get; set; } = "0";
-        public int ColorIndex { get; set; } = 256;
-        public ObjectId BlockId => OwnerSpace == null ? ObjectId.Null : OwnerSpace.ObjectId;
 
         /// <summary>The extents; AutoCAD throws for an entity without geometry.</summary>
         public virtual Extents3d GeometricExtents => throw new InvalidOperationException("eInvalidExtents");
@@ -95,19 +93,17 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
         public override Extents3d GeometricExtents => Extents3d.Of(new[] { StartPoint, EndPoint });
         internal override Entity Moved(Xf xf) => Copy(base.Moved(xf), new Line(xf.Map(StartPoint), xf.Map(EndPoint)));
-        internal static Entity Copy(Entity from, Entity to) { to.Layer = from.Layer; to.ColorIndex = from.ColorIndex; to.xdata = from.xdata; return to; }
+        internal static Entity Copy(Entity from, Entity to) { to.Layer = from.Layer; to.xdata = from.xdata; return to; }
     }
 
     /// <summary>Counter-clockwise circular arc; its parameter is the angle.</summary>
     public partial class Arc : Curve
     {
-        public Arc() { }
         public Arc(Point3d center, double radius, double startAngle, double endAngle)
-        { Center = center; Radius = radius; StartAngle = startAngle; EndAngle = endAngle; }
+        { Center = center; Radius = radius; StartAngle = startAngle; end = Norm(endAngle); }
         public Point3d Center { get; set; }
         public double Radius { get; set; }
         public double StartAngle { get => start; set => start = Norm(value); }
-        public double EndAngle { get => end; set => end = Norm(value); }
         private double start, end;
         internal static double Norm(double a) { a %= 2 * Math.PI; return a < 0 ? a + 2 * Math.PI : a; }
         public double TotalAngle { get { double s = end - start; return s <= 0 ? s + 2 * Math.PI : s; } }
@@ -166,7 +162,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Point2d GetPoint2dAt(int index) => pts[index];
         public Point3d GetPoint3dAt(int index) => new Point3d(pts[index].X, pts[index].Y, Elevation);
         public double GetBulgeAt(int index) => bulges[index];
-        public void SetBulgeAt(int index, double bulge) => bulges[index] = bulge;
         private int Segments => pts.Count < 2 ? 0 : Closed ? pts.Count : pts.Count - 1;
 
         /// <summary>Segment i as centre, radius, start angle and signed sweep (radius 0: a straight segment).</summary>
@@ -303,23 +298,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string Tag { get; set; } = "";
     }
 
-    /// <summary>Multi-line text; its extents are taken as 0.8 x height per character of its longest line.</summary>
-    public partial class MText : Entity
-    {
-        public Point3d Location { get; set; }
-        public string Contents { get; set; } = "";
-        public double TextHeight { get; set; } = 2.5;
-        public override Extents3d GeometricExtents
-        {
-            get
-            {
-                var lines = Contents.Split(new[] { "\\P", "\n" }, StringSplitOptions.None);
-                double w = 0.8 * TextHeight * Math.Max(1, lines.Max(l => l.Length));
-                return new Extents3d(new Point3d(Location.X, Location.Y - TextHeight * lines.Length, Location.Z), new Point3d(Location.X + w, Location.Y, Location.Z));
-            }
-        }
-        internal override Entity Moved(Xf xf) { var t = (MText)base.Moved(xf); t.Location = xf.Map(Location); return t; }
-    }
+    /// <summary>Multi-line text (the reader only tells it apart).</summary>
+    public partial class MText : Entity { }
 
     /// <summary>An insert of a block definition at a position with a rotation (scale 1).</summary>
     public partial class BlockReference : Entity

@@ -33,11 +33,5 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public enum DxfCode
     {
         Text = 1,
-        XTextString = 300,
-        ExtendedDataAsciiString = 1000,
-        ExtendedDataRegAppName = 1001,
-        ExtendedDataReal = 1040,
-        ExtendedDataInteger16 = 1070,
-        ExtendedDataInteger32 = 1071,
     }
 }

@@ -37,7 +37,6 @@ namespace Autodesk.Revit.DB
 
         public FilteredElementCollector OfClass(Type type) => WherePasses(new ElementClassFilter(type));
         public FilteredElementCollector OfCategory(BuiltInCategory category) => WherePasses(new ElementCategoryFilter(category));
-        public FilteredElementCollector OfCategoryId(ElementId categoryId) => WherePasses(new ElementCategoryFilter(categoryId));
         public FilteredElementCollector WhereElementIsElementType() { pool = pool.Where(e => e is ElementType).ToList(); return this; }
         public FilteredElementCollector WhereElementIsNotElementType() { pool = pool.Where(e => !(e is ElementType)).ToList(); return this; }
 
@@ -47,17 +46,8 @@ namespace Autodesk.Revit.DB
             return this;
         }
 
-        public FilteredElementCollector Excluding(ICollection<ElementId> idsToExclude)
-        {
-            var ex = new HashSet<long>(idsToExclude.Select(i => i.Value));
-            pool = pool.Where(e => !ex.Contains(e.Id.Value)).ToList();
-            return this;
-        }
-
         public IList<Element> ToElements() => pool.ToList();
         public ICollection<ElementId> ToElementIds() => pool.Select(e => e.Id).ToList();
-        public Element FirstElement() => pool.FirstOrDefault();
-        public ElementId FirstElementId() => pool.FirstOrDefault()?.Id ?? ElementId.InvalidElementId;
         public int GetElementCount() => pool.Count();
         public IEnumerator<Element> GetEnumerator() => pool.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -165,30 +155,12 @@ namespace Autodesk.Revit.DB
         public override bool PassesFilter(Element element) => rule.Passes(element) != Inverted;
     }
 
-    public partial class LogicalOrFilter : ElementFilter
-    {
-        private readonly List<ElementFilter> filters;
-        public LogicalOrFilter(ElementFilter a, ElementFilter b) { filters = new List<ElementFilter> { a, b }; }
-        public LogicalOrFilter(IList<ElementFilter> list) { filters = list.ToList(); }
-        public override bool PassesFilter(Element element) => filters.Any(f => f.PassesFilter(element));
-    }
-
-    public partial class LogicalAndFilter : ElementFilter
-    {
-        private readonly List<ElementFilter> filters;
-        public LogicalAndFilter(ElementFilter a, ElementFilter b) { filters = new List<ElementFilter> { a, b }; }
-        public LogicalAndFilter(IList<ElementFilter> list) { filters = list.ToList(); }
-        public override bool PassesFilter(Element element) => filters.All(f => f.PassesFilter(element));
-    }
-
     /// <summary>A set of elements (what a command is handed).</summary>
     public partial class ElementSet : IEnumerable
     {
         private readonly List<Element> items = new List<Element>();
         public bool Insert(Element element) { if (items.Contains(element)) return false; items.Add(element); return true; }
         public bool Contains(Element element) => items.Contains(element);
-        public int Size => items.Count;
-        public bool IsEmpty => items.Count == 0;
         public void Clear() => items.Clear();
         public IEnumerator GetEnumerator() => items.GetEnumerator();
     }

@@ -99,17 +99,8 @@ namespace Autodesk.Revit.DB
         /// <summary>The warnings the document holds now.</summary>
         public IList<FailureMessage> GetWarnings() => State.Warnings.Select(w => w.Message).ToList();
 
-        public ElementId PostFailure(FailureMessage failure)
-        {
-            RequireTransaction();
-            Frame.Posted.Add(failure);
-            return new ElementId(State.Warnings.Count + Frame.Posted.Count);
-        }
-
         public ElementId GetDefaultElementTypeId(ElementTypeGroup group)
         {
-            ElementId id;
-            if (State.Defaults.TryGetValue(group, out id) && GetElement(id) != null) return id;
             Element first = null;
             switch (group)
             {
@@ -120,8 +111,6 @@ namespace Autodesk.Revit.DB
             }
             return first?.Id ?? ElementId.InvalidElementId;
         }
-
-        public void SetDefaultElementTypeId(ElementTypeGroup group, ElementId id) { State.Defaults[group] = id; }
 
         public bool SaveAs(string filepath) { PathName = filepath; SaveFile(filepath); IsModified = false; return true; }
         public void SaveAs(string filepath, SaveAsOptions options) { SaveAs(filepath); }
@@ -226,14 +215,11 @@ namespace Autodesk.Revit.DB
             }
             Frame = p;
         }
-
-        internal string NewUniqueId() => uidPrefix + "-" + (uidSeed++).ToString("x8");
     }
 
     public partial class SaveAsOptions
     {
         public bool OverwriteExistingFile { get; set; }
-        public int MaximumBackups { get; set; } = 1;
     }
 
     internal enum FrameKind { Transaction, SubTransaction, Group }
@@ -270,8 +256,6 @@ namespace Autodesk.Revit.DB
         public List<Association> Associations = new List<Association>();
         public List<DocWarning> Warnings = new List<DocWarning>();
         public HashSet<string> Dismissed = new HashSet<string>();
-        public Dictionary<ElementTypeGroup, ElementId> Defaults = new Dictionary<ElementTypeGroup, ElementId>();
-        public HashSet<string> DisallowedEnds = new HashSet<string>();
 
         public DocState Clone() => new DocState
         {
@@ -280,8 +264,6 @@ namespace Autodesk.Revit.DB
             Associations = Associations.Select(a => new Association { Analytical = new HashSet<long>(a.Analytical), Physical = new HashSet<long>(a.Physical) }).ToList(),
             Warnings = Warnings.ToList(),
             Dismissed = new HashSet<string>(Dismissed),
-            Defaults = new Dictionary<ElementTypeGroup, ElementId>(Defaults),
-            DisallowedEnds = new HashSet<string>(DisallowedEnds),
         };
     }
 }

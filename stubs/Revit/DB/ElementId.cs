@@ -15,9 +15,6 @@ namespace Autodesk.Revit.DB
 
         public long Value { get; }
 
-        [Obsolete("Revit 2024: use Value.")]
-        public int IntegerValue => (int)Value;
-
         public int Compare(ElementId other) => other == null ? 1 : Value.CompareTo(other.Value);
         public int CompareTo(ElementId other) => Compare(other);
         public bool Equals(ElementId other) => !ReferenceEquals(other, null) && other.Value == Value;

@@ -78,8 +78,6 @@ namespace Autodesk.Revit.DB
         public Category Category => Category.Of(Data.Category);
         public ElementId LevelId => new ElementId(Data.LevelId);
         public ElementId OwnerViewId => new ElementId(Data.OwnerViewId);
-        public bool ViewSpecific => Data.OwnerViewId >= 0;
-        public ElementId GroupId => ElementId.InvalidElementId;
 
         public bool Pinned
         {
@@ -123,15 +121,6 @@ namespace Autodesk.Revit.DB
             Changing();
             Data.Entities[entity.Schema.GUID] = entity.Copy();
         }
-
-        public bool DeleteEntity(Schema schema)
-        {
-            if (!Data.Entities.ContainsKey(schema.GUID)) return false;
-            Changing();
-            return Data.Entities.Remove(schema.GUID);
-        }
-
-        public IList<Guid> GetEntitySchemaGuids() => Data.Entities.Keys.ToList();
 
         // ------------------------------------------------------------------ geometry
 
@@ -248,12 +237,6 @@ namespace Autodesk.Revit.DB
             ElementTransformUtils.MoveElement(Owner.Document, Owner.Id, translation);
             return true;
         }
-
-        public bool Rotate(Line axis, double angle)
-        {
-            ElementTransformUtils.RotateElement(Owner.Document, Owner.Id, axis, angle);
-            return true;
-        }
     }
 
     public partial class LocationPoint : Location
@@ -294,11 +277,7 @@ namespace Autodesk.Revit.DB
         public ElementId Id { get; }
         public string Name { get; }
         public CategoryType CategoryType { get; }
-        public bool AllowsBoundParameters => CategoryType == CategoryType.Model;
         public BuiltInCategory BuiltInCategory => (BuiltInCategory)Id.Value;
-
-        public static Category GetCategory(Document document, BuiltInCategory categoryId) => Of((long)categoryId);
-        public static Category GetCategory(Document document, ElementId categoryId) => Of(categoryId.Value);
 
         internal static Category Of(long id)
         {
@@ -359,9 +338,6 @@ namespace Autodesk.Revit.DB
         internal ElementType() { }
 
         public virtual string FamilyName => Data.Extra.TryGetValue("FamilyName", out object f) ? (string)f : "";
-
-        public bool CanBeDeleted => true;
-        public bool CanBeRenamed => true;
 
         internal override void CheckName(string name)
         {
@@ -503,7 +479,6 @@ namespace Autodesk.Revit.DB
         public byte Green { get; set; }
         public byte Blue { get; set; }
         public bool IsValid => true;
-        public static Color InvalidColorValue => new Color(0, 0, 0);
         public override bool Equals(object obj) => obj is Color c && c.Red == Red && c.Green == Green && c.Blue == Blue;
         public override int GetHashCode() => (Red << 16) | (Green << 8) | Blue;
         public override string ToString() => Red.ToString("X2") + Green.ToString("X2") + Blue.ToString("X2");

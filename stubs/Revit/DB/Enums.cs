@@ -45,17 +45,12 @@ namespace Autodesk.Revit.DB
         FAMILY_TOP_LEVEL_OFFSET_PARAM = -1001358,
         INSTANCE_ELEVATION_PARAM = -1001360,  // unconfirmed
         INSTANCE_SILL_HEIGHT_PARAM = -1001361, // as the add-in reads it raw ("its sill height")
-        INSTANCE_LENGTH_PARAM = -1001375,
         STRUCTURAL_FRAME_CUT_LENGTH = -1001384, // the add-in's raw beam length
-        STRUCTURAL_BEND_DIR_ANGLE = -1001586,   // the add-in's raw column rotation
         FLOOR_ATTR_THICKNESS_PARAM = -1001900,
         FLOOR_ATTR_DEFAULT_THICKNESS_PARAM = -1001902,
         FLOOR_HEIGHTABOVELEVEL_PARAM = -1001951,
         LEVEL_PARAM = -1001952,
         FLOOR_PARAM_IS_STRUCTURAL = -1001954,
-        SYMBOL_ID_PARAM = -1002000,
-        ALL_MODEL_TYPE_NAME = -1002001,
-        SYMBOL_FAMILY_NAME_PARAM = -1002002,
         ELEM_TYPE_PARAM = -1002050,
         ELEM_FAMILY_PARAM = -1002051,
         ELEM_FAMILY_AND_TYPE_PARAM = -1002052,
@@ -63,7 +58,6 @@ namespace Autodesk.Revit.DB
         STRUCTURAL_MATERIAL_PARAM = -1005500,
         HOST_AREA_COMPUTED = -1012805,
         HOST_VOLUME_COMPUTED = -1012806,
-        ELEM_CATEGORY_PARAM = -1140362,
         STRUCTURAL_BEAM_END0_ELEVATION = -1152359, // the add-in's raw start offset of a beam
         STRUCTURAL_BEAM_END1_ELEVATION = -1152360, // the add-in's raw end offset of a beam
         Z_JUSTIFICATION = -1152364,                // the add-in's raw justification of a beam
@@ -83,16 +77,16 @@ namespace Autodesk.Revit.DB
 
     public enum ViewType
     {
-        Undefined = 0, FloorPlan = 1, CeilingPlan = 2, Elevation = 3, ThreeD = 4, Schedule = 5, DrawingSheet = 6,
-        ProjectBrowser = 7, Report = 8, DraftingView = 10, Legend = 11, SystemBrowser = 12, EngineeringPlan = 115,
-        AreaPlan = 116, Section = 117, Detail = 118, CostReport = 119, LoadsReport = 120, PresureLossReport = 121,
-        ColumnSchedule = 122, PanelSchedule = 123, Walkthrough = 124, Rendering = 125, Internal = 214,
+        Undefined = 0, FloorPlan = 1, CeilingPlan = 2, Elevation = 3, ThreeD = 4,
+        Report = 8, DraftingView = 10, Legend = 11, EngineeringPlan = 115,
+        AreaPlan = 116, Section = 117, Detail = 118,
+        Walkthrough = 124, Internal = 214,
     }
 
     public enum ViewFamily
     {
-        Invalid = 0, ThreeDimensional = 102, Walkthrough = 103, ImageView = 104, Schedule = 105, CostReport = 106,
-        Sheet = 107, Drafting = 108, Legend = 109, SystemsAnalysisReport = 110, Elevation = 111, FloorPlan = 112,
+        Invalid = 0, ThreeDimensional = 102, Walkthrough = 103,
+        Sheet = 107, Drafting = 108, Legend = 109, Elevation = 111, FloorPlan = 112,
         CeilingPlan = 113, AreaPlan = 114, StructuralPlan = 115, Section = 116, Detail = 117,
     }
 
@@ -100,43 +94,40 @@ namespace Autodesk.Revit.DB
 
     public enum DisplayStyle
     {
-        Undefined = 0, Wireframe = 1, HLR = 2, Shading = 3, ShadingWithEdges = 4, Rendering = 5, Realistic = 6,
-        FlatColors = 7, RealisticWithEdges = 8,
+        Undefined = 0, HLR = 2, ShadingWithEdges = 4,
     }
 
-    public enum ViewDuplicateOption { Duplicate = 0, AsDependent = 1, WithDetailing = 2 }
+    public enum ViewDuplicateOption { Duplicate = 0 }
 
     public enum FillPatternTarget { Drafting = 0, Model = 1 }
 
     public enum ElementTypeGroup
     {
-        AnalyticalLinkType = 0, AreaLoadType = 1, ContourLabelingType = 2, CorridorType = 3, DetailGroupType = 4,
-        DimensionStyleType = 5, FloorType = 6, TextNoteType = 7, FilledRegionType = 8, WallType = 9, ViewTypeDrafting = 10,
+        FloorType = 6, TextNoteType = 7, FilledRegionType = 8, WallType = 9,
     }
 
     public enum MaterialFunctionAssignment
     {
-        None = 0, Structure = 1, Substrate = 2, Insulation = 3, Finish1 = 4, Finish2 = 5, Membrane = 100,
-        StructuralDeck = 200,
+        None = 0, Structure = 1,
     }
 
     public enum ShellLayerType { Exterior = 0, Interior = 1 }
 
-    public enum WallKind { Unknown = -1, Basic = 0, Curtain = 1, Stacked = 2 }
+    public enum WallKind { Basic = 0 }
 
     public enum FamilyPlacementType
     {
-        OneLevelBased = 0, OneLevelBasedHosted = 1, TwoLevelsBased = 2, ViewBased = 3, WorkPlaneBased = 4,
-        CurveBased = 5, CurveBasedDetail = 6, CurveDrivenStructural = 7, Adaptive = 8, Invalid = 9,
+        OneLevelBased = 0, OneLevelBasedHosted = 1, TwoLevelsBased = 2,
+        CurveDrivenStructural = 7, Invalid = 9,
     }
 
     public enum DatumEnds { End0 = 0, End1 = 1 }
 
     public enum BooleanOperationsType { Union = 0, Difference = 1, Intersect = 2 }
 
-    public enum TransactionStatus { Uninitialized = 0, Started = 1, RolledBack = 2, Committed = 3, Pending = 4, Error = 5, Proceed = 6 }
+    public enum TransactionStatus { Uninitialized = 0, Started = 1, RolledBack = 2, Committed = 3, Pending = 4, Error = 5 }
 
-    public enum FailureSeverity { None = 0, Warning = 1, Error = 2, DocumentCorruption = 3 }
+    public enum FailureSeverity { None = 0, Warning = 1, Error = 2 }
 
-    public enum FailureProcessingResult { Continue = 0, ProceedWithRollBack = 1, ProceedWithCommit = 2, WaitForUserInput = 3 }
+    public enum FailureProcessingResult { Continue = 0, ProceedWithRollBack = 1, ProceedWithCommit = 2 }
 }

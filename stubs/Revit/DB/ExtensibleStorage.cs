@@ -13,14 +13,13 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         internal Field(string name, Type type) { FieldName = name; ValueType = type; }
         public string FieldName { get; }
         public Type ValueType { get; }
-        public string Documentation { get; internal set; } = "";
     }
 
     public partial class FieldBuilder
     {
         internal readonly Field Field;
         internal FieldBuilder(Field f) { Field = f; }
-        public FieldBuilder SetDocumentation(string documentation) { Field.Documentation = documentation; return this; }
+        public FieldBuilder SetDocumentation(string documentation) => this;
     }
 
     public partial class Schema
@@ -31,11 +30,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         internal Schema(Guid guid) { GUID = guid; }
 
         public Guid GUID { get; }
-        public string SchemaName { get; internal set; } = "";
-        public string VendorId { get; internal set; } = "";
-        public string Documentation { get; internal set; } = "";
-        public AccessLevel ReadAccessLevel { get; internal set; } = AccessLevel.Public;
-        public AccessLevel WriteAccessLevel { get; internal set; } = AccessLevel.Public;
         public bool IsValidObject => true;
 
         public static Schema Lookup(Guid guid)
@@ -43,12 +37,7 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
             lock (schemas) return schemas.TryGetValue(guid, out Schema s) ? s : null;
         }
 
-        public static IList<Schema> ListSchemas() { lock (schemas) return schemas.Values.ToList(); }
-
         public Field GetField(string fieldName) => Fields.FirstOrDefault(f => f.FieldName == fieldName);
-        public IList<Field> ListFields() => Fields.ToList();
-        public bool ReadAccessGranted() => true;
-        public bool WriteAccessGranted() => true;
 
         internal static Schema Register(Schema s)
         {
@@ -70,13 +59,13 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         {
             if (string.IsNullOrEmpty(schemaName) || !char.IsLetter(schemaName[0]) || schemaName.Any(c => !char.IsLetterOrDigit(c) && c != '_'))
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The schema name is not valid.");
-            schema.SchemaName = schemaName; return this;
+            return this;
         }
 
-        public SchemaBuilder SetVendorId(string vendorId) { schema.VendorId = vendorId; return this; }
-        public SchemaBuilder SetDocumentation(string documentation) { schema.Documentation = documentation; return this; }
-        public SchemaBuilder SetReadAccessLevel(AccessLevel readAccessLevel) { schema.ReadAccessLevel = readAccessLevel; return this; }
-        public SchemaBuilder SetWriteAccessLevel(AccessLevel writeAccessLevel) { schema.WriteAccessLevel = writeAccessLevel; return this; }
+        public SchemaBuilder SetVendorId(string vendorId) => this;
+        public SchemaBuilder SetDocumentation(string documentation) => this;
+        public SchemaBuilder SetReadAccessLevel(AccessLevel readAccessLevel) => this;
+        public SchemaBuilder SetWriteAccessLevel(AccessLevel writeAccessLevel) => this;
 
         public FieldBuilder AddSimpleField(string fieldName, Type fieldType)
         {
@@ -98,7 +87,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         public Entity(Guid guid) : this(Schema.Lookup(guid)) { }
 
         public Schema Schema { get; }
-        public Guid SchemaGUID => Schema?.GUID ?? Guid.Empty;
         public bool IsValid() => Schema != null;
 
         public FieldType Get<FieldType>(string fieldName)

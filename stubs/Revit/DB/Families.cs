@@ -52,9 +52,6 @@ namespace Autodesk.Revit.DB
         public FamilyPlacementType FamilyPlacementType
             => Data.Extra.TryGetValue("Placement", out object p) ? (FamilyPlacementType)p : FamilyPlacementType.OneLevelBased;
 
-        public bool IsInPlace => false;
-        public bool IsEditable => true;
-
         public ISet<ElementId> GetFamilySymbolIds()
             => new HashSet<ElementId>(Document.Elements.Values.OfType<FamilySymbol>().Where(s => s.Data.Extra.TryGetValue("Family", out object f) && (long)f == Id.Value).Select(s => s.Id));
 
@@ -166,10 +163,6 @@ namespace Autodesk.Revit.DB
                     : c.Contains("concrete") || m == null ? StructuralMaterialType.Concrete : StructuralMaterialType.Other;
             }
         }
-
-        public XYZ HandOrientation => Transform().BasisX;
-        public XYZ FacingOrientation => Transform().BasisY;
-        public bool Mirrored => false;
 
         public Transform GetTransform() => Transform();
 

@@ -34,22 +34,11 @@ namespace Autodesk.Revit.DB
 
         public XYZ Add(XYZ b) => this + b;
         public XYZ Subtract(XYZ b) => this - b;
-        public XYZ Multiply(double k) => this * k;
-        public XYZ Divide(double k) => this / k;
         public XYZ Negate() => -this;
         public double GetLength() => Math.Sqrt(X * X + Y * Y + Z * Z);
         public double DistanceTo(XYZ p) => (this - p).GetLength();
         public double DotProduct(XYZ b) => X * b.X + Y * b.Y + Z * b.Z;
         public XYZ CrossProduct(XYZ b) => new XYZ(Y * b.Z - Z * b.Y, Z * b.X - X * b.Z, X * b.Y - Y * b.X);
-        public bool IsZeroLength() => GetLength() < 1e-9;
-        public bool IsUnitLength() => Math.Abs(GetLength() - 1) < 1e-9;
-        public bool IsAlmostEqualTo(XYZ p) => IsAlmostEqualTo(p, 1e-9);
-        public bool IsAlmostEqualTo(XYZ p, double tolerance) => DistanceTo(p) <= tolerance;
-        public double AngleTo(XYZ b)
-        {
-            double d = DotProduct(b) / (GetLength() * b.GetLength());
-            return Math.Acos(Math.Max(-1, Math.Min(1, d)));
-        }
 
         public XYZ Normalize()
         {
@@ -77,9 +66,6 @@ namespace Autodesk.Revit.DB
         public XYZ BasisX { get; set; }
         public XYZ BasisY { get; set; }
         public XYZ BasisZ { get; set; }
-
-        public bool IsIdentity => Origin.IsZeroLength() && BasisX.IsAlmostEqualTo(XYZ.BasisX)
-            && BasisY.IsAlmostEqualTo(XYZ.BasisY) && BasisZ.IsAlmostEqualTo(XYZ.BasisZ);
 
         public static Transform CreateTranslation(XYZ v) => new Transform(v, XYZ.BasisX, XYZ.BasisY, XYZ.BasisZ);
 
@@ -125,7 +111,6 @@ namespace Autodesk.Revit.DB
         public abstract XYZ GetEndPoint(int index);
         public virtual bool IsBound => true;
         public abstract double Length { get; }
-        public double ApproximateLength => Length;
 
         /// <summary>The point at a parameter; normalized runs 0..1 from start to end.</summary>
         public abstract XYZ Evaluate(double parameter, bool normalized);
@@ -245,8 +230,6 @@ namespace Autodesk.Revit.DB
         public XYZ Center { get; }
         public double Radius { get; }
         public XYZ Normal => xAxis.CrossProduct(yAxis);
-        public XYZ XDirection => xAxis;
-        public XYZ YDirection => yAxis;
         public override XYZ GetEndPoint(int index) => Evaluate(index == 0 ? 0 : 1, true);
         public override double Length => Radius * Math.Abs(sweep);
         public override XYZ Evaluate(double parameter, bool normalized)
@@ -291,8 +274,6 @@ namespace Autodesk.Revit.DB
             return l;
         }
 
-        public static CurveLoop CreateViaCopy(CurveLoop source) => Create(source.curves.Select(c => c.Clone()).ToList());
-
         public int NumberOfCurves() => curves.Count;
 
         public void Append(Curve curve)
@@ -306,8 +287,6 @@ namespace Autodesk.Revit.DB
         public bool IsOpen() => curves.Count == 0
             || curves[0].GetEndPoint(0).DistanceTo(curves[curves.Count - 1].GetEndPoint(1)) > 1e-6;
 
-        public double GetExactLength() => curves.Sum(c => c.Length);
-
         public void Flip()
         {
             var rev = curves.Select(c => c.CreateReversed()).Reverse().ToList();
@@ -318,13 +297,6 @@ namespace Autodesk.Revit.DB
         public void Transform(Transform transform)
         {
             for (int i = 0; i < curves.Count; i++) curves[i] = curves[i].CreateTransformed(transform);
-        }
-
-        public static CurveLoop CreateViaTransform(CurveLoop loop, Transform transform)
-        {
-            var l = CreateViaCopy(loop);
-            l.Transform(transform);
-            return l;
         }
 
         /// <summary>True when the loop runs counterclockwise seen from the tip of the normal.</summary>
@@ -358,9 +330,7 @@ namespace Autodesk.Revit.DB
     {
         internal readonly List<Curve> Items = new List<Curve>();
         public void Append(Curve curve) => Items.Add(curve);
-        public int Size => Items.Count;
         public bool IsEmpty => Items.Count == 0;
-        public Curve get_Item(int index) => Items[index];
         public IEnumerator GetEnumerator() => Items.GetEnumerator();
     }
 

@@ -16,7 +16,6 @@ namespace Autodesk.Revit.DB
         public double Width { get; set; }
         public MaterialFunctionAssignment Function { get; set; }
         public ElementId MaterialId { get; set; } = ElementId.InvalidElementId;
-        public int LayerId { get; internal set; }
 
         internal CompoundStructureLayer Copy() => (CompoundStructureLayer)MemberwiseClone();
     }
@@ -35,18 +34,10 @@ namespace Autodesk.Revit.DB
             return cs;
         }
 
-        public static CompoundStructure CreateSimpleCompoundStructure(IList<CompoundStructureLayer> layers)
-        {
-            var cs = new CompoundStructure();
-            cs.SetLayers(layers);
-            return cs;
-        }
-
         public int LayerCount => layers.Count;
         public int StructuralMaterialIndex { get; set; } = -1;
         public int EndCap { get; set; }
         public int OpeningWrapping { get; set; }
-        public bool IsVerticallyCompound => false;
 
         public IList<CompoundStructureLayer> GetLayers() => layers.Select(l => l.Copy()).ToList();
 
@@ -57,17 +48,12 @@ namespace Autodesk.Revit.DB
         }
 
         public double GetWidth() => layers.Sum(l => l.Width);
-        public double GetLayerWidth(int layerIdx) => layers[layerIdx].Width;
         public int GetFirstCoreLayerIndex() => Math.Min(exteriorShells, Math.Max(0, layers.Count - 1));
-        public int GetLastCoreLayerIndex() => Math.Max(0, layers.Count - 1 - interiorShells);
-        public int GetNumberOfShellLayers(ShellLayerType shellLayerType) => shellLayerType == ShellLayerType.Exterior ? exteriorShells : interiorShells;
 
         public void SetNumberOfShellLayers(ShellLayerType shellLayerType, int numLayers)
         {
             if (shellLayerType == ShellLayerType.Exterior) exteriorShells = numLayers; else interiorShells = numLayers;
         }
-
-        public ElementId GetMaterialId(int layerIdx) => layers[layerIdx].MaterialId;
 
         public bool IsValid(Document doc, out IDictionary<int, CompoundStructureError> errMap, out IDictionary<int, int> twoLayerErrorsMap)
         {
@@ -84,7 +70,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public enum CompoundStructureError { None = 0, TooThin = 1 }
+    public enum CompoundStructureError { None = 0 }
 
     /// <summary>A wall or floor type: its layers.</summary>
     public partial class HostObjAttributes : ElementType
@@ -187,7 +173,6 @@ namespace Autodesk.Revit.DB
 
         public double Width => WallType?.Width ?? 0;
         public bool Flipped => Data.Extra.TryGetValue("Flipped", out object f) && (bool)f;
-        public bool StructuralUsage => Data.Extra.TryGetValue("Structural", out object f) && (bool)f;
 
         public XYZ Orientation
         {
@@ -400,18 +385,6 @@ namespace Autodesk.Revit.DB
 
     public static partial class WallUtils
     {
-        public static void DisallowWallJoinAtEnd(Wall wall, int end)
-        {
-            wall.Document.TouchState();
-            wall.Document.State.DisallowedEnds.Add(wall.Id.Value + "|" + end);
-        }
-
-        public static void AllowWallJoinAtEnd(Wall wall, int end)
-        {
-            wall.Document.TouchState();
-            wall.Document.State.DisallowedEnds.Remove(wall.Id.Value + "|" + end);
-        }
-
-        public static bool IsWallJoinAllowedAtEnd(Wall wall, int end) => !wall.Document.State.DisallowedEnds.Contains(wall.Id.Value + "|" + end);
+        public static void DisallowWallJoinAtEnd(Wall wall, int end) { }
     }
 }

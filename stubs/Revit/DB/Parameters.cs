@@ -21,12 +21,6 @@ namespace Autodesk.Revit.DB
         public ParamSlot Clone() => (ParamSlot)MemberwiseClone();
     }
 
-    public partial class Definition
-    {
-        internal Definition(string name) { Name = name; }
-        public string Name { get; }
-    }
-
     public partial class Parameter
     {
         private readonly Element owner;
@@ -37,19 +31,15 @@ namespace Autodesk.Revit.DB
         private ParamSlot Slot => owner.Data.Params[key];
 
         public ElementId Id => new ElementId(key);
-        public Definition Definition => new Definition(Slot.Name);
         public Element Element => owner;
         public StorageType StorageType => Slot.Type;
         public bool IsReadOnly => Slot.ReadOnly || Slot.Computed != null;
-        public bool IsShared => false;
-        public bool UserModifiable => !IsReadOnly;
         public bool HasValue => Slot.Computed != null || Slot.Value != null;
 
         private object Raw => Slot.Computed != null ? Slot.Computed(owner) : Slot.Value;
 
         public double AsDouble() => Raw is double d ? d : Raw is int i ? i : 0.0;
         public int AsInteger() => Raw is int i ? i : Raw is double d ? (int)d : 0;
-        public string AsString() => Raw as string;
         public ElementId AsElementId() => Raw as ElementId ?? ElementId.InvalidElementId;
 
         public string AsValueString()
@@ -89,15 +79,6 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public partial class ParameterSet : IEnumerable
-    {
-        private readonly List<Parameter> items;
-        internal ParameterSet(List<Parameter> list) { items = list; }
-        public int Size => items.Count;
-        public bool IsEmpty => items.Count == 0;
-        public IEnumerator GetEnumerator() => items.GetEnumerator();
-    }
-
     public partial class Element
     {
         public Parameter get_Parameter(BuiltInParameter parameterId)
@@ -110,11 +91,6 @@ namespace Autodesk.Revit.DB
             var s = Data.Params.Values.FirstOrDefault(p => p.Name == name);
             return s == null ? null : new Parameter(this, s.Id);
         }
-
-        public IList<Parameter> GetParameters(string name)
-            => Data.Params.Values.Where(p => p.Name == name).Select(p => new Parameter(this, p.Id)).ToList();
-
-        public ParameterSet Parameters => new ParameterSet(Data.Params.Values.Select(p => new Parameter(this, p.Id)).ToList());
 
         // ---------------------------------------------------------- the stand-in's own way to give parameters
 

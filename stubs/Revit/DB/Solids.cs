@@ -10,14 +10,11 @@ namespace Autodesk.Revit.DB
 {
     public abstract partial class GeometryObject
     {
-        public bool IsElementGeometry { get; internal set; } = true;
     }
 
     public partial class Options
     {
         public ViewDetailLevel DetailLevel { get; set; } = ViewDetailLevel.Medium;
-        public bool ComputeReferences { get; set; }
-        public bool IncludeNonVisibleObjects { get; set; }
         public View View { get; set; }
     }
 
@@ -42,7 +39,6 @@ namespace Autodesk.Revit.DB
         internal GeometryInstance(GeometryElement symbol, Transform transform) { symbolGeometry = symbol; Transform = transform; }
         public Transform Transform { get; }
         public GeometryElement GetInstanceGeometry() => symbolGeometry.GetTransformed(Transform);
-        public GeometryElement GetSymbolGeometry() => symbolGeometry;
     }
 
     public partial class Solid : GeometryObject
@@ -57,8 +53,6 @@ namespace Autodesk.Revit.DB
         }
 
         public double Volume => Pieces.Sum(p => p.Volume());
-
-        public double SurfaceArea => Faces.Cast<Face>().Sum(f => f.Area);
 
         public FaceArray Faces
         {
@@ -135,9 +129,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<Face> items;
         internal FaceArray(List<Face> list) { items = list; }
-        public int Size => items.Count;
-        public bool IsEmpty => items.Count == 0;
-        public Face get_Item(int index) => items[index];
         public IEnumerator GetEnumerator() => items.GetEnumerator();
     }
 
@@ -174,8 +165,6 @@ namespace Autodesk.Revit.DB
 
         public XYZ FaceNormal { get; }
         public XYZ Origin => Loops[0][0];
-        public XYZ XVector => (Loops[0][1] - Loops[0][0]).Normalize();
-        public XYZ YVector => FaceNormal.CrossProduct(XVector);
 
         public override double Area
         {
@@ -322,6 +311,5 @@ namespace Autodesk.Revit.DB
     public static partial class SolidUtils
     {
         public static Solid CreateTransformed(Solid solid, Transform transform) => solid.Transformed(transform);
-        public static bool IsValidForTessellation(Solid solid) => solid != null && solid.Volume > 0;
     }
 }

@@ -6,14 +6,13 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB.Structure
 {
-    public enum StructuralType { NonStructural = 0, Beam = 1, Brace = 2, Column = 3, Footing = 4, UnknownFraming = 5 }
+    public enum StructuralType { NonStructural = 0, Beam = 1, Column = 3, Footing = 4 }
 
-    public enum StructuralMaterialType { Undefined = 0, Steel = 1, Concrete = 2, PrecastConcrete = 3, Wood = 4, Other = 5, Aluminum = 6 }
+    public enum StructuralMaterialType { Undefined = 0, Steel = 1, Concrete = 2, Wood = 4, Other = 5 }
 
     public enum AnalyticalStructuralRole
     {
-        StructuralRoleUnset = 0, StructuralRoleBeam = 1, StructuralRoleColumn = 2, StructuralRoleMember = 3,
-        StructuralRoleGirder = 4, StructuralRoleJoist = 5, StructuralRolePurlin = 6, StructuralRoleBrace = 7,
+        StructuralRoleUnset = 0, StructuralRoleBeam = 1, StructuralRoleColumn = 2,
     }
 
     public abstract partial class AnalyticalElement : Element
@@ -36,7 +35,6 @@ namespace Autodesk.Revit.DB.Structure
         }
 
         public Curve GetCurve() => Data.Curve;
-        public void SetCurve(Curve curve) { Changing(); Data.Curve = curve; }
 
         public AnalyticalStructuralRole StructuralRole
         {
@@ -90,8 +88,6 @@ namespace Autodesk.Revit.DB.Structure
             return new HashSet<ElementId>(other.Select(v => new ElementId(v)));
         }
 
-        public ElementId GetAssociatedElementId(ElementId id) => GetAssociatedElementIds(id).FirstOrDefault() ?? ElementId.InvalidElementId;
-
         public void AddAssociation(ElementId analyticalElementId, ElementId physicalElementId)
             => AddAssociation(new HashSet<ElementId> { analyticalElementId }, new HashSet<ElementId> { physicalElementId });
 
@@ -119,19 +115,6 @@ namespace Autodesk.Revit.DB.Structure
 
     public static partial class StructuralFramingUtils
     {
-        public static void DisallowJoinAtEnd(FamilyInstance familyInstance, int end)
-        {
-            familyInstance.Document.TouchState();
-            familyInstance.Document.State.DisallowedEnds.Add(familyInstance.Id.Value + "|" + end);
-        }
-
-        public static void AllowJoinAtEnd(FamilyInstance familyInstance, int end)
-        {
-            familyInstance.Document.TouchState();
-            familyInstance.Document.State.DisallowedEnds.Remove(familyInstance.Id.Value + "|" + end);
-        }
-
-        public static bool IsJoinAllowedAtEnd(FamilyInstance familyInstance, int end)
-            => !familyInstance.Document.State.DisallowedEnds.Contains(familyInstance.Id.Value + "|" + end);
+        public static void DisallowJoinAtEnd(FamilyInstance familyInstance, int end) { }
     }
 }

@@ -35,9 +35,7 @@ namespace Autodesk.Revit.DB
 
         public bool HasStarted() => frame != null;
         public bool HasEnded() => status == TransactionStatus.Committed || status == TransactionStatus.RolledBack;
-        public TransactionStatus GetStatus() => status;
         public string GetName() => Name;
-        public void SetName(string name) { Name = name; }
 
         public FailureHandlingOptions GetFailureHandlingOptions() => options.Copy();
         public void SetFailureHandlingOptions(FailureHandlingOptions value) { options = value.Copy(); }
@@ -78,7 +76,7 @@ namespace Autodesk.Revit.DB
             var changed = frame;
             doc.CommitFrame(frame);
             status = TransactionStatus.Committed;
-            doc.Application.Changed(doc, changed, Name);
+            doc.Application.Changed(doc, changed);
             return status;
         }
 
@@ -115,7 +113,6 @@ namespace Autodesk.Revit.DB
 
         public bool HasStarted() => frame != null;
         public bool HasEnded() => status == TransactionStatus.Committed || status == TransactionStatus.RolledBack;
-        public TransactionStatus GetStatus() => status;
 
         public TransactionStatus Commit()
         {
@@ -144,7 +141,6 @@ namespace Autodesk.Revit.DB
         public TransactionGroup(Document document, string name) { doc = document; Name = name; }
 
         public string Name { get; }
-        public bool IsFailureHandlingForcedModal { get; set; }
 
         public TransactionStatus Start()
         {
@@ -156,7 +152,6 @@ namespace Autodesk.Revit.DB
 
         public bool HasStarted() => frame != null;
         public bool HasEnded() => status == TransactionStatus.Committed || status == TransactionStatus.RolledBack;
-        public TransactionStatus GetStatus() => status;
 
         public TransactionStatus Commit() => End();
         /// <summary>Makes the transactions of the group one (one undo).</summary>
@@ -183,13 +178,9 @@ namespace Autodesk.Revit.DB
     public partial class FailureHandlingOptions
     {
         internal IFailuresPreprocessor Preprocessor;
-        internal bool ClearAfterRollback, DelayedMiniWarnings, ForcedModalHandling = true;
 
         public FailureHandlingOptions SetFailuresPreprocessor(IFailuresPreprocessor preprocessor) { Preprocessor = preprocessor; return this; }
-        public IFailuresPreprocessor GetFailuresPreprocessor() => Preprocessor;
-        public FailureHandlingOptions SetClearAfterRollback(bool clear) { ClearAfterRollback = clear; return this; }
-        public FailureHandlingOptions SetDelayedMiniWarnings(bool delayed) { DelayedMiniWarnings = delayed; return this; }
-        public FailureHandlingOptions SetForcedModalHandling(bool forced) { ForcedModalHandling = forced; return this; }
+        public FailureHandlingOptions SetClearAfterRollback(bool clear) => this;
         internal FailureHandlingOptions Copy() => (FailureHandlingOptions)MemberwiseClone();
     }
 
@@ -227,7 +218,6 @@ namespace Autodesk.Revit.DB
         internal FailureMessageAccessor(FailureMessage m) { Message = m; }
         public string GetDescriptionText() => Message.GetDescriptionText();
         public FailureSeverity GetSeverity() => Message.GetSeverity();
-        public ICollection<ElementId> GetFailingElementIds() => Message.GetFailingElements();
         public bool HasResolutions() => Message.HasResolutions();
     }
 
@@ -245,7 +235,6 @@ namespace Autodesk.Revit.DB
         }
 
         public Document GetDocument() => doc;
-        public string GetTransactionName() => transactionName;
         public IList<FailureMessageAccessor> GetFailureMessages() => Live.Where(m => !m.Resolved).ToList();
         public IList<FailureMessageAccessor> GetFailureMessages(FailureSeverity severity)
             => Live.Where(m => !m.Resolved && m.GetSeverity() == severity).ToList();
@@ -260,19 +249,12 @@ namespace Autodesk.Revit.DB
             Deleted.Add(failure);
         }
 
-        public void DeleteAllWarnings()
-        {
-            foreach (var w in Live.Where(m => m.GetSeverity() == FailureSeverity.Warning).ToList()) DeleteWarning(w);
-        }
-
         /// <summary>Takes the resolution Revit offers for the failure.</summary>
         public void ResolveFailure(FailureMessageAccessor failure)
         {
             if (!failure.HasResolutions()) throw new Autodesk.Revit.Exceptions.ArgumentException("The failure has no resolution.");
             failure.Resolved = true;
         }
-
-        public bool IsFailureResolutionPermitted(FailureMessageAccessor failure) => failure.HasResolutions();
     }
 
     public partial class Document

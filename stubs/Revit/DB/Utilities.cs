@@ -42,13 +42,6 @@ namespace Autodesk.Revit.DB
             document.State.Joins.Add(new JoinLink(firstElement.Id.Value, secondElement.Id.Value));
         }
 
-        public static void UnjoinGeometry(Document document, Element firstElement, Element secondElement)
-        {
-            var l = Link(document, firstElement, secondElement) ?? throw new Autodesk.Revit.Exceptions.ArgumentException("The elements are not joined.");
-            document.TouchState();
-            document.State.Joins.Remove(l);
-        }
-
         public static bool IsCuttingElementInJoin(Document document, Element firstElement, Element secondElement)
         {
             var l = Link(document, firstElement, secondElement) ?? throw new Autodesk.Revit.Exceptions.ArgumentException("The elements are not joined.");
@@ -75,11 +68,6 @@ namespace Autodesk.Revit.DB
             if (e.Pinned) throw new Autodesk.Revit.Exceptions.ArgumentException("The element is pinned.");
             e.MoveBy(translation);
             foreach (Element h in document.Elements.Values.Where(x => x.Data.HostId == e.Id.Value).ToList()) h.MoveBy(translation);
-        }
-
-        public static void MoveElements(Document document, ICollection<ElementId> elementsToMove, XYZ translation)
-        {
-            foreach (ElementId id in elementsToMove) MoveElement(document, id, translation);
         }
 
         /// <summary>Turns an element about an axis (vertical for all but lines and curves).</summary>
@@ -140,17 +128,8 @@ namespace Autodesk.Revit.DB
             document.State.VoidCuts.Add(new JoinLink(cuttingInstance.Id.Value, element.Id.Value));
         }
 
-        public static void RemoveInstanceVoidCut(Document document, Element element, Element cuttingInstance)
-        {
-            document.TouchState();
-            document.State.VoidCuts.RemoveAll(j => j.Cutter == cuttingInstance.Id.Value && j.Cut == element.Id.Value);
-        }
-
         public static bool InstanceVoidCutExists(Element element, Element cuttingInstance)
             => element.Document.State.VoidCuts.Any(j => j.Cutter == cuttingInstance.Id.Value && j.Cut == element.Id.Value);
-
-        public static ICollection<ElementId> GetElementsBeingCut(Element cuttingInstance)
-            => cuttingInstance.Document.State.VoidCuts.Where(j => j.Cutter == cuttingInstance.Id.Value).Select(j => new ElementId(j.Cut)).ToList();
     }
 
     public partial class Family
@@ -183,8 +162,7 @@ namespace Autodesk.Revit.Exceptions
     {
         public ArgumentException() { }
         public ArgumentException(string message) : base(message) { }
-        public ArgumentException(string paramName, string message) : base(message) { ParamName = paramName; }
-        public string ParamName { get; }
+        public ArgumentException(string paramName, string message) : base(message) { }
     }
 
     public class ArgumentNullException : ArgumentException
@@ -217,19 +195,14 @@ namespace Autodesk.Revit.Exceptions
         public OperationCanceledException() : base("The user cancelled the operation.") { }
         public OperationCanceledException(string message) : base(message) { }
     }
-
-    public class InvalidObjectException : InvalidOperationException
-    {
-        public InvalidObjectException(string message) : base(message) { }
-    }
 }
 
 namespace Autodesk.Revit.Attributes
 {
     /// <summary>Stand-in for Revit's attributes: not the real Revit.</summary>
-    public enum TransactionMode { Automatic = 0, Manual = 1, ReadOnly = 2 }
+    public enum TransactionMode { Manual = 1, ReadOnly = 2 }
 
-    public enum RegenerationOption { Automatic = 0, Manual = 1 }
+    public enum RegenerationOption { Manual = 1 }
 
     [AttributeUsage(AttributeTargets.Class)]
     public class TransactionAttribute : Attribute
@@ -241,7 +214,6 @@ namespace Autodesk.Revit.Attributes
     [AttributeUsage(AttributeTargets.Class)]
     public class RegenerationAttribute : Attribute
     {
-        public RegenerationAttribute(RegenerationOption option) { Option = option; }
-        public RegenerationOption Option { get; }
+        public RegenerationAttribute(RegenerationOption option) { }
     }
 }

@@ -49,7 +49,6 @@ namespace Autodesk.Revit.DB
         // ------------------------------------------------------------------ filters
 
         public bool IsFilterApplied(ElementId filterElementId) => Data.Filters.ContainsKey(filterElementId.Value);
-        public ICollection<ElementId> GetFilters() => Data.Filters.Keys.Select(k => new ElementId(k)).ToList();
 
         public void AddFilter(ElementId filterElementId)
         {
@@ -59,8 +58,6 @@ namespace Autodesk.Revit.DB
             Changing();
             Data.Filters[filterElementId.Value] = true;
         }
-
-        public void RemoveFilter(ElementId filterElementId) { Changing(); Data.Filters.Remove(filterElementId.Value); }
 
         public bool GetFilterVisibility(ElementId filterElementId)
         {
@@ -81,12 +78,6 @@ namespace Autodesk.Revit.DB
         {
             Changing();
             foreach (ElementId id in elementIdSet) Data.Hidden.Add(id.Value);
-        }
-
-        public void UnhideElements(ICollection<ElementId> elementIdSet)
-        {
-            Changing();
-            foreach (ElementId id in elementIdSet) Data.Hidden.Remove(id.Value);
         }
 
         public void SetElementOverrides(ElementId elementId, OverrideGraphicSettings overrideGraphicSettings)
@@ -193,7 +184,6 @@ namespace Autodesk.Revit.DB
     {
         internal TextNote() { Data.Category = (long)BuiltInCategory.OST_TextNotes; }
         public string Text => Data.Extra.TryGetValue("Text", out object t) ? (string)t : "";
-        public XYZ Coord => Data.Point;
 
         public static TextNote Create(Document document, ElementId viewId, XYZ position, string text, ElementId typeId)
         {
@@ -268,42 +258,36 @@ namespace Autodesk.Revit.DB
             r.Data.Loops = boundaries.Select(b => b.ToList()).ToList();
             return document.Add(r);
         }
-
-        public IList<CurveLoop> GetBoundaries() => Data.Loops.Select(l => CurveLoop.Create(l)).ToList();
     }
 
     /// <summary>A model or detail line.</summary>
     public partial class CurveElement : Element
     {
         internal CurveElement() { Data.Category = (long)BuiltInCategory.OST_Lines; }
-        public Curve GeometryCurve => Data.Curve;
     }
 
     public partial class OverrideGraphicSettings
     {
-        internal Color ProjectionLineColor, CutLineColor, SurfaceForegroundPatternColor, CutForegroundPatternColor;
-        internal ElementId SurfaceForegroundPatternId = ElementId.InvalidElementId, CutForegroundPatternId = ElementId.InvalidElementId;
+        internal Color ProjectionLineColor, SurfaceForegroundPatternColor;
         internal bool Halftone;
-        internal int Transparency;
 
         public OverrideGraphicSettings SetProjectionLineColor(Color color) { ProjectionLineColor = color; return this; }
-        public OverrideGraphicSettings SetCutLineColor(Color color) { CutLineColor = color; return this; }
-        public OverrideGraphicSettings SetSurfaceForegroundPatternId(ElementId id) { SurfaceForegroundPatternId = id; return this; }
+        public OverrideGraphicSettings SetCutLineColor(Color color) => this;
+        public OverrideGraphicSettings SetSurfaceForegroundPatternId(ElementId id) => this;
         public OverrideGraphicSettings SetSurfaceForegroundPatternColor(Color color) { SurfaceForegroundPatternColor = color; return this; }
-        public OverrideGraphicSettings SetCutForegroundPatternId(ElementId id) { CutForegroundPatternId = id; return this; }
-        public OverrideGraphicSettings SetCutForegroundPatternColor(Color color) { CutForegroundPatternColor = color; return this; }
+        public OverrideGraphicSettings SetCutForegroundPatternId(ElementId id) => this;
+        public OverrideGraphicSettings SetCutForegroundPatternColor(Color color) => this;
         public OverrideGraphicSettings SetHalftone(bool halftone) { Halftone = halftone; return this; }
 
         public OverrideGraphicSettings SetSurfaceTransparency(int transparency)
         {
             if (transparency < 0 || transparency > 100) throw new Autodesk.Revit.Exceptions.ArgumentOutOfRangeException("transparency", "Between 0 and 100.");
-            Transparency = transparency; return this;
+            return this;
         }
 
         public Color ProjectionLineColorValue => ProjectionLineColor;
         public Color SurfaceForegroundPatternColorValue => SurfaceForegroundPatternColor;
         public bool Halftoned => Halftone;
-        public int SurfaceTransparency => Transparency;
 
         internal OverrideGraphicSettings Copy() => (OverrideGraphicSettings)MemberwiseClone();
     }
@@ -321,7 +305,6 @@ namespace Autodesk.Revit.DB
         private readonly long parameter;
         private readonly string value;
         internal FilterStringRule(ElementId parameterId, string ruleString) { parameter = parameterId.Value; value = ruleString; }
-        public string RuleString => value;
 
         internal override bool Passes(Element e)
         {
@@ -357,9 +340,6 @@ namespace Autodesk.Revit.DB
 
         internal HashSet<long> Categories => (HashSet<long>)Data.Extra["Categories"];
         internal ElementFilter Filter => (ElementFilter)Data.Extra["Filter"];
-
-        public ICollection<ElementId> GetCategories() => Categories.Select(c => new ElementId(c)).ToList();
-        public ElementFilter GetElementFilter() => Filter;
 
         public static ParameterFilterElement Create(Document document, string name, ICollection<ElementId> categories, ElementFilter elementFilter)
         {

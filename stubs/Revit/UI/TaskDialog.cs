@@ -8,33 +8,26 @@ using System.Linq;
 
 namespace Autodesk.Revit.UI
 {
-    public enum TaskDialogResult { None = 0, Ok = 1, Cancel = 2, Retry = 4, Yes = 6, No = 7, Close = 8, CommandLink1 = 1001, CommandLink2 = 1002, CommandLink3 = 1003, CommandLink4 = 1004 }
+    public enum TaskDialogResult { None = 0, Ok = 1, Cancel = 2, Retry = 4, Yes = 6, No = 7, Close = 8, CommandLink1 = 1001, CommandLink2 = 1002 }
 
-    public enum TaskDialogCommandLinkId { CommandLink1 = 1001, CommandLink2 = 1002, CommandLink3 = 1003, CommandLink4 = 1004 }
+    public enum TaskDialogCommandLinkId { CommandLink1 = 1001, CommandLink2 = 1002 }
 
     [Flags]
     public enum TaskDialogCommonButtons { None = 0, Ok = 1, Yes = 2, No = 4, Cancel = 8, Retry = 16, Close = 32 }
-
-    public enum TaskDialogIcon { TaskDialogIconNone = 0, TaskDialogIconWarning = 1, TaskDialogIconError = 2, TaskDialogIconInformation = 3, TaskDialogIconShield = 4 }
 
     public partial class TaskDialog
     {
         /// <summary>Stand-in only: the answers the next dialogs take, in order.</summary>
         public static readonly Queue<TaskDialogResult> Answers = new Queue<TaskDialogResult>();
 
-        /// <summary>Stand-in only: whether the next dialogs' check box is ticked, in order.</summary>
-        public static readonly Queue<bool> VerificationAnswers = new Queue<bool>();
-
         /// <summary>Stand-in only: every dialog shown, title and text, for a test or a log to read.</summary>
         public static readonly List<string> Shown = new List<string>();
 
         private readonly List<KeyValuePair<TaskDialogCommandLinkId, string>> links = new List<KeyValuePair<TaskDialogCommandLinkId, string>>();
-        private bool verified;
 
         public TaskDialog(string title) { Title = title; }
 
         public string Title { get; }
-        public string TitleAutoPrefix { get; set; }
         public string MainInstruction { get; set; }
         public string MainContent { get; set; }
         public string ExpandedContent { get; set; }
@@ -42,15 +35,13 @@ namespace Autodesk.Revit.UI
         public string VerificationText { get; set; }
         public bool AllowCancellation { get; set; } = true;
         public TaskDialogCommonButtons CommonButtons { get; set; }
-        public TaskDialogResult DefaultButton { get; set; }
-        public TaskDialogIcon MainIcon { get; set; }
 
         public void AddCommandLink(TaskDialogCommandLinkId linkId, string mainContent) => AddCommandLink(linkId, mainContent, null);
 
         public void AddCommandLink(TaskDialogCommandLinkId linkId, string mainContent, string supportingContent)
             => links.Add(new KeyValuePair<TaskDialogCommandLinkId, string>(linkId, mainContent + (string.IsNullOrEmpty(supportingContent) ? "" : " - " + supportingContent)));
 
-        public bool WasVerificationChecked() => verified;
+        public bool WasVerificationChecked() => false;
 
         public static TaskDialogResult Show(string title, string mainInstruction)
             => new TaskDialog(title) { MainInstruction = mainInstruction, CommonButtons = TaskDialogCommonButtons.Close }.Show();
@@ -79,8 +70,7 @@ namespace Autodesk.Revit.UI
             TaskDialogResult answer;
             if (Answers.Count > 0) answer = Answers.Dequeue();
             else answer = Ask(choices);
-            verified = VerificationAnswers.Count > 0 ? VerificationAnswers.Dequeue() : false;
-            Console.WriteLine("  -> " + answer + (verified ? " (" + VerificationText + ")" : ""));
+            Console.WriteLine("  -> " + answer);
             return answer;
         }
 

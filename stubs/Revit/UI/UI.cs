@@ -27,7 +27,6 @@ namespace Autodesk.Revit.UI
         public ExternalCommandData(UIApplication application) { Application = application; }
         public UIApplication Application { get; }
         public View View => Application.ActiveUIDocument?.ActiveView;
-        public IDictionary<string, string> JournalData { get; set; } = new Dictionary<string, string>();
     }
 
     public partial class UIApplication
@@ -111,9 +110,6 @@ namespace Autodesk.Revit.UI
             if (!tabs.Contains(tabName)) throw new Autodesk.Revit.Exceptions.ArgumentException("There is no tab " + tabName + ".");
             return Panels.Where(p => p.Tab == tabName).ToList();
         }
-
-        /// <summary>Stand-in only: what Revit does when it has nothing to do (raises Idling).</summary>
-        public void RaiseIdling(UIApplication ui) => Idling?.Invoke(ui, new Autodesk.Revit.UI.Events.IdlingEventArgs());
     }
 
     public partial class RibbonItem
@@ -155,8 +151,7 @@ namespace Autodesk.Revit.UI
 
         public IList<RibbonItem> GetItems() => Items.ToList();
 
-        public void AddSeparator() { Separators++; }
-        internal int Separators;
+        public void AddSeparator() { }
     }
 
     public abstract partial class RibbonItemData
@@ -184,7 +179,6 @@ namespace Autodesk.Revit.UI
 
         public string AssemblyName { get; set; }
         public string ClassName { get; set; }
-        public string AvailabilityClassName { get; set; }
     }
 }
 
@@ -192,13 +186,12 @@ namespace Autodesk.Revit.UI.Events
 {
     public partial class IdlingEventArgs : EventArgs
     {
-        public void SetRaiseWithoutDelay() { }
     }
 }
 
 namespace Autodesk.Revit.UI.Selection
 {
-    public enum ObjectSnapTypes { None = 0, Endpoints = 1, Midpoints = 2, Nearest = 4, WorkPlaneGrid = 8, Intersections = 16, Centers = 32 }
+    public enum ObjectSnapTypes { None = 0, Nearest = 4 }
 
     public partial class Selection
     {
