@@ -31,7 +31,6 @@ namespace Autodesk.Revit.UI
         public string MainInstruction { get; set; }
         public string MainContent { get; set; }
         public string ExpandedContent { get; set; }
-        public string FooterText { get; set; }
         public string VerificationText { get; set; }
         public bool AllowCancellation { get; set; } = true;
         public TaskDialogCommonButtons CommonButtons { get; set; }
@@ -56,7 +55,6 @@ namespace Autodesk.Revit.UI
             if (!string.IsNullOrEmpty(MainInstruction)) text.AppendLine(MainInstruction);
             if (!string.IsNullOrEmpty(MainContent)) text.AppendLine(MainContent);
             if (!string.IsNullOrEmpty(ExpandedContent)) text.AppendLine("-- details --").AppendLine(ExpandedContent);
-            if (!string.IsNullOrEmpty(FooterText)) text.AppendLine(FooterText);
             var choices = new List<KeyValuePair<TaskDialogResult, string>>();
             foreach (var l in links) choices.Add(new KeyValuePair<TaskDialogResult, string>((TaskDialogResult)(int)l.Key, l.Value));
             foreach (TaskDialogCommonButtons b in new[] { TaskDialogCommonButtons.Ok, TaskDialogCommonButtons.Yes, TaskDialogCommonButtons.No, TaskDialogCommonButtons.Retry, TaskDialogCommonButtons.Cancel, TaskDialogCommonButtons.Close })
