@@ -174,11 +174,14 @@ namespace Autodesk.Revit.DB
         public double Width => WallType?.Width ?? 0;
         public bool Flipped => Data.Extra.TryGetValue("Flipped", out object f) && (bool)f;
 
+        /// <summary>The unit vector from the wall's start to its end.</summary>
+        private XYZ Direction => (Data.Curve.GetEndPoint(1) - Data.Curve.GetEndPoint(0)).Normalize();
+
         public XYZ Orientation
         {
             get
             {
-                XYZ d = (Data.Curve.GetEndPoint(1) - Data.Curve.GetEndPoint(0)).Normalize();
+                XYZ d = Direction;
                 XYZ n = new XYZ(d.Y, -d.X, 0);
                 return Flipped ? -n : n;
             }
@@ -197,14 +200,15 @@ namespace Autodesk.Revit.DB
 
         private double SideArea()
         {
-            double a = (Data.Curve?.Length ?? 0) * Height;
+            if (Data.Curve == null) return 0;
+            double a = Data.Curve.Length * Height;
+            XYZ dir = Direction;
             foreach (Element e in Document.Elements.Values.Where(x => x.Data.HostId == Id.Value))
             {
                 var c = e.CutOfHost();
                 if (c == null) continue;
                 var pts = c.SelectMany(s => s.Pieces).SelectMany(p => p.Vertices).ToList();
                 if (pts.Count == 0) continue;
-                XYZ dir = (Data.Curve.GetEndPoint(1) - Data.Curve.GetEndPoint(0)).Normalize();
                 double along = pts.Max(p => p.DotProduct(dir)) - pts.Min(p => p.DotProduct(dir));
                 a -= along * (pts.Max(p => p.Z) - pts.Min(p => p.Z));
             }
