@@ -330,16 +330,20 @@ public class SyteNexBuildTests : IDisposable
         Assert.True(FootingFamilies.CutByVoids(doc, beams.Id));
         Assert.Null(FootingFamilies.CutByVoids(doc, null));
         Family cut = new FilteredElementCollector(doc).OfClass(typeof(Family)).Cast<Family>().Single(f => f.Name == "QUADATRA end cut");
+        FamilyInstance fi;
         using (var t = new Transaction(doc, "place"))
         {
             t.Start();
             var symbol = (FamilySymbol)doc.GetElement(cut.GetFamilySymbolIds().First());
             symbol.Activate();
-            FamilyInstance fi = doc.Create.NewFamilyInstance(XYZ.Zero, symbol, new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>().First(),
+            fi = doc.Create.NewFamilyInstance(XYZ.Zero, symbol, new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>().First(),
                 Autodesk.Revit.DB.Structure.StructuralType.NonStructural);
             Assert.True(InstanceVoidCutUtils.IsVoidInstanceCuttingElement(fi));
-            t.RollBack();
+            t.Commit();
         }
+        // The view filter "QUADATRA end cuts" picks the end cuts by their family's name and hides them.
+        Assert.True(EndCuts.Hide(doc) > 0);
+        Assert.DoesNotContain(fi.Id, new FilteredElementCollector(doc, ui.ActiveUIDocument.ActiveView.Id).ToElementIds());
         // Made once: the next build uses the family the project has.
         Assert.Null(FootingFamilies.MakeEndCut(ui.Application, doc, notes, out made));
         Assert.True(made);

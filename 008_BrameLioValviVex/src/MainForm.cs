@@ -48,6 +48,10 @@ internal sealed class MainForm : Form
     private readonly Label _activationHint = new();
     private string _launchProduct;
     private Task<bool>? _identityTask;
+    private readonly Font _productCellFont = new("Segoe UI", 12F, FontStyle.Bold);
+    private readonly Font _linkCellFont = new("Segoe UI", 11.5F, FontStyle.Bold | FontStyle.Underline);
+    private readonly Font _toolCellFont = new("Segoe UI", 10.5F, FontStyle.Bold);
+    private readonly Font _toolLinkFont = new("Segoe UI", 10.5F, FontStyle.Bold | FontStyle.Underline);
 
     public MainForm(string product = "")
     {
@@ -815,7 +819,7 @@ internal sealed class MainForm : Form
             LinkCellText(resources, $"{prefix}-secure", unlocked),
             LinkCellText(resources, $"{prefix}-group", unlocked));
         var row = _linksGrid.Rows[rowIndex];
-        row.Cells[0].Style.Font = new Font("Segoe UI", 12F, FontStyle.Bold);
+        row.Cells[0].Style.Font = _productCellFont;
         var ids = new[] { $"{prefix}-download", $"{prefix}-open", $"{prefix}-secure", $"{prefix}-group" };
         for (int i = 0; i < ids.Length; i++)
         {
@@ -823,7 +827,7 @@ internal sealed class MainForm : Form
             {
                 row.Cells[i + 1].Tag = resource.Url;
                 row.Cells[i + 1].Style.ForeColor = Color.FromArgb(29, 78, 216);
-                row.Cells[i + 1].Style.Font = new Font("Segoe UI", 11.5F, FontStyle.Bold | FontStyle.Underline);
+                row.Cells[i + 1].Style.Font = _linkCellFont;
             }
             else
             {
@@ -856,19 +860,19 @@ internal sealed class MainForm : Form
             var tutorial = GetTutorialUrl(tool);
             var rowIndex = _freeToolsGrid.Rows.Add(tool.Title, "مجاني 100%", "⬇️ تحميل الآن", string.IsNullOrWhiteSpace(tutorial) ? "غير متاح" : "🎬 مشاهدة الشرح");
             var row = _freeToolsGrid.Rows[rowIndex];
-            row.Cells[0].Style.Font = new Font("Segoe UI", 10.5F, FontStyle.Bold);
+            row.Cells[0].Style.Font = _toolCellFont;
             row.Cells[1].Style.ForeColor = Color.FromArgb(22, 163, 74);
-            row.Cells[1].Style.Font = new Font("Segoe UI", 10.5F, FontStyle.Bold);
+            row.Cells[1].Style.Font = _toolCellFont;
             row.Cells[2].Tag = tool.Url;
             row.Cells[2].Style.ForeColor = Color.FromArgb(29, 78, 216);
             row.Cells[2].Style.BackColor = Color.FromArgb(219, 234, 254);
-            row.Cells[2].Style.Font = new Font("Segoe UI", 10.5F, FontStyle.Bold | FontStyle.Underline);
+            row.Cells[2].Style.Font = _toolLinkFont;
             if (!string.IsNullOrWhiteSpace(tutorial))
             {
                 row.Cells[3].Tag = tutorial;
                 row.Cells[3].Style.ForeColor = Color.FromArgb(124, 58, 237);
                 row.Cells[3].Style.BackColor = Color.FromArgb(237, 233, 254);
-                row.Cells[3].Style.Font = new Font("Segoe UI", 10.5F, FontStyle.Bold | FontStyle.Underline);
+                row.Cells[3].Style.Font = _toolLinkFont;
             }
             else
             {

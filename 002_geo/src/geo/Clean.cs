@@ -135,13 +135,13 @@ namespace QuadaTra.Geo
                 else
                 {
                     double cross = 0;
-                    foreach (Seg g in grp)
+                    foreach (Seg g in iv.Skip(i).Take(cnt).Select(t => t.Item3))
                     {
                         vt = g.A - p0;
                         cross += vt.Dot(u.Left);
                     }
 
-                    cross /= grp.Count;
+                    cross /= cnt;
                     P a = p0 + u * lo + u.Left * cross;
                     P b = p0 + u * hi + u.Left * cross;
                     Seg s = Seg.Line(a, b, layer, iv[i].Item3.Handle);

@@ -104,7 +104,11 @@ namespace SyteNex
       if (settings.LineUpMm > 0)
       {
         try { settings.ModelFaces = ModelLineUp.PlanFaces(doc, settings, plan, null); }
-        catch (Exception) { settings.ModelFaces = new List<SnapFace>(); }
+        catch (Exception ex)
+        {
+          settings.ModelFaces = new List<SnapFace>();
+          settings.PreNotes.Add("The faces of the model could not be read for lining up (" + ex.Message + "): built as drawn.");
+        }
       }
       Prepare(plan, settings);
       Dictionary<string, string> printKinds = PlanStore.Prints(plan, settings);

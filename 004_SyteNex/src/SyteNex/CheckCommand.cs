@@ -245,7 +245,11 @@ namespace SyteNex
                     catch (Exception) { joined = false; }
                     if (joined) continue;   // it is joined: Revit counts it once, as it should
                     double shared = ModelKit.SharedVolume(e, other);
-                    if (shared < 0) continue;        // a solid could not be made
+                    if (shared < 0)                  // a solid could not be made: the overlap is not measured
+                    {
+                        add(4, e, other, "Revit could not work out the concrete they share (join them: Auto Join)");
+                        continue;
+                    }
                     double cubicMetres = shared * 0.0283168466;
                     if (cubicMetres < 0.001) continue;      // a face touching another is not an overlap
                     double smallest = Math.Min(vol(e), vol(other));

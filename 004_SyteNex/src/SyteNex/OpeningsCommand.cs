@@ -335,8 +335,13 @@ namespace SyteNex
                     string name = string.IsNullOrEmpty(h.Name) ? (h.Door ? "Door" : "Window") : h.Name;
                     string key = (h.Door ? "D|" : "W|") + name + "|" + Size(h.WidthMm) + "|" + Size(h.HeightMm);
                     FamilySymbol sym;
+                    string lost;
                     if (!symbols.TryGetValue(key, out sym) || sym == null || !sym.IsValidObject)
-                    { r.Leave("the family has no type of that width and height (its sizes are not of its type, or locked)", h.Id); continue; }
+                    {
+                        r.Leave(symbolLeft.TryGetValue(key, out lost) ? "the type of that width and height could not be made (" + lost + ")"
+                            : "the family has no type of that width and height (its sizes are not of its type, or locked)", h.Id);
+                        continue;
+                    }
 
                     string why = null;
                     FamilyInstance made1 = null;

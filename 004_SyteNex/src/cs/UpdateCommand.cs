@@ -111,7 +111,11 @@ namespace SyteNex
                 // Found before anything is removed, from what is in the project
                 // now outside the plan's own elements.
                 try { set.ModelFaces = ModelLineUp.PlanFaces(doc, set, plan, stamped.Keys); }
-                catch (Exception) { set.ModelFaces = new List<SnapFace>(); }
+                catch (Exception ex)
+                {
+                    set.ModelFaces = new List<SnapFace>();
+                    set.PreNotes.Add("The faces of the model could not be read for lining up (" + ex.Message + "): built as drawn.");
+                }
             }
             ImportCommand.Prepare(plan, set);
             var prints = PlanStore.Prints(plan, set);
@@ -636,7 +640,7 @@ namespace SyteNex
                     if (doc.GetElement(id) != null)
                     {
                         try { doc.Delete(id); n++; }
-                        catch (Exception) { }
+                        catch (Exception ex) { throw new InvalidOperationException("Revit did not let the old element " + id + " be removed (" + ex.Message + ")", ex); }
                     }
                 if (tx.Commit() != TransactionStatus.Committed)
                     throw new InvalidOperationException("Revit did not let the old elements be removed" + (qw.Errors.Count > 0 ? ": " + string.Join("; ", qw.Errors) : "."));

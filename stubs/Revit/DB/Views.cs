@@ -308,14 +308,14 @@ namespace Autodesk.Revit.DB
 
         internal override bool Passes(Element e)
         {
-            if (parameter == (long)BuiltInParameter.ELEM_FAMILY_AND_TYPE_PARAM || parameter == (long)BuiltInParameter.ELEM_FAMILY_PARAM)
+            if (parameter == (long)BuiltInParameter.ALL_MODEL_FAMILY_NAME)
             {
                 var t = e.Document.GetElement(e.GetTypeId()) as ElementType;
-                return t != null && (string.Equals(t.FamilyName, value, StringComparison.OrdinalIgnoreCase)
-                    || string.Equals(t.FamilyName + ": " + t.Name, value, StringComparison.OrdinalIgnoreCase));
+                return t != null && string.Equals(t.FamilyName, value, StringComparison.OrdinalIgnoreCase);
             }
+            // A string rule compares text: a parameter that holds an element id never equals it.
             var p = e.get_Parameter((BuiltInParameter)parameter);
-            return p != null && string.Equals(p.AsValueString(), value, StringComparison.OrdinalIgnoreCase);
+            return p != null && p.StorageType == StorageType.String && string.Equals(p.AsValueString(), value, StringComparison.OrdinalIgnoreCase);
         }
     }
 
@@ -331,6 +331,7 @@ namespace Autodesk.Revit.DB
             {
                 new ElementId(BuiltInParameter.ELEM_FAMILY_AND_TYPE_PARAM), new ElementId(BuiltInParameter.ELEM_FAMILY_PARAM),
                 new ElementId(BuiltInParameter.ELEM_TYPE_PARAM), new ElementId(BuiltInParameter.ALL_MODEL_MARK),
+                new ElementId(BuiltInParameter.ALL_MODEL_FAMILY_NAME),
             };
     }
 

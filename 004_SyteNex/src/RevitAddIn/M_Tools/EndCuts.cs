@@ -51,7 +51,7 @@ internal static class EndCuts
         if (existing != null) return existing;
 
         var cats = new List<ElementId> { new ElementId(BuiltInCategory.OST_GenericModel) };
-        var pid = new ElementId(BuiltInParameter.ELEM_FAMILY_AND_TYPE_PARAM);
+        var pid = new ElementId(BuiltInParameter.ALL_MODEL_FAMILY_NAME);
         if (!ParameterFilterUtilities.GetFilterableParametersInCommon(doc, cats).Contains(pid)) return null;
         var rule = NameRule(pid, "QUADATRA end cut");
         if (rule == null) return null;

@@ -45,7 +45,7 @@ namespace SyteNex
                     try
                     {
                         ShapePlace place;
-                        var job = Shape(e, kind, new List<PlanElement>(), out place);
+                        var job = Shape(e, cat, new List<PlanElement>(), out place);
                         if (job == null) continue;
                         ShapeJob shared;
                         if (jobs.TryGetValue(job.Key, out shared)) job = shared; else jobs[job.Key] = job;

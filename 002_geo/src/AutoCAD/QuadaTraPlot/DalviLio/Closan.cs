@@ -248,11 +248,15 @@ namespace QuadaTra.Geo
                                 : x.Item2 != y.Item2 ? x.Item2.CompareTo(y.Item2)
                                 : x.Item3 != y.Item3 ? x.Item3.CompareTo(y.Item3) : x.Item4.CompareTo(y.Item4));
 
-            // would a line from here to there cross a line already drawn
+            // would a line from here to there cross a line already drawn, or a join already taken
+            var taken = new Grid(cellJ, 0, 0); int nTaken = 0;
             Func<P, P, bool> cross = (p, r) =>
             {
                 foreach (int ci in used.Query(Box.Of(p, r).Grow(tolN)))
                     if (SegCrossesEdge(p, r, edges[usedIds[ci]], nodes, tolN)) return true;
+                var ls = Seg.Line(p, r, 0, null);
+                foreach (int ci in taken.Query(Box.Of(p, r).Grow(tolN)))
+                    if (Meet(ls, byEnd[ci], tolN).Any(h => h[0] > tolN && h[0] < ls.L - tolN)) return true;
                 return false;
             };
             // would a line from here to there cross a piece no outline took
@@ -297,6 +301,7 @@ namespace QuadaTra.Geo
                 }
                 x.Done = true;
                 if (y != null) y.Done = true;
+                for (; nTaken < byEnd.Count; nTaken++) taken.Add(byEnd[nTaken].Box.Grow(tolN));
             }
             return byEnd;
         }
