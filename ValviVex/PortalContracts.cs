@@ -61,7 +61,7 @@ namespace ValviVex
         {
             return plan.Product == choice.Product && plan.CourseType == choice.CourseType;
         }
-        public static string Course2Id(PortalPlan plan)
+        public static string CourseId(PortalPlan plan)
         {
             switch (plan.CourseType)
             {

@@ -63,7 +63,7 @@ namespace ValviVex
 
         public Task<BookingResponse> SubmitBookingAsync(string name, string email, string wallet, PortalPlan plan, string couponCode, decimal price, string receiptPath, string hwid, string beamHwid, string qsHwid)
         {
-            var course = PortalPlans.Course2Id(plan);
+            var course = PortalPlans.CourseId(plan);
             return SendAsync<BookingResponse>("api/courses/book-cart", () =>
             {
                 var form = new MultipartFormDataContent();

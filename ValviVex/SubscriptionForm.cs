@@ -295,8 +295,7 @@ internal sealed class SubscriptionForm : Form
                 return;
             }
             ActivationProgress.Enter("PURCHASE_SUBMIT");
-            var booking = await _client.SubmitBookingAsync(_name.Text.Trim(), _email.Text.Trim(), _wallet.Text.Trim(), plan, _validatedCouponCode, effectivePrice, File.Exists(_receipt.Text) ? _receipt.Text : null, hwid, beamHwid, qsHwid);
-            _acceptedBooking = booking;
+            _acceptedBooking = await _client.SubmitBookingAsync(_name.Text.Trim(), _email.Text.Trim(), _wallet.Text.Trim(), plan, _validatedCouponCode, effectivePrice, File.Exists(_receipt.Text) ? _receipt.Text : null, hwid, beamHwid, qsHwid);
             if (_acceptedBooking.OrderId <= 0 || string.IsNullOrWhiteSpace(_acceptedBooking.Password))
             {
                 _acceptedBooking = null;

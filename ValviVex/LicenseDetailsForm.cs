@@ -96,7 +96,7 @@ namespace ValviVex
             ActivationFailures.Add(new ActivationFailureDetail { Product = product, OrderId = Math.Max(0, orderId), Code = LicenseDetailText.Safe(code), Message = message, AttemptUtc = DateTime.UtcNow });
         }
         internal void ActivationSucceeded(string product) { ActivationFailures.RemoveAll(x => string.Equals(x.Product, product, StringComparison.OrdinalIgnoreCase)); }
-        internal void LocalActivationVerified(string product, int orderId) { var fixed_ = ActivationFailureFor(product); if (fixed_ != null && orderId > 0 && (fixed_.OrderId == 0 || fixed_.OrderId == orderId)) ActivationSucceeded(product); }
+        internal void LocalActivationVerified(string product, int orderId) { var failure = ActivationFailureFor(product); if (failure != null && orderId > 0 && (failure.OrderId == 0 || failure.OrderId == orderId)) ActivationSucceeded(product); }
         internal string ActivationFailureSummary { get { return string.Join("\r\n\r\n", ActivationFailures.Select(x => x.Summary)); } }
         internal void Accept(PortalAccessResponse response) { Response = response; LastServerReadUtc = DateTime.UtcNow; LastFailureCode = ""; }
         internal void Failed(string code) { LastFailureCode = LicenseDetailText.Safe(code); }
