@@ -17,6 +17,6 @@ namespace Renterix.CadLicensing
         private static bool Usable(Task<HardwareSnapshot> task) { return task.Status == TaskStatus.RanToCompletion && DeviceContract.HasUsableIdentity(task.Result) && !HardwareReader.BiosReadFailed(task.Result); }
         internal static DrawingState For(object document) { return Drawings.GetValue(document, _ => new DrawingState()); }
         internal readonly SessionCache Results = new SessionCache();
-        internal readonly SessionCache Sec5Results = new SessionCache();
+        internal readonly SessionCache V4Results = new SessionCache();
     }
 }

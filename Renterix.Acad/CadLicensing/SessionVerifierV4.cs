@@ -25,7 +25,7 @@ namespace Renterix.CadLicensing
             string[] fields;
             // A renewal goes online whatever this drawing holds; otherwise the drawing's verdict is reused as SessionCache allows.
             if (forceOnline) { try { fields = verify(); } catch { fields = Array.Empty<string>(); } }
-            else fields = state.Sec5Results.Get(product, verify, () => SessionAuthorization.Read(state, product));
+            else fields = state.V4Results.Get(product, verify, () => SessionAuthorization.Read(state, product));
             if (fields.Length != 9) fields = Fields(nonce, new LicenseResult { Status = "LOCAL_ERROR" }, "");
             fields[0] = nonce;
             return fields;

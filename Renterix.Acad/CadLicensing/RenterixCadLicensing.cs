@@ -92,7 +92,7 @@ namespace Renterix.CadLicensing
         }
 
         internal readonly SessionCache Results = new SessionCache();
-        internal readonly SessionCache Sec5Results = new SessionCache();
+        internal readonly SessionCache V4Results = new SessionCache();
 
         internal static DrawingState For(object document) { return Drawings.GetValue(document, _ => new DrawingState()); }
     }
