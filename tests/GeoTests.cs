@@ -19,7 +19,7 @@ public class GeoTests
     public void EngineFindsABeamBetweenTwoLinesAndCutsItAtAColumn()
     {
         // two lines 250 apart and 6000 long through a 400 x 400 column at the middle; a loose line and a support wall
-        var inp = new EngineInput { Mode = Mode.Beam, Qer = 300, S = 1, Window = new Box(-1000, -1000, 7000, 1000) };
+        var inp = new EngineInput { Mode = Mode.Beam, MaxWidth = 300, S = 1, Window = new Box(-1000, -1000, 7000, 1000) };
         inp.Segs.AddRange(new[] { L(0, 0, 6000, 0), L(6000, 250, 0, 250), L(0, 800, 1000, 800) });   // one drawn backwards
         inp.Supports.Add(Rect(2800, -75, 3200, 325));
         inp.SupportAll.Add(L(-500, -500, 6500, -500));
@@ -39,7 +39,7 @@ public class GeoTests
     public void EngineJoinsAWallAcrossItsMarkedDoor()
     {
         // a 200 mm wall with a 900 mm door gap (jambs drawn), a line drawn in the gap as its marker
-        var inp = new EngineInput { Mode = Mode.Wall, Qer = 300, S = 1, Window = new Box(-1000, -1000, 6000, 1000), FirstOpeningId = 7 };
+        var inp = new EngineInput { Mode = Mode.Wall, MaxWidth = 300, S = 1, Window = new Box(-1000, -1000, 6000, 1000), FirstOpeningId = 7 };
         inp.Segs.AddRange(new[] { L(0, 0, 2000, 0), L(0, 200, 2000, 200), L(2000, 0, 2000, 200), L(2900, 0, 5000, 0), L(2900, 200, 5000, 200), L(2900, 0, 2900, 200) });
         inp.Openings.Add(new OpeningItem { Box = new Box(2050, 50, 2850, 150), Handle = "2A" });
         var res = Engine.Run(inp);
@@ -57,7 +57,7 @@ public class GeoTests
     {
         // layer kinds: 0 beam lines, 2 slab boundary, 3 other lines. An 8000 x 6000 slab, a 250 mm beam drawn with
         // two lines across it, and a 1000 x 1000 opening with an X in the lower part.
-        var inp = new PlasaInput { S = 1, Qer = 400, Window = new Box(-1000, -1000, 9000, 7000), LayerKind = { 0, 1, 2, 3 } };
+        var inp = new PlasaInput { S = 1, MaxWidth = 400, Window = new Box(-1000, -1000, 9000, 7000), LayerKind = { 0, 1, 2, 3 } };
         inp.Segs.AddRange(new[] { L(0, 0, 8000, 0, 2), L(8000, 0, 8000, 6000, 2), L(8000, 6000, 0, 6000, 2), L(0, 6000, 0, 0, 2) });
         inp.Segs.AddRange(new[] { L(0, 2900, 8000, 2900, 0), L(0, 3150, 8000, 3150, 0) });
         inp.Segs.AddRange(new[] { L(1000, 1000, 2000, 1000, 2), L(2000, 1000, 2000, 2000, 2), L(2000, 2000, 1000, 2000, 2), L(1000, 2000, 1000, 1000, 2) });

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace QuadaTra.Geo
 {
-    /// \brief ==== Final output ==== one closed slab part
+    /// \brief One closed slab part of the final output.
     public class SlabPart
     {
         public string Kind = "SLAB";     // SLAB | OPENING | PERIM
@@ -20,7 +20,7 @@ namespace QuadaTra.Geo
         public List<Shape> Shapes = new List<Shape>();
         public List<int> LayerKind = new List<int>();
         public Box Window;                   // reading window (model units)
-        public double Qer;
+        public double MaxWidth;
         public int BlocksRead;
         public HashSet<string> Edges = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
     }

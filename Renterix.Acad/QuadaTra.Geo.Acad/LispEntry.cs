@@ -25,7 +25,7 @@ namespace QuadaTra.Geo.Acad
         [LispFunction("SOLRITRA-NET-GEO-VERSION")]
         public ResultBuffer GeoVersion(ResultBuffer args) => new ResultBuffer(Tx("1.2.0"));
 
-        // SOLRITRA-NET-CLOBA mode qer s x1 y1 x2 y2 layers(list of strings) ignores nmrts firstOpeningId
+        // SOLRITRA-NET-CLOBA mode maxWidth s x1 y1 x2 y2 layers(list of strings) ignores openingLayers firstOpeningId
         [LispFunction("SOLRITRA-NET-CLOBA")]
         public ResultBuffer Cloba(ResultBuffer args)
         {
@@ -36,15 +36,15 @@ namespace QuadaTra.Geo.Acad
                 var inp = new EngineInput();
                 string md = (a[0] as string ?? "B").ToUpperInvariant();
                 inp.Mode = md == "W" ? Mode.Wall : md == "S" ? Mode.Smell : Mode.Beam;
-                inp.Qer = Num(a[1]); inp.S = Num(a[2]);
+                inp.MaxWidth = Num(a[1]); inp.S = Num(a[2]);
                 inp.Window = Box.Of(new P(Num(a[3]), Num(a[4])), new P(Num(a[5]), Num(a[6])));
                 var layers = Strs(a[7]);
                 var ignores = Strs(a[8]);
-                var nmrts = Strs(a[9]);
+                var openingLayers = Strs(a[9]);
                 inp.FirstOpeningId = (int)Num(a[10]);
                 inp.Layers.AddRange(layers);
                 var t0 = DateTime.Now;
-                Reader.Read(inp, layers, ignores, nmrts);
+                Reader.Read(inp, layers, ignores, openingLayers);
                 var readMs = (DateTime.Now - t0).TotalMilliseconds;
                 var res = Engine.Run(inp);
                 res.Timings.Insert(0, new KeyValuePair<string, double>("reading the drawing", readMs));
@@ -102,7 +102,7 @@ namespace QuadaTra.Geo.Acad
             catch (System.Exception e) { return new ResultBuffer(Tx("ERROR"), Tx(e.GetType().Name + ": " + e.Message)); }
         }
 
-        /// <summary>SOLRITRA-NET-PLASA s qer x1 y1 x2 y2 kind0 kind1 kind2 kind3 edges</summary>
+        /// <summary>SOLRITRA-NET-PLASA s maxWidth x1 y1 x2 y2 kind0 kind1 kind2 kind3 edges</summary>
         [LispFunction("SOLRITRA-NET-PLASA")]
         public ResultBuffer PlasaFn(ResultBuffer args)
         {
@@ -110,7 +110,7 @@ namespace QuadaTra.Geo.Acad
             {
                 var a = Parse(args);
                 if (a.Count < 11) return new ResultBuffer(Tx("ERROR"), Tx("SOLRITRA-NET-PLASA needs 11 arguments"));
-                double s = Num(a[0]); double qer = Num(a[1]);
+                double s = Num(a[0]); double maxWidth = Num(a[1]);
                 var win = Box.Of(new P(Num(a[2]), Num(a[3])), new P(Num(a[4]), Num(a[5])));
                 // the 4 kind lists, in precedence order (first list wins on duplicate names)
                 var names = new List<string>();
@@ -126,7 +126,7 @@ namespace QuadaTra.Geo.Acad
                 var readMs = (DateTime.Now - t0).TotalMilliseconds;
                 var pinp = new PlasaInput
                 {
-                    S = s, Qer = qer, Window = win,
+                    S = s, MaxWidth = maxWidth, Window = win,
                     Segs = inp.Segs, Shapes = inp.SourceShapes,
                     LayerKind = kinds,
                     BlocksRead = inp.BlocksRead
@@ -186,11 +186,10 @@ namespace QuadaTra.Geo.Acad
             if (rb == null) return cur;
             foreach (TypedValue tv in rb)
             {
-                short tc = tv.TypeCode;
-                switch (tc)
+                switch (tv.TypeCode)
                 {
-                    case 5016: stk.Push(cur); cur = new List<object>(); break;
-                    case 5017: case 5018:
+                    case LBEG: stk.Push(cur); cur = new List<object>(); break;
+                    case LEND: case 5018:
                         {
                             var done = cur;
                             cur = stk.Count > 0 ? stk.Pop() : new List<object>();

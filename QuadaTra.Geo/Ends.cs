@@ -8,7 +8,7 @@ namespace QuadaTra.Geo;
 public class Ends
 {
     readonly List<Seg> segs; readonly Grid segGrid;
-    readonly List<Column> cols; readonly List<Band> bands; readonly double qer, s;
+    readonly List<Column> cols; readonly List<Band> bands; readonly double maxWidth, s;
     public int Extended, Merged, Closed;
 
     const int NONE = 0, SEG = 1, COL = 2, BAND = 3;
@@ -17,8 +17,8 @@ public class Ends
     Dictionary<Band, List<List<P>>> polys;
     void Renew(Band b) { boxes[b] = b.BoxOf(); polys[b] = b.Polys(); }
 
-    public Ends(List<Seg> segs, Grid segGrid, List<Column> cols, List<Band> bands, double qer, double s)
-    { this.segs = segs; this.segGrid = segGrid; this.cols = cols; this.bands = bands; this.qer = qer; this.s = s; }
+    public Ends(List<Seg> segs, Grid segGrid, List<Column> cols, List<Band> bands, double maxWidth, double s)
+    { this.segs = segs; this.segGrid = segGrid; this.cols = cols; this.bands = bands; this.maxWidth = maxWidth; this.s = s; }
 
     public void Run()
     {
@@ -47,8 +47,7 @@ public class Ends
         else
         {
             double ta = (lo - np) / dn, tb = (hi - np) / dn;
-            var ta2 = System.Math.Min(ta, tb); var tb2 = System.Math.Max(ta, tb);
-            t0 = System.Math.Max(t0, ta2); t1 = System.Math.Min(t1, tb2);
+            t0 = System.Math.Max(t0, System.Math.Min(ta, tb)); t1 = System.Math.Min(t1, System.Math.Max(ta, tb));
             if (t1 <= t0) { f0 = f1 = 0; return false; }
         }
         double a = fp + (fq - fp) * t0, b2 = fp + (fq - fp) * t1;
@@ -105,11 +104,11 @@ public class Ends
         double e = dir * ext, off = b.OffI(e), offj = b.OffJ(e);
         double lo = System.Math.Min(off, offj), hi = System.Math.Max(off, offj), w = hi - lo;
         if (w <= 0) return false;
-        double step = System.Math.Min(2 * s, 0.1 * w), pad = 1.05 * qer + 200 * s;
+        double step = System.Math.Min(2 * s, 0.1 * w), pad = 1.05 * maxWidth + 200 * s;
         double mid = 0.5 * (lo + hi);
-        double burP = System.Linq.Enumerable.Max(b.SidesI.Select(i => System.Math.Max(F(b,segs[i].A,dir),F(b,segs[i].B,dir))));
-        double burJ = System.Linq.Enumerable.Max(b.SidesJ.Select(i => System.Math.Max(F(b,segs[i].A,dir),F(b,segs[i].B,dir))));
-        var bur = System.Math.Max(burP, burJ);
+        double reachI = System.Linq.Enumerable.Max(b.SidesI.Select(i => System.Math.Max(F(b,segs[i].A,dir),F(b,segs[i].B,dir))));
+        double reachJ = System.Linq.Enumerable.Max(b.SidesJ.Select(i => System.Math.Max(F(b,segs[i].A,dir),F(b,segs[i].B,dir))));
+        var reach = System.Math.Max(reachI, reachJ);
         var scan = Box.Of(b.At(e, lo), b.At(e, hi)); scan = scan.Add(b.At(dir * (ext + pad), lo)); scan = scan.Add(b.At(dir * (ext + pad), hi));
         double best = double.PositiveInfinity; int blocker = NONE; Band mBand = null;
         double mV1 = 0, mV2 = 0;
@@ -195,10 +194,10 @@ public class Ends
             Renew(b);
             return true;
         }
-        bool overflow = bur > ext + step;
+        bool overflow = reach > ext + step;
         double pad2 = overflow ? pad : 200 * s;
         if (best - ext > pad2) return false;
-        if (overflow && best > bur + 2 * step + 2 * s) return false;
+        if (overflow && best > reach + 2 * step + 2 * s) return false;
         double gi = double.PositiveInfinity, gj = double.PositiveInfinity;
         foreach (var pq in cuts)
         {
@@ -217,8 +216,8 @@ public class Ends
             bool contI = polysToCheck.Any(pl => G.PointInPoly(aheadI, pl));
             bool contJ = polysToCheck.Any(pl => G.PointInPoly(aheadJ, pl));
 
-            eiV = contI ? ext : System.Math.Min(eiV, System.Math.Max(ext, burP + 2*s));
-            ejV = contJ ? ext : System.Math.Min(ejV, System.Math.Max(ext, burJ + 2*s));
+            eiV = contI ? ext : System.Math.Min(eiV, System.Math.Max(ext, reachI + 2*s));
+            ejV = contJ ? ext : System.Math.Min(ejV, System.Math.Max(ext, reachJ + 2*s));
         }
         if (System.Math.Max(eiV, ejV) <= ext + step * 0.5) return false;
         if (dir > 0) { b.TI1 = System.Math.Max(b.TI1, eiV); b.TJ1 = System.Math.Max(b.TJ1, ejV); }

@@ -100,10 +100,10 @@ public static class Columns
                 for (int axI = 0; axI < axes.Length; axI++)
                 {
                     var ax = axes[axI];
-                    bool onSrc = false;
+                    bool aligned = false;
                     for (int k = 0; k < 4; k++)
-                        if (G.DirDiff((c2.Pts[(k + 1) % 4] - c2.Pts[k]).Angle, ax.Angle) < DirTol) onSrc = true;
-                    if (!onSrc) continue;
+                        if (G.DirDiff((c2.Pts[(k + 1) % 4] - c2.Pts[k]).Angle, ax.Angle) < DirTol) aligned = true;
+                    if (!aligned) continue;
                     var nrm = ax.Left;
                     double v1 = c1.Pts.Min(p => p.Dot(ax)), v2 = c1.Pts.Max(p => p.Dot(ax));
                     double n1 = c1.Pts.Min(p => p.Dot(nrm)), n2 = c1.Pts.Max(p => p.Dot(nrm));

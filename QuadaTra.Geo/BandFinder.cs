@@ -8,29 +8,29 @@ namespace QuadaTra.Geo
 	{
 		private readonly List<Seg> segs;
 		private readonly Grid grid;
-		private readonly double qer;
+		private readonly double maxWidth;
 		private readonly double s;
-		private readonly double D;       // max ray length (~Qer)
+		private readonly double D;       // max ray length (~MaxWidth)
 		private readonly double maxAng;  // parallel tolerance (8 deg)
 		private readonly double minW;
 		private readonly double maxW;
 		private readonly double minLen;
 
-		public BandFinder(List<Seg> segs, Grid grid, double qer, double s)
+		public BandFinder(List<Seg> segs, Grid grid, double maxWidth, double s)
 		{
-			this.segs = segs; this.grid = grid; this.qer = qer; this.s = s;
-			D = 1.05 * qer + 5 * s;
+			this.segs = segs; this.grid = grid; this.maxWidth = maxWidth; this.s = s;
+			D = 1.05 * maxWidth + 5 * s;
 			maxAng = 0.13962634015954636;   // 8 deg
 			minW = 10 * s;
-			maxW = 1.05 * qer;
-			minLen = Math.Max(10 * s, 0.1 * qer);
+			maxW = 1.05 * maxWidth;
+			minLen = Math.Max(10 * s, 0.1 * maxWidth);
 		}
 
 		// Nearest blocking boundary along a ray (no gap tolerance).
 		private double Cast(P o, P d, int self, List<int> cands, out int hit)
 		{
 			double best = D; hit = -1;
-			double teps = 1e-7 * Math.Max(1, qer);
+			double teps = 1e-7 * Math.Max(1, maxWidth);
 			foreach (int i in cands)
 			{
 				if (i == self) continue;
@@ -344,7 +344,7 @@ namespace QuadaTra.Geo
 		// ---------- greedy settle ----------
 		public List<Band> Settle(List<Band> cands, Func<Band, double> evidence, EngineResult log)
 		{
-			double binW = Math.Max(5 * s, qer / 50);
+			double binW = Math.Max(5 * s, maxWidth / 50);
 			var widthMass = new Dictionary<long, double>();
 			foreach (var b in cands)
 			{

@@ -50,7 +50,7 @@ namespace QuadaTra.Geo {
 			var res = new PlasaResult();
 			var sw = Stopwatch.StartNew();
 			double last = 0;
-			Action<string> mark = now => { double t = sw.Elapsed.TotalMilliseconds; res.Timings.Add(new KeyValuePair<string, double>(now, t - last)); last = t; };
+			Action<string> mark = stage => { double t = sw.Elapsed.TotalMilliseconds; res.Timings.Add(new KeyValuePair<string, double>(stage, t - last)); last = t; };
 			double s = inp.S;
 			if (!(s > 0)) { res.Log.Add("bad units"); return res; }
 			double tolN = 1.0 * s;                 // snap tolerance between piece ends
@@ -111,8 +111,8 @@ namespace QuadaTra.Geo {
 			}
 			mark("columns drawn with lines");
 			// ---------------- 2b) beams drawn with lines: closed into bands by the beam engine, the columns as supports ---------------
-			if (segs[BEAMLINE].Count > 0 && inp.Qer > 0) {
-				var ei = new EngineInput { Mode = Mode.Beam, Qer = inp.Qer, S = s, Window = win };
+			if (segs[BEAMLINE].Count > 0 && inp.MaxWidth > 0) {
+				var ei = new EngineInput { Mode = Mode.Beam, MaxWidth = inp.MaxWidth, S = s, Window = win };
 				foreach (var g in segs[BEAMLINE]) ei.Segs.Add(Copy(g, SOLID));
 				ei.Supports.AddRange(cols);
 				int made = 0;
@@ -169,9 +169,9 @@ namespace QuadaTra.Geo {
 			// ---------------- 4) faces and stray lines ------------
 
 			mark("marks, gaps and leaks");
-			double qerMax = inp.Qer > 0 ? inp.Qer : 600.0 * s;
+			double maxWidth = inp.MaxWidth > 0 ? inp.MaxWidth : 600.0 * s;
 			int spurs, gbr, strays;
-			var arr = Faces(all, s, tolN, win, qerMax, solidAt, out spurs, out gbr, out strays);
+			var arr = Faces(all, s, tolN, win, maxWidth, solidAt, out spurs, out gbr, out strays);
 			mark("faces and stray lines");
 
 			// each X whose ends all lie near the outline of the face it stands in marks that face as an opening
@@ -199,9 +199,7 @@ namespace QuadaTra.Geo {
 					}
 				}
 				for (int i = 0; i < segs2.Count; i++) segs2[i].Id = i;
-				int s2, g2, t2;
-				arr = Faces(segs2, s, tolN, win, qerMax, solidAt, out s2, out g2, out t2);
-				spurs = s2; gbr = g2; strays = t2;
+				arr = Faces(segs2, s, tolN, win, maxWidth, solidAt, out spurs, out gbr, out strays);
 				xo = 0;
 				foreach (var x in xs) {
 					if (mis.Contains(x)) continue;
@@ -225,7 +223,7 @@ namespace QuadaTra.Geo {
 				for (int i = 0; i < arr.Cycles.Count; i++) {
 					var cy = arr.Cycles[i];
 					if (!(cy.Area > 0) || !cy.Box.Contains(DebugPoint.Value) || !G.PointInPoly(DebugPoint.Value, cy.Poly)) continue;
-					res.Log.Add("debug: face " + i + " " + cy.Kind + " area " + cy.Area + " holes " + cy.Holes.Count + " box " + cy.Box.X0 + "," + cy.Box.Y0 + "," + cy.Box.X1 + "," + cy.Box.Y1 + " edges " + String.Join(" ", cy.H.Select(h => (int)arr.Edges[h / 2].Layer)));
+					res.Log.Add("debug: face " + i + " " + cy.Kind + " area " + cy.Area + " holes " + cy.Holes.Count + " box " + cy.Box.X0 + "," + cy.Box.Y0 + "," + cy.Box.X1 + "," + cy.Box.Y1 + " edges " + String.Join(" ", cy.H.Select(h => arr.Edges[h / 2].Layer)));
 				}
 			}
 			res.Stats["nodes"] = arr.Nodes.Count;
@@ -264,7 +262,7 @@ namespace QuadaTra.Geo {
 
 			var usedComps = new HashSet<int>();
 			int id = 0, holed = 0, colHoles = 0, solidHoles = 0;
-			int sliver = 0, outsideN = 0, pocket = 0, perimes = 0;
+			int sliver = 0, outsideN = 0, pocket = 0, bandFaces = 0;
 			double cutLen = 0;
 			for (int i = 0; i < arr.Cycles.Count; i++) {
 				var c = arr.Cycles[i];
@@ -272,7 +270,7 @@ namespace QuadaTra.Geo {
 				if (c.Kind == K.Sliver) sliver++;
 				else if (c.Kind == K.Outside) outsideN++;
 				else if (c.Kind == K.Pocket) pocket++;
-				else if (c.Kind == K.Band) perimes++;
+				else if (c.Kind == K.Band) bandFaces++;
 				if (c.Kind == K.Opening) { res.Openings.Add(PartOf(c.H, arr, s, "OPENING", -1)); continue; }
 				if (c.Kind != K.Free) continue;
 				usedComps.Add(c.Comp);
@@ -307,7 +305,7 @@ namespace QuadaTra.Geo {
 			res.Stats["slivers left out"] = sliver;
 			res.Stats["gap pockets left out"] = pocket;
 			res.Stats["faces outside (window, frame)"] = outsideN;
-			res.Stats["beam bands left out (lines with no band)"] = perimes;
+			res.Stats["beam bands left out (lines with no band)"] = bandFaces;
 			res.Stats["cut length"] = cutLen;
 
 			// outer outlines of the drawing itself
@@ -402,14 +400,14 @@ namespace QuadaTra.Geo {
 			foreach (int i in n) grid.Add(segs[i].Box);
 			var mark = new HashSet<int>();
 			// least angle between the two lines of an X
-			var down = Math.Sin(25 * Math.PI / 180);
+			var minSin = Math.Sin(25 * Math.PI / 180);
 			for (int oi = 0; oi < n.Count; oi++) {
 				if (mark.Contains(n[oi])) continue;
 				var g = segs[n[oi]];
 				foreach (int pi in grid.Query(g.Box)) {
 					if (pi <= oi || mark.Contains(n[pi])) continue;
 					var h = segs[n[pi]];
-					if (Math.Abs(g.U.Cross(h.U)) < down || Math.Max(g.L, h.L) > 2 * Math.Min(g.L, h.L)) continue;
+					if (Math.Abs(g.U.Cross(h.U)) < minSin || Math.Max(g.L, h.L) > 2 * Math.Min(g.L, h.L)) continue;
 					// the crossing lies in the middle of both lines
 					double t0, t1;
 					if (!G.LineLine(g.A, g.U, h.A, h.U, out t0, out t1)) continue;
@@ -497,12 +495,12 @@ namespace QuadaTra.Geo {
 
 		/// <summary>Splits the pieces into an arrangement, prunes it, builds and classifies the faces, then drops
 		/// removable lines that have slab on both sides and builds the faces again.</summary>
-		private static Arr Faces(List<Seg> segs, double s, double tolN, Box win, double qerMax, Func<P, SolidShape> solidAt, out int spurs, out int gbr, out int strays) {
+		private static Arr Faces(List<Seg> segs, double s, double tolN, Box win, double maxWidth, Func<P, SolidShape> solidAt, out int spurs, out int gbr, out int strays) {
 			List<P> nodes; List<Closan.Edge> edges;
 			Closan.Split(segs, s, tolN, out nodes, out edges, true);
 			Closan.Prune(nodes.Count, edges, out spurs, out gbr);
 			var a = Build(nodes, edges, s);
-			Classify(a, s, win, qerMax, solidAt);
+			Classify(a, s, win, maxWidth, solidAt);
 			strays = 0;
 			for (int i = 0; i < edges.Count; i++) {
 				var e = edges[i];
@@ -521,7 +519,7 @@ namespace QuadaTra.Geo {
 				spurs += sp2;
 				gbr += gb2;
 				a = Build(nodes, edges, s);
-				Classify(a, s, win, qerMax, solidAt);
+				Classify(a, s, win, maxWidth, solidAt);
 			}
 			return a;
 		}
@@ -593,25 +591,25 @@ namespace QuadaTra.Geo {
 			}
 			foreach (var c in a.Cycles) c.Comp = find(Closan.From(edges, c.H[0]));
 
-			var moi = Enumerable.Range(0, a.Cycles.Count).Where(i => a.Cycles[i].Area > 0).ToList();
+			var faceIdx = Enumerable.Range(0, a.Cycles.Count).Where(i => a.Cycles[i].Area > 0).ToList();
 			double cell = 1;
-			if (moi.Count > 0) {
-				var b = a.Cycles[moi[0]].Box;
-				foreach (int i in moi) b = b.Union(a.Cycles[i].Box);
+			if (faceIdx.Count > 0) {
+				var b = a.Cycles[faceIdx[0]].Box;
+				foreach (int i in faceIdx) b = b.Union(a.Cycles[i].Box);
 				cell = Math.Max(Math.Max(b.W, b.H) / 100.0, 1e-9);
 			}
 			var grid = new Grid(cell);
-			foreach (int i in moi) grid.Add(a.Cycles[i].Box);
+			foreach (int i in faceIdx) grid.Add(a.Cycles[i].Box);
 			for (int i = 0; i < a.Cycles.Count; i++) {
 				var c = a.Cycles[i];
 				if (c.Area >= 0) continue;
 				P p = nodes[Closan.From(edges, c.H[0])];
 				int best = -1;
 				foreach (int k in grid.Query(new Box(p.X, p.Y, p.X, p.Y))) {
-					var h = a.Cycles[moi[k]];
+					var h = a.Cycles[faceIdx[k]];
 					if (h.Comp == c.Comp || h.Area <= -c.Area) continue;
 					if (best < 0 || h.Area < a.Cycles[best].Area)
-						if (G.PointInPoly(p, h.Poly)) best = moi[k];
+						if (G.PointInPoly(p, h.Poly)) best = faceIdx[k];
 				}
 				c.Face = best;
 				if (best >= 0) a.Cycles[best].Holes.Add(i);
@@ -648,7 +646,7 @@ namespace QuadaTra.Geo {
 		/// <summary>Gives every face its state: inside a solid, too thin or small (sliver), outside the window or a
 		/// frame round it, a pocket closed by seals between solids, loose (drawn only with plain lines), a beam band
 		/// drawn with lines, or free slab.</summary>
-		private static void Classify(Arr a, double s, Box win, double qerMax, Func<P, SolidShape> solidAt) {
+		private static void Classify(Arr a, double s, Box win, double maxWidth, Func<P, SolidShape> solidAt) {
 			var probe = win.Grow(10 * s);
 			foreach (var c in a.Cycles) {
 				if (c.Area <= 0) continue;
@@ -684,7 +682,7 @@ namespace QuadaTra.Geo {
 				if (bridge > 0 && (bridge >= 0.25 * (c.Per + holeLen) || hard <= 100000 * s * s)) { c.Kind = K.Pocket; continue; }
 				if (other >= 0.99 * c.Per) { c.Kind = K.Loose; continue; }
 				// long narrow face drawn mostly with beam or plain lines
-				if (lines >= 0.6 * c.Per && 2.0 * hard / boundary <= qerMax && c.Per * c.Per / hard >= 21) c.Kind = K.Band;
+				if (lines >= 0.6 * c.Per && 2.0 * hard / boundary <= maxWidth && c.Per * c.Per / hard >= 21) c.Kind = K.Band;
 			}
 		}
 
@@ -742,7 +740,7 @@ namespace QuadaTra.Geo {
 				var lo = span.Select(v => v[0] + margin(v)).ToList();
 				var hi = span.Select(v => v[1] - margin(v)).ToList();
 				var cutAt = new double[holes.Count]; var fix = new bool[holes.Count];
-				int onto = 0;
+				int cutLines = 0;
 				foreach (int i in Enumerable.Range(0, holes.Count).OrderBy(n => hi[n]).ThenBy(n => lo[n])) {
 					if (fix[i]) continue;
 					double top = hi[i], bottom = lo[i];
@@ -750,7 +748,7 @@ namespace QuadaTra.Geo {
 					foreach (int j in grp) bottom = Math.Max(bottom, lo[j]);
 					double mid = 0.5 * (bottom + top);
 					foreach (int j in grp) { fix[j] = true; cutAt[j] = mid; }
-					onto++;
+					cutLines++;
 				}
 				var alone = new bool[holes.Count];
 				for (int i = 0; i < holes.Count; i++) alone[i] = cutAt.Count(v => v == cutAt[i]) == 1;
@@ -769,13 +767,13 @@ namespace QuadaTra.Geo {
 					var rs = Rays(h, cutAt[i], level, segs, cuts, far, tolN);
 					if (rs == null) {
 						rs = Rays(h, 0.5 * (span[i][0] + span[i][1]), level, segs, cuts, far, tolN);
-						onto++;
+						cutLines++;
 					}
 					if (rs == null) { ok = false; break; }
 					cuts.AddRange(rs); reach += rs.Sum(g => g.L);
 				}
 				if (!ok) continue;
-				if (onto < bestC || onto == bestC && reach < bestCut) { bestIn = cuts; bestCut = reach; bestC = onto; }
+				if (cutLines < bestC || cutLines == bestC && reach < bestCut) { bestIn = cuts; bestCut = reach; bestC = cutLines; }
 			}
 			if (bestIn == null) return null;
 			cutLen = bestCut;

@@ -16,15 +16,15 @@ namespace QuadaTra.Geo
             var res = new EngineResult();
             var sw = Stopwatch.StartNew();
             double last = 0;
-            Action<string> mark = now => { double t = sw.Elapsed.TotalMilliseconds; res.Timings.Add(new KeyValuePair<string, double>(now, t - last)); last = t; };
-            double s = inp.S, qer = inp.Qer;
+            Action<string> mark = stage => { double t = sw.Elapsed.TotalMilliseconds; res.Timings.Add(new KeyValuePair<string, double>(stage, t - last)); last = t; };
+            double s = inp.S, maxWidth = inp.MaxWidth;
             if (!(s > 0)) { res.Log.Add("bad units"); return res; }
-            res.Log.Add("mode " + inp.Mode + ", widest element " + qer + ", scale " + s);
+            res.Log.Add("mode " + inp.Mode + ", widest element " + maxWidth + ", scale " + s);
 
             // ---------------- 1) the source lines, cleaned, and their grid ----------------
             int merged;
             var segs = Clean.Run(inp.Segs, inp.Window, s, out merged);
-            var grid = new Grid(Math.Max(Math.Max(500 * s, qer), Closan.CellOf(segs.Select(g => g.A).Concat(segs.Select(g => g.B)).ToList())));
+            var grid = new Grid(Math.Max(Math.Max(500 * s, maxWidth), Closan.CellOf(segs.Select(g => g.A).Concat(segs.Select(g => g.B)).ToList())));
             foreach (var g in segs) grid.Add(g.Box);
             res.Stats["source pieces"] = inp.Segs.Count;
             res.Stats["clean pieces"] = segs.Count;
@@ -43,7 +43,7 @@ namespace QuadaTra.Geo
             // a line of a column's own outline is no band side
             var onCol = new bool[segs.Count];
             for (int i = 0; i < segs.Count; i++) onCol[i] = cols.Any(c => Along(segs[i], c.Pts, s));
-            var finder = new BandFinder(segs, grid, qer, s);
+            var finder = new BandFinder(segs, grid, maxWidth, s);
             var cands = finder.Candidates(i => !onCol[i]);
             var bands = finder.Settle(cands, b => 1.0, res);
             int caps = finder.MarkCaps(bands);
@@ -53,7 +53,7 @@ namespace QuadaTra.Geo
             mark("bands");
 
             // ---------------- 4) the ends extended ----------------
-            var ends = new Ends(segs, grid, cols, bands, qer, s);
+            var ends = new Ends(segs, grid, cols, bands, maxWidth, s);
             ends.Run();
             res.Stats["ends extended"] = ends.Extended;
             res.Stats["ends closed"] = ends.Closed;
@@ -69,7 +69,7 @@ namespace QuadaTra.Geo
             mark("cutting");
 
             // ---------------- 6) joined across the openings ----------------
-            var oj = new OpeningJoin(pieces, cols, joints, inp.Openings, qer, s, inp.FirstOpeningId);
+            var oj = new OpeningJoin(pieces, cols, joints, inp.Openings, maxWidth, s, inp.FirstOpeningId);
             oj.Run();
             res.Stats["openings joined"] = oj.Joined;
             res.Stats["openings joined (wide)"] = oj.Wide;

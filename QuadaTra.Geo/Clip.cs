@@ -23,13 +23,13 @@ namespace QuadaTra.Geo
                 double da = ab.Cross(pa - a);
                 double db = ab.Cross(pb - a);
                 bool cur = da >= 0;
-                bool prv = db >= 0;
+                bool next = db >= 0;
                 if (cur)
                 {
                     outp.Add(pa);
                 }
 
-                if (cur != prv)
+                if (cur != next)
                 {
                     double t = da / (da - db);
                     outp.Add(pa + (pb - pa) * t);

@@ -144,8 +144,7 @@ namespace QuadaTra.Geo
                     cross /= cnt;
                     P a = p0 + u * lo + u.Left * cross;
                     P b = p0 + u * hi + u.Left * cross;
-                    Seg s = Seg.Line(a, b, layer, iv[i].Item3.Handle);
-                    outS.Add(s);
+                    outS.Add(Seg.Line(a, b, layer, iv[i].Item3.Handle));
                     merged += cnt - 1;
                 }
                 i = j;

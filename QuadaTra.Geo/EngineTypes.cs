@@ -40,7 +40,7 @@ namespace QuadaTra.Geo
         public List<Seg> SupportAll = new List<Seg>();
         public List<OpeningItem> Openings = new List<OpeningItem>();
         public Mode Mode;
-        public double Qer;
+        public double MaxWidth;
         public Box Window;
         public List<string> Layers = new List<string>();
         public int BlocksRead;

@@ -116,7 +116,7 @@ namespace QuadaTra.Geo
         }
     }
 
-    /// \brief ==== Role 3 : cutting against other columns and all joints ====
+    /// \brief Cutting against other columns and all joints.
     public static class Cutting
     {
         public static List<Piece> Resolve(List<Piece> pieces, double s, out int cut)
@@ -147,7 +147,7 @@ namespace QuadaTra.Geo
                         Box kb = Box.Of(kp);
                         foreach (List<P> cp in cur)
                         {
-                            if (!Box.Of(cp).Hits(kb) || Clip.OverlapArea(G.IsConvex(cp, 1e-9) ? cp : Box2(cp), kp) <= areaTol) { round.Add(cp); continue; }
+                            if (!Box.Of(cp).Hits(kb) || Clip.OverlapArea(G.IsConvex(cp, 1e-9) ? cp : BoxRing(cp), kp) <= areaTol) { round.Add(cp); continue; }
                             List<List<P>> pieces2 = G.IsConvex(cp, 1e-9 * s)
                                 ? new List<List<P>> { cp }
                                 : Clip.ConvexParts(cp, 1e-6 * s);
@@ -202,7 +202,7 @@ namespace QuadaTra.Geo
             }
         }
 
-        static List<P> Box2(List<P> f)
+        static List<P> BoxRing(List<P> f)
         {
             Box b = Box.Of(f);
             return new List<P> { new P(b.X0, b.Y0), new P(b.X1, b.Y0), new P(b.X1, b.Y1), new P(b.X0, b.Y1) };
@@ -262,15 +262,14 @@ namespace QuadaTra.Geo
             return pieces;
         }
 
-        /// \brief Role 3 for a curved band: remove the angular spans covered by nearby columns.
+        /// \brief Cutting for a curved band: remove the angular spans covered by nearby columns.
         static List<Piece> CutCurved(Band b, List<Column> cols, double s, ref int cuts)
         {
             double r0 = double.MaxValue, r1 = 0;
             for (int k = 0; k <= 8; k++)
             {
                 double th = b.TH0 + b.SW * k / 8.0;
-                P pj = b.PJ(th);
-                double rj = pj.Dist(b.C);
+                double rj = b.PJ(th).Dist(b.C);
                 r0 = Math.Min(r0, Math.Min(b.RI, rj));
                 r1 = Math.Max(r1, Math.Max(b.RI, rj));
             }

@@ -9,14 +9,14 @@ namespace QuadaTra.Geo.Acad {
         /// <summary>Reads the window of the current space into the engine input. Entities on <paramref name="layers"/>
         /// become Segs (and closed Shapes) with their layer's index in that list; entities on the
         /// <paramref name="ignores"/> layers are not read as edges but hold the elements up: the supports; entities on
-        /// the <paramref name="nmrts"/> layers (the opening numbers and marks), and those that carry an opening id, are
+        /// the <paramref name="openingLayers"/> layers (the opening numbers and marks), and those that carry an opening id, are
         /// the opening markers. Layers that are off or frozen are skipped; blocks are read through their parts.</summary>
-        public static void Read(EngineInput inp, List<string> layers, List<string> ignores, List<string> nmrts) {
+        public static void Read(EngineInput inp, List<string> layers, List<string> ignores, List<string> openingLayers) {
             relevantCache.Clear();   // its answers hold for the layer sets of one call only
             var srcIdx = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
             for (int i = 0; i < layers.Count; i++) if (!srcIdx.ContainsKey(layers[i])) srcIdx[layers[i]] = i;
             var supSet = new HashSet<string>(ignores.Where(l => !srcIdx.ContainsKey(l)), StringComparer.OrdinalIgnoreCase);
-            var opn = new HashSet<string>(nmrts, StringComparer.OrdinalIgnoreCase);
+            var opn = new HashSet<string>(openingLayers, StringComparer.OrdinalIgnoreCase);
             double tol = 0.5 * inp.S;
             Box win = inp.Window;
             Database db = HostApplicationServices.WorkingDatabase;

@@ -67,9 +67,9 @@ namespace QuadaTra.Geo
             var joins = new List<Seg>(segs);
             for (int round = 0; round < 3; round++)
             {
-                int th, ji, ja, jd;
-                var extra = Connect(nodes, edges, s, tol, 1000 * s, out th, out ji, out ja, out jd);
-                cIn += th; cCorner += ji; cRay += ja; cSide += jd;
+                int nIn, nCorner, nRay, nSide;
+                var extra = Connect(nodes, edges, s, tol, 1000 * s, out nIn, out nCorner, out nRay, out nSide);
+                cIn += nIn; cCorner += nCorner; cRay += nRay; cSide += nSide;
                 if (extra.Count == 0) break;
                 joins.AddRange(extra);
                 res.Outlines.Clear();
@@ -137,8 +137,7 @@ namespace QuadaTra.Geo
                 if (e.Arc) continue;
                 if (e.Used) continue;          // an outline already settled; only an edge its own outline did not close is open
                 var far = nodes[e.N0 == n ? e.N1 : e.N0];
-                var b = nodes[n] - far;
-                var u = b.Unit;
+                var u = (nodes[n] - far).Unit;
                 if (u.Len < 0.5) continue;     // a piece with no length has no direction
                 ends.Add(new End { Seg = first[n], E = nodes[n], U = u, AtB = false });
             }
@@ -152,8 +151,7 @@ namespace QuadaTra.Geo
             for (int k = 0; k < edges.Count; k++)
             {
                 var e = edges[k];
-                var bx0 = EdgeBox(e, nodes);
-                var bx = bx0.Grow(tolN);
+                var bx = EdgeBox(e, nodes).Grow(tolN);
                 if (e.Used) { used.Add(bx); usedIds.Add(k); }
                 else { open.Add(bx); openIds.Add(k); }
             }
@@ -230,8 +228,7 @@ namespace QuadaTra.Geo
                 // How far it can look at all, and the first open piece it comes to.
                 double pRay = max + tolN;
                 var pBest = h.E;
-                var rb = Box.Of(h.E, h.E + h.U * max);
-                var pBox = rb.Grow(tolN);
+                var pBox = Box.Of(h.E, h.E + h.U * max).Grow(tolN);
                 foreach (int jo in open.Query(pBox))
                 {
                     int j = openIds[jo];
@@ -666,8 +663,7 @@ namespace QuadaTra.Geo
         {
             if (e.Arc)
             {
-                double m = e.A0 + .5 * e.Sw;
-                return e.C + P.Polar(m, e.R);
+                return e.C + P.Polar(e.A0 + .5 * e.Sw, e.R);
             }
             return (nodes[e.N0] + nodes[e.N1]) * .5;
         }

@@ -92,9 +92,9 @@ namespace QuadaTra.Geo.Acad {
             bool thisOpen = parentOpen || opn.Contains(br.Layer);
             foreach (DBObject o in e) {
                 if (!(o is Entity ent)) { o.Dispose(); continue; }
-                bool sub2 = opn.Contains(ent.Layer) || (thisOpen && ent.Layer == "0");
-                if (ent is BlockReference br2) BlockParts(br2, opn, sub2, boxes, depth + 1);
-                else if (sub2 && !(ent is Dimension) && !(ent is Hatch) && !(ent is DBText) && !(ent is MText) && !(ent is AttributeDefinition) && BoxOf(ent, out Box b)) boxes.Add(b);
+                bool partOpen = opn.Contains(ent.Layer) || (thisOpen && ent.Layer == "0");
+                if (ent is BlockReference br2) BlockParts(br2, opn, partOpen, boxes, depth + 1);
+                else if (partOpen && !(ent is Dimension) && !(ent is Hatch) && !(ent is DBText) && !(ent is MText) && !(ent is AttributeDefinition) && BoxOf(ent, out Box b)) boxes.Add(b);
                 ent.Dispose();
             }
         }
@@ -111,7 +111,7 @@ namespace QuadaTra.Geo.Acad {
             try {
                 double len = c.GetDistanceAtParameter(c.EndParam);
                 int n = (int)Math.Min(512, Math.Max(8, Math.Ceiling(len / Math.Max(tol * 40, 1e-9))));
-                for (int i = 0; i <= n; i++) pts.Add(P2(c.GetPointAtDist(Math.Min(len, len * i / (double)n))));
+                for (int i = 0; i <= n; i++) pts.Add(P2(c.GetPointAtDist(Math.Min(len, len * i / n))));
             } catch { }
             return pts;
         }

@@ -88,16 +88,14 @@ namespace QuadaTra.Geo
         public P PointAt(double t)
         {
             if (!IsArc) return A + U * t;
-            double ang = A0 + t / R;
-            return At(ang);
+            return At(A0 + t / R);
         }
 
         /// <summary>Normal at arc length t (left of a line, outward from the center of an arc)</summary>
         public P NormalAt(double t)
         {
             if (!IsArc) return U.Left;
-            var q = PointAt(t);
-            return (q - C).Unit;
+            return (PointAt(t) - C).Unit;
         }
 
         public override string ToString() => IsArc

@@ -17,7 +17,7 @@ namespace QuadaTra.Geo
         private readonly List<Column> cols;
         private readonly List<Joint> joints;
         private readonly List<OpeningItem> items;
-        private readonly double qer, s;
+        private readonly double maxWidth, s;
         private int nextId;
         public int Joined, Wide, Touched;
         private bool touch;
@@ -34,10 +34,10 @@ namespace QuadaTra.Geo
         private void D(string m) { if (dbg) DebugLog.Add(m); }
 
         public OpeningJoin(List<Piece> pieces, List<Column> cols, List<Joint> joints, List<OpeningItem> items,
-            double qer, double s, int firstId)
+            double maxWidth, double s, int firstId)
         {
             this.pieces = pieces; this.cols = cols; this.joints = joints; this.items = items;
-            this.qer = qer; this.s = s; nextId = Math.Max(1, firstId);
+            this.maxWidth = maxWidth; this.s = s; nextId = Math.Max(1, firstId);
         }
 
         class Group
@@ -152,7 +152,7 @@ namespace QuadaTra.Geo
         private bool JoinOne(Group g, bool wide)
         {
             cur = g;
-            double near = qer + (wide ? 300 : 60) * s;
+            double near = maxWidth + (wide ? 300 : 60) * s;
             Box nb = g.Box.Grow(touch ? 5000 * s : near);
             dbg = DebugBox != null && g.Box.Hits(DebugBox.Value);
             if (dbg) D($"group {g.Box.X0:0.###},{g.Box.Y0:0.###} - {g.Box.X1:0.###},{g.Box.Y1:0.###} items {g.Items.Count} wide {wide}");
@@ -298,7 +298,7 @@ namespace QuadaTra.Geo
             double gap0, double gap1, double n0, double n1, double ro0, double ro1, double rn0, double rn1, bool wide)
         {
             string tag = $"a {a.Box.Center} b {(b != null ? b.Box.Center.ToString() : "-")} col {(c != null ? c.Box.Center.ToString() : "-")} gap {gap0:0.###}-{gap1:0.###}";
-            if (n1 - n0 <= 10 * s || n1 - n0 > 1.05 * qer) { D($"  width {tag}"); return; }
+            if (n1 - n0 <= 10 * s || n1 - n0 > 1.05 * maxWidth) { D($"  width {tag}"); return; }
             double gapUse0 = gap0, gapUse1 = gap1;
             bool covered = ro0 <= gap0 + 62 * s && ro1 >= gap1 - 62 * s;
             if (touch)
@@ -413,7 +413,7 @@ namespace QuadaTra.Geo
         private bool JoinCurved(Group g, bool wide)
         {
             double near = (wide ? 300 : 60) * s;
-            Box nb = g.Box.Grow(near + qer);
+            Box nb = g.Box.Grow(near + maxWidth);
             var near2 = pieces.Where(p => !p.Dead && p.Curved && p.Box.Hits(nb)).ToList();
             if (near2.Count < 2) return false;
             var gbox = new P[] { new P(g.Box.X0, g.Box.Y0), new P(g.Box.X1, g.Box.Y0), new P(g.Box.X1, g.Box.Y1), new P(g.Box.X0, g.Box.Y1), g.Box.Center };
