@@ -405,10 +405,10 @@ namespace SyteNex
             // Two slabs: the one with the larger plan area cuts
             if (a.Kind == JoinKind.Slab && b.Kind == JoinKind.Slab)
             {
-                double lb = a.PlanArea - b.PlanArea;
-                if (Math.Abs(lb) > 1E-6)
+                double areaDiff = a.PlanArea - b.PlanArea;
+                if (Math.Abs(areaDiff) > 1E-6)
                 {
-                    return lb > 0 ? a : b;
+                    return areaDiff > 0 ? a : b;
                 }
             }
             // Otherwise the larger volume cuts

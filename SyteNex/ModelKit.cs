@@ -152,11 +152,11 @@ internal static class ModelKit{
 // maps model XYZ (Revit ft) into plan millimetres relative to the origin;
 // z in mm is shifted down by ZOffMm.
 internal sealed class FaceFrame{public double Ox,Oy,Oz,ZOffMm;
-    public double X(XYZ p){return (p.X-Ox)*304.8;}
-    public double Y(XYZ p){return (p.Y-Oy)*304.8;}
-    public double Z(double z){return (z-Oz)*304.8-ZOffMm;}
+    public double X(XYZ p){return (p.X-Ox)*RevitKit.FeetToMm;}
+    public double Y(XYZ p){return (p.Y-Oy)*RevitKit.FeetToMm;}
+    public double Z(double z){return (z-Oz)*RevitKit.FeetToMm-ZOffMm;}
     public XYZ Point(double xMm,double yMm,double zFeet){
-        return new XYZ(Ox+xMm/304.8,Oy+yMm/304.8,zFeet);}}
+        return new XYZ(Ox+xMm/RevitKit.FeetToMm,Oy+yMm/RevitKit.FeetToMm,zFeet);}}
 // one drawable piece: the element with its faces and sides.
 internal sealed class ModelPiece{
     public Element El;public JoinKind Kind;

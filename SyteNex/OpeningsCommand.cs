@@ -6,7 +6,6 @@ using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
-using UiStructuralType = Autodesk.Revit.DB.Structure.StructuralType;
 using WinForms = System.Windows.Forms;
 
 namespace SyteNex
@@ -344,7 +343,7 @@ namespace SyteNex
                     }
 
                     string why = null;
-                    FamilyInstance made1 = null;
+                    FamilyInstance placed = null;
                     QuietWarnings q = new QuietWarnings(true, false);
                     using (Transaction t = new Transaction(doc, "QUADATRA " + (h.Door ? "door " : "window ") + sym.Name))
                     {
@@ -354,11 +353,11 @@ namespace SyteNex
                             q.On(t);
                             if (!sym.IsActive) sym.Activate();
                             doc.Delete(h.Id);
-                            made1 = doc.Create.NewFamilyInstance(h.Mid, sym, h.Wall, h.Level, UiStructuralType.NonStructural);
-                            if (made1 == null) throw new InvalidOperationException("Revit placed nothing");
-                            Parameter p = made1.get_Parameter(BuiltInParameter.INSTANCE_SILL_HEIGHT_PARAM);
+                            placed = doc.Create.NewFamilyInstance(h.Mid, sym, h.Wall, h.Level, StructuralType.NonStructural);
+                            if (placed == null) throw new InvalidOperationException("Revit placed nothing");
+                            Parameter p = placed.get_Parameter(BuiltInParameter.INSTANCE_SILL_HEIGHT_PARAM);
                             if (p != null && !p.IsReadOnly && p.StorageType == StorageType.Double) p.Set(h.Sill);
-                            if (h.Stamp != null) PlanStore.Stamp(made1, h.Stamp.Key, h.Stamp.Ids, h.Stamp.Prints);
+                            if (h.Stamp != null) PlanStore.Stamp(placed, h.Stamp.Key, h.Stamp.Ids, h.Stamp.Prints);
                             doc.Regenerate();
                             if (t.Commit() != TransactionStatus.Committed)
                                 why = q.Errors.Count > 0 ? "Revit: " + string.Join("; ", q.Errors) : "Revit did not accept it";

@@ -49,7 +49,7 @@ namespace SyteNex
             }
             return double.NaN;
         }
-        private static bool Near(double feet, double mm) => !double.IsNaN(feet) && Math.Abs(feet * 304.8 - mm) < 0.5;
+        private static bool Near(double feet, double mm) => !double.IsNaN(feet) && Math.Abs(feet * RevitKit.FeetToMm - mm) < 0.5;
 
         private static bool Plain(HostObjAttributes t, double thickMm)
         {
@@ -57,7 +57,7 @@ namespace SyteNex
             {
                 CompoundStructure cs = t.GetCompoundStructure();
                 if (cs == null) return false;
-                return Math.Abs(cs.GetWidth() * 304.8 - thickMm) < 0.5
+                return Math.Abs(cs.GetWidth() * RevitKit.FeetToMm - thickMm) < 0.5
                     && (cs.LayerCount == 1 || cs.GetLayers().All(l => l.Function == MaterialFunctionAssignment.Structure));
             }
             catch { return false; }

@@ -333,7 +333,7 @@ internal sealed class JoinOrder
     public bool SlabCutsBeam = true, FixOld = true;
     public bool ColumnFull;
     public bool LineUpFaces = true;
-    public double LineUpMm = 10;
+    public double LineUpMm = LineUp.DefaultMm;
 
     /// <summary>The rank of a kind: the higher one cuts the lower.</summary>
     public int Rank(JoinKind k)
@@ -345,8 +345,7 @@ internal sealed class JoinOrder
             case JoinKind.Masonry: return 10;
             case JoinKind.Slab: case JoinKind.Beam: case JoinKind.Column: case JoinKind.ConcreteWall:
                 JoinKind key = k == JoinKind.ConcreteWall ? JoinKind.Column : k;
-                JoinKind[] order = Middle();
-                return 70 - 10 * Array.IndexOf(order, key);
+                return 70 - 10 * Array.IndexOf(Middle(), key);
             default: return 0;
         }
     }

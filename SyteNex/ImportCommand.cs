@@ -324,8 +324,8 @@ namespace SyteNex
         bool hasCut = plan.Elements.Any(x =>
         {
           if (x.Hole || x.Envelope || x.Rect != null || x.Axes.Count == 0) return false;
-          string ext = Builder.CategoryOf(settings, x);
-          if (Categories.BuildAs(ext) != "beam" && Builder.CategoryOf(settings, x) != "tie_beam" && Categories.BuildAs(ext) != "wall") return false;
+          string cat = Builder.CategoryOf(settings, x);
+          if (Categories.BuildAs(cat) != "beam" && Builder.CategoryOf(settings, x) != "tie_beam" && Categories.BuildAs(cat) != "wall") return false;
           return BeamMerge.Pieces(x, Builder.CategoryOf(settings, x)).Any(p => BeamMerge.HasCutSkew(p));
         });
         if (hasCut)
@@ -343,8 +343,8 @@ namespace SyteNex
               using (Autodesk.Revit.DB.Transaction t = new Transaction(doc, "QUADATRA beam family"))
               {
                 t.Start();
-                var z = new TypeMaker(doc, msg).BeamFamily();
-                if (z != null) familyId = z.Id;
+                var family = new TypeMaker(doc, msg).BeamFamily();
+                if (family != null) familyId = family.Id;
                 if (t.Commit() != TransactionStatus.Committed) familyId = null;
               }
               beamFamily = familyId != null ? doc.GetElement(familyId) as Autodesk.Revit.DB.Family : null;

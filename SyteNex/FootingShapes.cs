@@ -62,13 +62,13 @@ namespace SyteNex
                     try 
                     {
                         if (!NeedsFamily(e, cat, plan, set)) continue;
-                        ShapePlace tp;
-                        var job = Shape(e, cat, new List<PlanElement>(), out tp);
+                        ShapePlace place;
+                        var job = Shape(e, cat, new List<PlanElement>(), out place);
                         if (job == null) continue;
-                        ShapeJob ts;
-                        if (jobs.TryGetValue(job.Key, out ts)) job = ts; else jobs[job.Key] = job;
-                        tp.Job = job;
-                        job.Places.Add(tp);
+                        ShapeJob shared;
+                        if (jobs.TryGetValue(job.Key, out shared)) job = shared; else jobs[job.Key] = job;
+                        place.Job = job;
+                        job.Places.Add(place);
                     }
                     catch (Exception) { }
                     continue;

@@ -112,7 +112,7 @@ namespace SyteNex
                 return Result.Failed;
             }
 
-            double buildm = rows.Where(r => r.Kind != JoinKind.Plain && r.Kind != JoinKind.Masonry).Sum(r => r.Volume);
+            double reinforced = rows.Where(r => r.Kind != JoinKind.Plain && r.Kind != JoinKind.Masonry).Sum(r => r.Volume);
             double plain = rows.Where(r => r.Kind == JoinKind.Plain).Sum(r => r.Volume);
             double masonry = rows.Where(r => r.Kind == JoinKind.Masonry).Sum(r => r.Volume);
 
@@ -120,7 +120,7 @@ namespace SyteNex
             td.MainInstruction = "The quantities are saved.";
             td.MainContent = Path.GetFileName(path) + "\n\n"
                 + scope + ":\n"
-                + "Reinforced concrete (RC): " + buildm.ToString("#,##0.000", CultureInfo.InvariantCulture) + " m³\n"
+                + "Reinforced concrete (RC): " + reinforced.ToString("#,##0.000", CultureInfo.InvariantCulture) + " m³\n"
                 + "Plain concrete (PC): " + plain.ToString("#,##0.000", CultureInfo.InvariantCulture) + " m³\n"
                 + "Masonry: " + masonry.ToString("#,##0.000", CultureInfo.InvariantCulture) + " m³"
                 + (compared > 0 ? "\n\nQUADATRA vs Revit: " + compared + " plan(s) built from QUADATRA compared with the drawing." : "");
@@ -174,10 +174,10 @@ namespace SyteNex
         {
             double v;
             if (cache.TryGetValue(e.Id, out v)) return v;
-            v = ModelKit.Volume(e) * 0.0283168466;
+            v = ModelKit.Volume(e) * ModelKit.CubicFeet;
             // no volume from the geometry: the element's own computed volume
             if (v <= 1e-9)
-                v = Param(e, BuiltInParameter.HOST_VOLUME_COMPUTED) * 0.0283168466;
+                v = Param(e, BuiltInParameter.HOST_VOLUME_COMPUTED) * ModelKit.CubicFeet;
             cache[e.Id] = v;
             return v;
         }
@@ -200,19 +200,19 @@ namespace SyteNex
                 try { bb = e.get_BoundingBox(null); } catch { }
                 if (bb != null) thk = bb.Max.Z - bb.Min.Z;
             }
-            r.Height = thk * 0.3048;
+            r.Height = thk * ModelKit.Feet;
             if (e is Floor || e is Wall)
-                r.Area = Param(e, BuiltInParameter.HOST_AREA_COMPUTED) * 0.09290304;
+                r.Area = Param(e, BuiltInParameter.HOST_AREA_COMPUTED) * ModelKit.SquareFeet;
             else if (k == JoinKind.Foundation || k == JoinKind.Plain)
-                r.Area = ModelKit.BottomArea(e) * 0.09290304;
+                r.Area = ModelKit.BottomArea(e) * ModelKit.SquareFeet;
             if (k == JoinKind.Beam)
             {
                 double ln = Param(e, (BuiltInParameter)(-1001384));
                 if (ln <= 1e-9 && e.Location is LocationCurve lc && lc.Curve != null) ln = lc.Curve.Length;
-                r.Length = ln * 0.3048;
+                r.Length = ln * ModelKit.Feet;
             }
             else if (e is Wall)
-                r.Length = Param(e, BuiltInParameter.CURVE_ELEM_LENGTH) * 0.3048;
+                r.Length = Param(e, BuiltInParameter.CURVE_ELEM_LENGTH) * ModelKit.Feet;
             return r;
         }
 
@@ -250,20 +250,20 @@ namespace SyteNex
                 int last = sh.Rows.Count;
                 int totalRow = sh.Add(new object[] { "Total " + kind.Key, null, null,
                     new Formula("SUM(D" + first + ":D" + last + ")"),
-                    hasArea ? (object)new Formula("SUM(E" + first + ":E" + last + ")") : null,
-                    hasLength ? (object)new Formula("SUM(F" + first + ":F" + last + ")") : null,
+                    hasArea ? new Formula("SUM(E" + first + ":E" + last + ")") : null,
+                    hasLength ? new Formula("SUM(F" + first + ":F" + last + ")") : null,
                     new Formula("SUM(G" + first + ":G" + last + ")") },
                     Cell.TotalText, Cell.TotalText, Cell.TotalText, Cell.TotalInteger, Cell.TotalNumber, Cell.TotalNumber, Cell.TotalNumber);
-                JoinKind JK = list[0].Kind;
-                (JK == JoinKind.Plain ? pc : JK == JoinKind.Masonry ? mas : rc).Add(totalRow);
+                JoinKind groupKind = list[0].Kind;
+                (groupKind == JoinKind.Plain ? pc : groupKind == JoinKind.Masonry ? mas : rc).Add(totalRow);
                 sh.Add(new object[] { null });
             }
 
             sh.Add(new object[] { "Totals   الإجمالي" }, Cell.GroupTitle);
-            int TR = TotalRow(sh, "Reinforced concrete (RC)   خرسانة مسلحة", rc);
-            int TC = TotalRow(sh, "Plain concrete (PC)   خرسانة عادية", pc);
+            int rcTotalRow = TotalRow(sh, "Reinforced concrete (RC)   خرسانة مسلحة", rc);
+            int pcTotalRow = TotalRow(sh, "Plain concrete (PC)   خرسانة عادية", pc);
             sh.Add(new object[] { "Concrete (RC + PC)   إجمالي الخرسانة", null, null, null, null, null,
-                new Formula("G" + TR + "+G" + TC) },
+                new Formula("G" + rcTotalRow + "+G" + pcTotalRow) },
                 Cell.TotalText, Cell.TotalText, Cell.TotalText, Cell.TotalText, Cell.TotalText, Cell.TotalText, Cell.TotalNumber);
             TotalRow(sh, "Masonry   مباني", mas);
             return sh;
@@ -367,9 +367,9 @@ namespace SyteNex
                     H("QUADATRA (m³)", "علي كيو اس (م³)"), H("Revit (m³)", "ريفيت (م³)"), H("Difference (m³)", "الفرق (م³)"), H("Difference %", "الفرق %") }, Cell.Header) + 1;
                 foreach (var g in leftovers.GroupBy(x => x.Type ?? "").OrderBy(g => g.Key, StringComparer.CurrentCultureIgnoreCase))
                 {
-                    int inPlan = g.Count(), built_ = g.Count(x => inModel.Contains(x.Id));
+                    int inPlan = g.Count(), inRevit = g.Count(x => inModel.Contains(x.Id));
                     int row = sh.Rows.Count + 1;
-                    sh.Add(new object[] { g.Key, Categories.Title(Builder.CategoryOf(set, g.First())), inPlan, built_,
+                    sh.Add(new object[] { g.Key, Categories.Title(Builder.CategoryOf(set, g.First())), inPlan, inRevit,
                         new Formula("C" + row + "-D" + row),
                         extraCount.TryGetValue(g.Key, out int n) ? n : 0,
                         Math.Round(planVol.TryGetValue(g.Key, out double pv) ? pv : 0, 3), Math.Round(extraVol.TryGetValue(g.Key, out double ev) ? ev : 0, 3),
@@ -384,9 +384,9 @@ namespace SyteNex
                         0.0, Math.Round(goneVol, 3), new Formula("H" + row + "-G" + row), null },
                         Cell.Text, Cell.Text, Cell.Integer, Cell.Integer, Cell.Integer, Cell.Integer, Cell.Number, Cell.Number, Cell.Number, Cell.Percent);
                 }
-                int first = h, last = sh.Rows.Count, Tr = sh.Rows.Count + 1;
+                int first = h, last = sh.Rows.Count, totalRow = sh.Rows.Count + 1;
                 if (last >= first)
-                    sh.Add(new object[] { "Total", null, new Formula("SUM(C" + first + ":C" + last + ")"), new Formula("SUM(D" + first + ":D" + last + ")"), new Formula("SUM(E" + first + ":E" + last + ")"), new Formula("SUM(F" + first + ":F" + last + ")"), new Formula("SUM(G" + first + ":G" + last + ")"), new Formula("SUM(H" + first + ":H" + last + ")"), new Formula("H" + Tr + "-G" + Tr), new Formula("IF(G" + Tr + "=0,\"\",I" + Tr + "/G" + Tr + ")") },
+                    sh.Add(new object[] { "Total", null, new Formula("SUM(C" + first + ":C" + last + ")"), new Formula("SUM(D" + first + ":D" + last + ")"), new Formula("SUM(E" + first + ":E" + last + ")"), new Formula("SUM(F" + first + ":F" + last + ")"), new Formula("SUM(G" + first + ":G" + last + ")"), new Formula("SUM(H" + first + ":H" + last + ")"), new Formula("H" + totalRow + "-G" + totalRow), new Formula("IF(G" + totalRow + "=0,\"\",I" + totalRow + "/G" + totalRow + ")") },
                         Cell.TotalText, Cell.TotalText, Cell.TotalInteger, Cell.TotalInteger, Cell.TotalInteger, Cell.TotalInteger, Cell.TotalNumber, Cell.TotalNumber, Cell.TotalNumber, Cell.Percent);
                 var missing = leftovers.Where(x => !inModel.Contains(x.Id)).OrderBy(x => x.Type ?? "", StringComparer.CurrentCultureIgnoreCase)
                     .ThenBy(x => x.Id, StringComparer.Ordinal).ToList();

@@ -120,7 +120,7 @@ namespace SyteNex
             var concrete = all.Where(id => kindOf[id] != JoinKind.Masonry).ToList();
             var whole = all.ToList();
 
-            const double mm = 1.0 / 304.8;
+            const double mm = 1.0 / RevitKit.FeetToMm;
             var volume = new Dictionary<ElementId, double>();
             Func<Element, double> vol = e =>
             {
@@ -250,7 +250,7 @@ namespace SyteNex
                         add(4, e, other, "Revit could not work out the concrete they share (join them: Auto Join)");
                         continue;
                     }
-                    double cubicMetres = shared * 0.0283168466;
+                    double cubicMetres = shared * ModelKit.CubicFeet;
                     if (cubicMetres < 0.001) continue;      // a face touching another is not an overlap
                     double smallest = Math.Min(vol(e), vol(other));
                     if (shared >= 0.95 * smallest && e.GetTypeId() == other.GetTypeId())
@@ -297,7 +297,7 @@ namespace SyteNex
 
         private static string Elevation(Document doc, double z)
         {
-            double mm = z * 304.8;
+            double mm = z * RevitKit.FeetToMm;
             return "level " + mm.ToString("0", CultureInfo.InvariantCulture) + " mm";
         }
 

@@ -135,8 +135,7 @@ namespace SyteNex
                     }
                 }
 
-                TransactionStatus gs = t.Commit();
-                if (gs != TransactionStatus.Committed)
+                if (t.Commit() != TransactionStatus.Committed)
                 {
                     failed.AddRange(made.Select(n => n + " (Revit did not accept the grids)"));
                     made.Clear();

@@ -17,21 +17,21 @@ namespace SyteNex
         const double SizeTolMm = 1;
         public static AxisPiece FromRect(PlanElement e, string category)
         {
-            double across = e.Rect[2];
-            double along  = e.Rect[3];
+            double length = e.Rect[2];
+            double width  = e.Rect[3];
             double angle  = e.Rect[4];
             if (e.Width.HasValue && e.Width.Value > 0 && Math.Abs(e.Rect[2] - e.Width.Value) < Math.Abs(e.Rect[3] - e.Width.Value))
             {
-                across = e.Rect[3]; along = e.Rect[2]; angle += 90.0;
+                length = e.Rect[3]; width = e.Rect[2]; angle += 90.0;
             }
             double r = angle * Math.PI / 180.0;
-            double h = across / 2;
+            double h = length / 2;
             return new AxisPiece
             {
                 Type = e.Type, Category = category,
                 X1 = e.Rect[0] - h * Math.Cos(r), Y1 = e.Rect[1] - h * Math.Sin(r),
                 X2 = e.Rect[0] + h * Math.Cos(r), Y2 = e.Rect[1] + h * Math.Sin(r),
-                Width = along, Bottom = e.Bottom, Top = e.Top, Ids = { e.Id }
+                Width = width, Bottom = e.Bottom, Top = e.Top, Ids = { e.Id }
             };
         }
 

@@ -177,7 +177,7 @@ namespace SyteNex
             // Each straight side gets its own outward normal and its own offset.
             double[] offset = new double[n];
             double[][] nx = new double[n][];
-            double[][] nz = new double[n][];
+            double[][] tangent = new double[n][];
             for (int i = 0; i < n; i++)
             {
                 double[] a = pts[i];
@@ -194,7 +194,7 @@ namespace SyteNex
                 double ux = (b[0] - a[0]) / len;
                 double uy = (b[1] - a[1]) / len;
                 nx[i] = new double[] { side * uy, -side * ux };
-                nz[i] = new double[] { ux, uy };
+                tangent[i] = new double[] { ux, uy };
                 if (len >= 50.0)
                 {
                     offset[i] = OffsetOf(a, b, nx[i][0], nx[i][1], me, drawn, supports);
@@ -239,9 +239,9 @@ namespace SyteNex
                     else
                     {
                         double dx = oCur[0] - oPrev[0];
-                        double dz = oCur[1] - oPrev[1];
-                        double s = (dx * nz[i][1] - dz * nz[i][0]) / cross;
-                        double[] meet = new double[] { oPrev[0] + nz[p][0] * s, oPrev[1] + nz[p][1] * s };
+                        double dy = oCur[1] - oPrev[1];
+                        double s = (dx * tangent[i][1] - dy * tangent[i][0]) / cross;
+                        double[] meet = new double[] { oPrev[0] + tangent[p][0] * s, oPrev[1] + tangent[p][1] * s };
                         double limit = Math.Max(offset[p], offset[i]) * 4.0 + EndMm;
                         if (Dist(meet, pts[i]) <= limit)
                         {
@@ -445,7 +445,7 @@ namespace SyteNex
                 return 0;  // clips a corner of one beam: left as drawn
             }
             double off = dist[best];
-            double sumw = 0;
+            double width = 0;
             double maxo = -1;
             List<Support> line = new List<Support>();
             for (int i = 0; i < usable.Count; i++)
@@ -456,7 +456,7 @@ namespace SyteNex
                     if (over[i] > maxo)
                     {
                         maxo = over[i];
-                        sumw = usable[i].W;
+                        width = usable[i].W;
                     }
                 }
             }
@@ -482,7 +482,7 @@ namespace SyteNex
                 {
                     continue;
                 }
-                double reach = off + sumw / 2.0 + ProbeMm;
+                double reach = off + width / 2.0 + ProbeMm;
                 double qx = px + nx * reach;
                 double qy = py + ny * reach;
                 for (int k = 0; k < drawn.Count; k++)
@@ -505,7 +505,7 @@ namespace SyteNex
             {
                 return 0;
             }
-            double offset = crossbeam ? Math.Max(0.0, off) : off + sumw / 2.0;
+            double offset = crossbeam ? Math.Max(0.0, off) : off + width / 2.0;
             if (offset < 0.5)
             {
                 return 0;

@@ -171,7 +171,7 @@ internal static class LineUp
             if (ZGap(edge, r) > ZTouch) continue;    // not the same plane, not a candidate
             var fit = Fit(edge, r);
             if (fit.Worst > tol) continue;
-            if (r.Role == 0 ? fit.Gap > tol : fit.Over < Math.Min(200, 0.3 * edge.Len)) continue;
+            if (r.Role == FaceRole.Column ? fit.Gap > tol : fit.Over < Math.Min(200, 0.3 * edge.Len)) continue;
             if (pick == null || fit.Worst < pick.Fit.Worst) pick = new LineUpPick { Face = edge, To = r, Fit = fit };
         }
         return pick == null || pick.Fit.Worst <= Flush ? null : pick;

@@ -208,9 +208,9 @@ internal static class ModelLineUp
             {
                 if (Equals(r.Owner, self)) continue;
                 if (r.Len < 1) continue;
-                if (LineUp.ZGap(face, r) > 50) continue;     // not the same floor
+                if (LineUp.ZGap(face, r) > LineUp.ZTouch) continue;     // not the same floor
                 FaceFit fit = LineUp.Fit(face, r);
-                if (fit.Worst > tol || fit.Worst <= 0.5) continue;
+                if (fit.Worst > tol || fit.Worst <= LineUp.Flush) continue;
                 if (adjacent ? fit.Gap > tol : fit.Over < Math.Min(300, 0.3 * face.Len)) continue;
                 if (best == null || fit.Worst < best.Fit.Worst)
                     best = new LineUpPick { Face = face, To = r, Fit = fit };
@@ -221,9 +221,9 @@ internal static class ModelLineUp
     /* The beam a carried wall rests on (top flush at its base)
        and the beam carried ON a wall (base flush at its top). */
     static List<SnapFace> Under(IEnumerable<SnapFace> faces, SnapFace w) =>
-        faces.Where(f => Math.Abs(f.Z1 - w.Z0) <= 50 || (f.Z0 < w.Z0 && f.Z1 > w.Z0)).ToList();
+        faces.Where(f => Math.Abs(f.Z1 - w.Z0) <= LineUp.ZTouch || (f.Z0 < w.Z0 && f.Z1 > w.Z0)).ToList();
     static List<SnapFace> Over(IEnumerable<SnapFace> faces, SnapFace w) =>
-        faces.Where(f => Math.Abs(f.Z0 - w.Z1) <= 50 || (f.Z0 < w.Z1 && f.Z1 > w.Z1)).ToList();
+        faces.Where(f => Math.Abs(f.Z0 - w.Z1) <= LineUp.ZTouch || (f.Z0 < w.Z1 && f.Z1 > w.Z1)).ToList();
 
     /// <summary>
     /// 上がって見えるか (読むだけ).  The sides and ends of each beam and
@@ -461,7 +461,7 @@ internal static class ModelLineUp
                 ElementTransformUtils.RotateElement(doc, m.El.Id,
                     Line.CreateBound(c, c + XYZ.BasisZ), p.Turn);
             }
-            ElementTransformUtils.MoveElement(doc, m.El.Id, new XYZ(p.Tx / 304.8, p.Ty / 304.8, 0));
+            ElementTransformUtils.MoveElement(doc, m.El.Id, new XYZ(p.Tx / RevitKit.FeetToMm, p.Ty / RevitKit.FeetToMm, 0));
             if (t.Commit() == TransactionStatus.Committed)
             {
                 done.Moved++;
@@ -478,7 +478,7 @@ internal static class ModelLineUp
     {
         if ((m.El.Location as LocationCurve)?.Curve is not Line line) return;
         var u = new XYZ(m.Ux, m.Uy, 0);
-        XYZ a = line.GetEndPoint(0) + u * (s0 / 304.8), b = line.GetEndPoint(1) + u * (s1 / 304.8);
+        XYZ a = line.GetEndPoint(0) + u * (s0 / RevitKit.FeetToMm), b = line.GetEndPoint(1) + u * (s1 / RevitKit.FeetToMm);
         if (a.DistanceTo(b) < 0.5 * line.Length) return;
         using var t = new Transaction(doc, "QUADATRA line up");
         Quiet(t);

@@ -103,9 +103,9 @@ namespace SyteNex
                 }
                 if (name == null) name = ModelKit.TypeName(doc, e);
 
-                string key2 = kind + "|" + name;
-                if (!groups.TryGetValue(key2, out TypeGroup g))
-                    groups[key2] = g = new TypeGroup { Name = name, Kind = kind, Order = QuantitiesCommand.KindOrder(kind) };
+                string key = kind + "|" + name;
+                if (!groups.TryGetValue(key, out TypeGroup g))
+                    groups[key] = g = new TypeGroup { Name = name, Kind = kind, Order = QuantitiesCommand.KindOrder(kind) };
                 g.Elements.Add(e);
             }
             List<TypeGroup> list = groups.Values.OrderBy(g => g.Order).ThenBy(g => g.Name, StringComparer.CurrentCultureIgnoreCase).ToList();
@@ -276,7 +276,7 @@ namespace SyteNex
                 v.Name = LegendName;
             }
             try { v.Scale = 1; } catch (Exception) { }  // drawn full size, so the legend text
-            const double MM = 1.0 / 304.8;              // reads at a readable height
+            const double MM = 1.0 / RevitKit.FeetToMm;              // reads at a readable height
             double unit = MM * v.Scale;                 // model length of a millimetre of drawing
             ElementId textType = doc.GetDefaultElementTypeId(ElementTypeGroup.TextNoteType);
             FilledRegionType swatchBase = new FilteredElementCollector(doc).OfClass(typeof(FilledRegionType)).Cast<FilledRegionType>().FirstOrDefault();

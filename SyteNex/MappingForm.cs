@@ -91,7 +91,7 @@ namespace SyteNex
             foreach (var r in rows)
             {
                 string cat = Categories.All.Contains(r.Category) || r.Category == "opening" ? r.Category : "skip";
-                string why2 = r.Reason ?? "";
+                string reason = r.Reason ?? "";
                 if (updating)
                 {
                     // An update builds a type as it was built: a row untouched in earlier builds keeps its
@@ -100,14 +100,14 @@ namespace SyteNex
                         && (Categories.All.Contains(kept) || kept == "opening"))
                     {
                         cat = kept;
-                        why2 = "as built";
+                        reason = "as built";
                     }
                     else
                     {
-                        why2 = "NEW type: " + why2;
+                        reason = "NEW type: " + reason;
                     }
                 }
-                grid.Rows.Add(r.Name, r.Count, Categories.Title(cat), why2);
+                grid.Rows.Add(r.Name, r.Count, Categories.Title(cat), reason);
             }
 
             // What to build it against, and how deep.
@@ -199,8 +199,8 @@ namespace SyteNex
             lineUpMm.DecimalPlaces = 0;
             lineUpMm.Width = 48;
             double savedUp = updating
-                ? (preset.LineUpMm > 0 ? preset.LineUpMm : 10)
-                : (prefs.LineUpMm > 0 ? prefs.LineUpMm : 10);
+                ? (preset.LineUpMm > 0 ? preset.LineUpMm : LineUp.DefaultMm)
+                : (prefs.LineUpMm > 0 ? prefs.LineUpMm : LineUp.DefaultMm);
             lineUpMm.Value = (decimal)Math.Max(1, Math.Min(25, Math.Round(savedUp)));
             lineUp.Checked = updating ? preset.LineUpMm > 0 : prefs.LineUp;
             lineUpMm.Enabled = lineUp.Checked;

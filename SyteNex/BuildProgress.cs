@@ -178,9 +178,9 @@ internal sealed class BuildProgress : IDisposable
         {
             textNumber++;
             number = textNumber;
-            long now2 = all.ElapsedMilliseconds;
-            if (!now && now2 - lastWritten < 3000) return;
-            lastWritten = now2;
+            long elapsed = all.ElapsedMilliseconds;
+            if (!now && elapsed - lastWritten < 3000) return;
+            lastWritten = elapsed;
 
             StringBuilder b = new();
             b.AppendLine(head);
@@ -250,9 +250,9 @@ internal sealed class BuildProgress : IDisposable
         int max, value;
         lock (gate)
         {
-            long now2 = all.ElapsedMilliseconds;
-            if (!now && now2 - lastShown < 200) return;
-            lastShown = now2;
+            long elapsed = all.ElapsedMilliseconds;
+            if (!now && elapsed - lastShown < 200) return;
+            lastShown = elapsed;
             double s = phaseClock.Elapsed.TotalSeconds;
             p = phase ?? "";
             max = total;

@@ -227,21 +227,21 @@ namespace SyteNex
                     if (built.Count > 0) ui.Selection.SetElementIds(built);
                 }
                 catch (Exception) { }
-                var log1 = new System.Text.StringBuilder();
-                log1.AppendLine(Summary(up, true));
-                log1.AppendLine();
-                foreach (var kv in br.Made) log1.AppendLine(kv.Value + "  " + kv.Key);
-                if (br.Failed > 0) log1.AppendLine().AppendLine(br.Failed + " element(s) could not be made.");
-                if (br.Warnings > 0) log1.AppendLine(br.Warnings + " Revit warning(s) (overlaps, joins) were not shown.");
+                var body = new System.Text.StringBuilder();
+                body.AppendLine(Summary(up, true));
+                body.AppendLine();
+                foreach (var kv in br.Made) body.AppendLine(kv.Value + "  " + kv.Key);
+                if (br.Failed > 0) body.AppendLine().AppendLine(br.Failed + " element(s) could not be made.");
+                if (br.Warnings > 0) body.AppendLine(br.Warnings + " Revit warning(s) (overlaps, joins) were not shown.");
                 int fixedErrors = br.RevitErrors.Count(x => x.EndsWith("(fixed the way Revit offers)", StringComparison.Ordinal));
-                if (fixedErrors > 0) log1.AppendLine(fixedErrors + " Revit error(s) were fixed the way Revit offers: see the details.");
-                log1.AppendLine().AppendLine("What was built is selected: press Auto Join to join it the way you choose.");
-                if (log != null) log1.AppendLine().AppendLine("Report: " + log);
-                log1.AppendLine("Updated in " + ImportCommand.Minutes(progress.Seconds) + (progress.LogPath != null ? "; the time of each part: " + progress.LogPath : "") + ".");
+                if (fixedErrors > 0) body.AppendLine(fixedErrors + " Revit error(s) were fixed the way Revit offers: see the details.");
+                body.AppendLine().AppendLine("What was built is selected: press Auto Join to join it the way you choose.");
+                if (log != null) body.AppendLine().AppendLine("Report: " + log);
+                body.AppendLine("Updated in " + ImportCommand.Minutes(progress.Seconds) + (progress.LogPath != null ? "; the time of each part: " + progress.LogPath : "") + ".");
                 new TaskDialog(Title)
                 {
                     MainInstruction = set.Roof ? "QUADATRA roof updated" : "QUADATRA plan updated",
-                    MainContent = log1.ToString().TrimEnd(),
+                    MainContent = body.ToString().TrimEnd(),
                     ExpandedContent = string.Join("\n", br.RevitErrors.Select(x => "Revit: " + x).Concat(br.Notes))
                 }.Show();
                 return Result.Succeeded;
@@ -339,11 +339,11 @@ namespace SyteNex
             var up = new UpdatePlan();
             var built = Built(plan, set);
             // The handles the model still has an element of the model for.
-            var moved = new HashSet<string>();
+            var inModel = new HashSet<string>();
             foreach (var kv in stamped)
             {
                 var el = doc.GetElement(kv.Key);
-                if (el != null && el.Category != null && el.Category.CategoryType == CategoryType.Model && !IsEndCut(el)) moved.UnionWith(kv.Value.Ids);
+                if (el != null && el.Category != null && el.Category.CategoryType == CategoryType.Model && !IsEndCut(el)) inModel.UnionWith(kv.Value.Ids);
             }
             var byPrint = new Dictionary<string, Queue<string>>();
             // One that is not in the plan any more: if the plan still has a
@@ -367,7 +367,7 @@ namespace SyteNex
                 }
             foreach (var e in plan.Elements)
             {
-                if (e.Id == null || !built.ContainsKey(e.Id) || moved.Contains(e.Id)) continue;
+                if (e.Id == null || !built.ContainsKey(e.Id) || inModel.Contains(e.Id)) continue;
                 var p = prints[e.Id];
                 Queue<string> q;
                 if (!byPrint.TryGetValue(p, out q)) byPrint[p] = q = new Queue<string>();
@@ -382,7 +382,7 @@ namespace SyteNex
             var renamedTo = new HashSet<string>(up.Renamed.Values);
 
             foreach (var id in built.Keys)
-                if (!moved.Contains(id) && !renamedTo.Contains(id)) up.New.Add(id);
+                if (!inModel.Contains(id) && !renamedTo.Contains(id)) up.New.Add(id);
 
             // Every element of the plan the model already has under its handle;
             // the elements of the model that have none correspond to no element

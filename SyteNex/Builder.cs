@@ -260,12 +260,12 @@ namespace SyteNex
         {
             var inst = (FamilyInstance)doc.GetElement(c.Id);
             anReplaced += ReplaceMadeWith(inst.Id);
-            var curve = AnalyticalNodes.Levels(c);
+            var levels = AnalyticalNodes.Levels(c);
             var made = new List<ElementId>();
-            for (int k = 0; k + 1 < curve.Count; k++)
+            for (int k = 0; k + 1 < levels.Count; k++)
             {
-                var p1 = new XYZ(c.X, c.Y, curve[k]);
-                var p2 = new XYZ(c.X, c.Y, curve[k + 1]);
+                var p1 = new XYZ(c.X, c.Y, levels[k]);
+                var p2 = new XYZ(c.X, c.Y, levels[k + 1]);
                 if (p1.DistanceTo(p2) < shortCurve) continue;
                 var m = AnalyticalMember.Create(doc, Line.CreateBound(p1, p2));
                 result.MadeIds.Add(m.Id);
@@ -286,9 +286,9 @@ namespace SyteNex
                 parts.Add(b.Curve);
             else
             {
-                var curve = AnalyticalNodes.Nodes(b);
-                for (int k = 0; k + 1 < curve.Count; k++)
-                    if (curve[k].DistanceTo(curve[k + 1]) >= shortCurve) parts.Add(Line.CreateBound(curve[k], curve[k + 1]));
+                var nodes = AnalyticalNodes.Nodes(b);
+                for (int k = 0; k + 1 < nodes.Count; k++)
+                    if (nodes[k].DistanceTo(nodes[k + 1]) >= shortCurve) parts.Add(Line.CreateBound(nodes[k], nodes[k + 1]));
             }
             if (parts.Count == 0) return 0;
             anReplaced += ReplaceMadeWith(inst.Id);
@@ -1140,7 +1140,7 @@ namespace SyteNex
                 catch (Exception) { continue; }
                 foreach (Element o in near)
                 {
-                    Element big = AreaOf(a) >= AreaOf(o) ? a : o, small = ReferenceEquals(big, a) ? o : (Element)a;
+                    Element big = AreaOf(a) >= AreaOf(o) ? a : o, small = ReferenceEquals(big, a) ? o : a;
                     if (Step("the join of the slabs " + a.Id + " and " + o.Id + " (they share a corner of a column)", delegate
                     {
                         if (!Autodesk.Revit.DB.JoinGeometryUtils.AreElementsJoined(doc, big, small)) Autodesk.Revit.DB.JoinGeometryUtils.JoinGeometry(doc, big, small);
@@ -1448,12 +1448,12 @@ namespace SyteNex
         void MakeFooting(PlanElement e, string cat)
         {
             // From the family made for its outline first, when there is one.
-            ShapePlace fields;
-            if (e.Id != null && set.ShapePlaces.TryGetValue(e.Id, out fields) && fields.Ready)
+            ShapePlace place;
+            if (e.Id != null && set.ShapePlaces.TryGetValue(e.Id, out place) && place.Ready)
             {
                 try
                 {
-                    PlaceShapeFooting(e, fields);
+                    PlaceShapeFooting(e, place);
                     result.Add(Categories.Title(cat));
                     return;
                 }
@@ -1607,12 +1607,12 @@ namespace SyteNex
             if (delta.GetLength() > RevitKit.Mm(1))
             {
                 ElementTransformUtils.MoveElement(doc, el.Id, delta);
-                if (result.Notes.Count < 60) result.Notes.Add("Moved " + e.Type + " (" + e.Id + ") by " + Math.Round(delta.GetLength() * 304.8) + " mm to its place in the plan.");
+                if (result.Notes.Count < 60) result.Notes.Add("Moved " + e.Type + " (" + e.Id + ") by " + Math.Round(delta.GetLength() * RevitKit.FeetToMm) + " mm to its place in the plan.");
             }
             double area = plan[2] / 92903.04;   // ft2 from mm2
-            double nominalMm = RevitKit.Mm(e.Top - e.Bottom);
-            if (height && area > 0 && Math.Abs(vol - area * nominalMm) > 0.01 * area * nominalMm && result.Notes.Count < 60)
-                result.Notes.Add("Check " + e.Type + " (" + e.Id + "): its family holds " + Math.Round(vol * 0.0283168, 3) + " m3, its outline " + Math.Round(area * nominalMm * 0.0283168, 3) + " m3.");
+            double nominalFeet = RevitKit.Mm(e.Top - e.Bottom);
+            if (height && area > 0 && Math.Abs(vol - area * nominalFeet) > 0.01 * area * nominalFeet && result.Notes.Count < 60)
+                result.Notes.Add("Check " + e.Type + " (" + e.Id + "): its family holds " + Math.Round(vol * 0.0283168, 3) + " m3, its outline " + Math.Round(area * nominalFeet * 0.0283168, 3) + " m3.");
         }
 
         /// <summary>The centroid of an element's solids, weighted by volume, or null.</summary>
@@ -1768,8 +1768,8 @@ namespace SyteNex
             FamilyInstance fi = doc.Create.NewFamilyInstance(line, sym, set.Level, StructuralType.Beam);
             pending = fi.Id;
             result.MadeIds.Add(fi.Id);
-            Parameter cat = fi.get_Parameter((BuiltInParameter)(-1152364L));
-            if (cat != null && !cat.IsReadOnly && cat.StorageType == StorageType.Integer) cat.Set(0);
+            Parameter justification = fi.get_Parameter((BuiltInParameter)(-1152364L));
+            if (justification != null && !justification.IsReadOnly && justification.StorageType == StorageType.Integer) justification.Set(0);
             // the beam on its axis: no offsets from it
             RevitKit.SetBuiltIn(fi, (BuiltInParameter)(-1152359L), 0.0);
             RevitKit.SetBuiltIn(fi, (BuiltInParameter)(-1152360L), 0.0);
@@ -1824,8 +1824,8 @@ namespace SyteNex
             FamilyInstance fi2 = PlaceColumn(sym2, at2, e);
             // which way the type's b side runs, read once from the first column that is not square
             if (!columnSideKnown && Math.Abs(e.Rect[2] - e.Rect[3]) >= 1) { columnBAlongX = RunsAlongX(fi2, e.Rect[2]); columnSideKnown = true; }
-            double col = e.Rect[4] * Math.PI / 180.0 + (columnBAlongX ? 0 : Math.PI / 2);
-            TurnColumn(fi2, at2, col);
+            double angle = e.Rect[4] * Math.PI / 180.0 + (columnBAlongX ? 0 : Math.PI / 2);
+            TurnColumn(fi2, at2, angle);
             KeepColumn(fi2, e, at2, null);
             result.Add(Categories.Title("column"));
         }
@@ -1844,7 +1844,7 @@ namespace SyteNex
             Parameter topLevel = fi.get_Parameter((BuiltInParameter)(-1001351L));
             bool levelNow = (topLevel == null || topLevel.AsElementId() == set.Level.Id);
             if (Math.Abs(h - H) <= RevitKit.Mm(1) && levelNow) return fi;
-            throw new InvalidOperationException("it could not be given its height of " + Math.Round(e.Top - e.Bottom) + " mm (it is " + Math.Round(h * 304.8) + " mm high: " + ColumnParameters(fi) + ")");
+            throw new InvalidOperationException("it could not be given its height of " + Math.Round(e.Top - e.Bottom) + " mm (it is " + Math.Round(h * RevitKit.FeetToMm) + " mm high: " + ColumnParameters(fi) + ")");
         }
 
         /// <summary>Turns a column by an angle: by its rotation parameter when it has no point location,
@@ -1883,7 +1883,7 @@ namespace SyteNex
                 Parameter p = fi.get_Parameter(bip);
                 if (p == null) return "none";
                 string ro = p.IsReadOnly ? " (read only)" : "";
-                if (p.StorageType == StorageType.Double) return Math.Round(p.AsDouble() * 304.8) + " mm" + ro;
+                if (p.StorageType == StorageType.Double) return Math.Round(p.AsDouble() * RevitKit.FeetToMm) + " mm" + ro;
                 if (p.StorageType == StorageType.ElementId) { Element e = doc.GetElement(p.AsElementId()); return (e == null ? "nothing" : e.Name) + ro; }
                 return p.AsValueString() + ro;
             };
@@ -1925,23 +1925,23 @@ namespace SyteNex
         /// as families where a type can be had, else as plain openings.</summary>
         void CutWallOpenings(List<PlanElement> solids)
         {
-            var walls = new List<WallOpening>();
+            var openings = new List<WallOpening>();
             foreach (PlanElement e in solids.Where(e => CategoryOf(e) == "wall"))
-                walls.AddRange(e.Openings);
-            if (walls.Count == 0) return;
-            Part("The doors and windows of the walls", walls.Count);
-            var ids = result.MadeIds.Select(id => doc.GetElement(id) as Wall).Where(w => w != null).ToList();
+                openings.AddRange(e.Openings);
+            if (openings.Count == 0) return;
+            Part("The doors and windows of the walls", openings.Count);
+            var madeWalls = result.MadeIds.Select(id => doc.GetElement(id) as Wall).Where(w => w != null).ToList();
             var placedAt = new HashSet<string>();
             int cut = 0, withSize = 0, noWall = 0, refused = 0;
             doorsPlaced = 0; windowsPlaced = 0;
-            foreach (WallOpening o in walls)
+            foreach (WallOpening o in openings)
             {
                 Tick((o.Kind) + " " + (string.IsNullOrEmpty(o.Type) ? "#" + o.Id : o.Type));
                 double ox0 = Math.Min(o.A[0], o.B[0]), ox1 = Math.Max(o.A[0], o.B[0]);
                 double oy0 = Math.Min(o.A[1], o.B[1]), oy1 = Math.Max(o.A[1], o.B[1]);
                 string gap = o.Id + "|" + Math.Round(ox0 / 10) + "|" + Math.Round(oy0 / 10) + "|" + Math.Round(ox1 / 10) + "|" + Math.Round(oy1 / 10);   // one opening at one place only once
                 if (!placedAt.Add(gap)) continue;
-                Wall host = HostOf(ids, o);
+                Wall host = HostOf(madeWalls, o);
                 if (host == null) { noWall++; continue; }
                 WallOpening one = o;
                 stepOwner = OwnersOf(host.Id);
@@ -2026,7 +2026,7 @@ namespace SyteNex
             bool door = (o.Kind == "door");
             string name = string.IsNullOrEmpty(o.Type) ? (door ? "Door" : "Window") : o.Type;
             FamilySymbol sym;
-            try { double wMm = o.Width > 0 && o.Width <= (hi - lo) * 304.8 + 50 ? o.Width : (hi - lo) * 304.8; sym = types.DoorWindowType(door, name, wMm, (zHi - zLo) * 304.8); }
+            try { double wMm = o.Width > 0 && o.Width <= (hi - lo) * RevitKit.FeetToMm + 50 ? o.Width : (hi - lo) * RevitKit.FeetToMm; sym = types.DoorWindowType(door, name, wMm, (zHi - zLo) * RevitKit.FeetToMm); }
             catch (Exception) { sym = null; }
             if (sym == null) return false;   // no type: a plain opening instead
             Level lvl = lv == null ? set.Level : lv;
